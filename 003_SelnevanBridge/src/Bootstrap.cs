@@ -4,7 +4,6 @@ using System.Net.Security;
 using System.Net.Sockets; using System.Text;
 using System.Windows.Forms;
 namespace Selnevan.Bridge {
-  interface IMutablePinRelease { void ReleaseMutablePins(); }
   static class Bootstrap {
     /// <summary>
     /// Resolved again on every read.
