@@ -28,6 +28,8 @@ while True:
         if r.returncode != 0:
             sys.exit(r.stdout[-3000:])
         break
+    if bad <= out:
+        sys.exit('left out but still built: ' + ' '.join(sorted(bad)))
     out |= bad
     print(len(out), 'left out', flush=True)
 for f in sorted(out):
