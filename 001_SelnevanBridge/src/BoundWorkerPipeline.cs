@@ -123,7 +123,7 @@ internal sealed class BoundWorkerPipeline : IDisposable {
  }
  private static BoundWorkerPipeline BuildCore(BrokerBindingLifecycleSource broker,EnrollmentHeartbeat heartbeat,
  IControlBindingAuthority control,SourceSigningAuthority sources,SourceGrant grant,IValidatedSummaryReader reader,
- WindowsSourceDataSigner signer,IDataCheckpointFactory checkpoints,ProvisioningTrust issuer,SourcePermission observations,IMonotonicClock clock,IHttpHandlerFactory http){
+ WindowsSourceDataSigner signer,IDataCheckpointFactory checkpoints,ProvisioningTrust issuer,SourcePermission observations,IMonotonicClock clock,ControlLifecycle.IHttpHandlerFactory http){
   ControlBindingGrant binding=Validate(control,sources,grant);
   if (broker==null || heartbeat==null || reader==null || signer==null || checkpoints==null || issuer==null ||
   issuer.Id==string.Empty || observations==null || clock==null) throw new IOException("WORKER_COMPOSITION_REQUIRED");

@@ -47,11 +47,11 @@ namespace Selnevan.Bridge.Activation {
         /// still counts.
         /// </summary>
         private bool Custody(){return pin!=null&&guard.Check()&&pin.Current(pid,image,guard)&&guard.Check();}
-        private Health Observe(){return control.Terminal?Health.Terminating:Health.Responsive;}
+        private Updates.Health Observe(){return control.Terminal?Updates.Health.Failed:Updates.Health.Healthy;}
         public WorkerHealthObservation Read(){lock(this){issued=null; // 손상에 닫힘: 어떤 경로로든 재판독이 실패하면 이전 관측은 더는 유효하지 않다.
             // Custody is checked before and after the observation. A change in between fails the
             // read instead of issuing a stale result.
-            if(!Custody())throw new IOException("WORKER_HEALTH_CUSTODY");Health observed=Observe();if(!Custody())throw new IOException("WORKER_HEALTH_CHANGED");issued=new WorkerHealthObservation(image,observed);return issued;}}
+            if(!Custody())throw new IOException("WORKER_HEALTH_CUSTODY");Updates.Health observed=Observe();if(!Custody())throw new IOException("WORKER_HEALTH_CHANGED");issued=new WorkerHealthObservation(image,observed);return issued;}}
         /// <summary>
         /// Only the most recently issued observation object can be current. Equal values from an
         /// older Read return false.

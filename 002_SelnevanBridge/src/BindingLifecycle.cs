@@ -54,7 +54,7 @@ namespace Selnevan.Bridge
             try
             {
                 checkpoint();
-                Engine engine = new Engine(new Policy(grant.Key.Origin), device, new Freshness(), new HttpsBoundary());
+                ControlLifecycle.Engine engine = new ControlLifecycle.Engine(new Policy(grant.Key.Origin), device, new Freshness(), new HttpsBoundary());
                 checkpoint();
                 journal = new DurableEnrollmentJournal(new WindowsEnrollmentStore(), context, new OperationGuard(CancellationToken.None, null, checkpoint));
                 checkpoint();
@@ -428,7 +428,7 @@ namespace Selnevan.Bridge
                             // The source gets a copy of the old anchor, so it cannot change the
                             // receipt that Continuity later compares against.
                             fresh = source.Replace(oldReceipt.Anchor.Copy(), this);
-                            if (fresh == null || fresh.Status != ReplacementStatus.Fresh) { Hold(fresh != null && fresh.Status == ReplacementStatus.Revoked ? "REVOKED" : "HOLD_REFRESH_UNKNOWN"); return; }
+                            if (fresh == null || fresh.Status != ReplacementStatus.Replaced) { Hold(fresh != null && fresh.Status == ReplacementStatus.Revoked ? "REVOKED" : "HOLD_REFRESH_UNKNOWN"); return; }
                             EvidenceLease replacement = fresh.Lease;
                             fresh = null;
                             Install(replacement, oldReceipt, n, held.Now);

@@ -53,7 +53,7 @@ namespace Selnevan.Bridge
             return "X";
         }
 
-        public WireResponse Open(Request request, Budget budget)
+        public WireResponse Open(Request request, ControlLifecycle.Budget budget)
         {
             string route = Route(request == null ? null : request.Url);
             WireResponse response;

@@ -14,5 +14,5 @@ internal sealed class ControlBindingGrant{internal readonly KeyGrant Key;interna
 /// Reports the heartbeat as not configured and degraded. The version keeps only the part before the
 /// first '-', giving "0.2.0".
 /// </summary>
-internal sealed class ControlOnlyHeartbeatReports:IHeartbeatReportSource{public D1RequestReported Read(){return new D1RequestReported{AdapterState=AdapterState.not_configured,Health=Health.degraded,AppVersion="0.2.0-candidate".Split('-')[0],QueueAgeS=0};}}
+internal sealed class ControlOnlyHeartbeatReports:IHeartbeatReportSource{public D1RequestReported Read(){return new D1RequestReported{AdapterState=AdapterState.not_configured,Health=ControlClient.Health.degraded,AppVersion="0.2.0-candidate".Split('-')[0],QueueAgeS=0};}}
 }

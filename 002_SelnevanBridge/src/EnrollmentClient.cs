@@ -16,7 +16,7 @@ namespace Selnevan.Bridge {
         /// Logs the start, then the result or failure, of each call. Only the route label from the
         /// URL is logged.
         /// </summary>
-        public WireResponse Open(Request request, Budget budget) {
+        public WireResponse Open(Request request, ControlLifecycle.Budget budget) {
             var route = PairingTrace.Route(request == null ? null : request.Url);
             PairingTrace.HttpsBegin(route);
             var clock = Stopwatch.StartNew();

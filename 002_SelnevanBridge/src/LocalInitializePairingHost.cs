@@ -146,7 +146,7 @@ namespace Selnevan.Bridge
                 site = "HELLO_DEVICE_KEY";
                 var deviceKey = new DeviceKey(new TracedKeyOs(platform.Keys()), genesis.Keys);
                 site = "HELLO_ENGINE";
-                var engine = new Engine(new Policy(genesis.Policy.Origin), deviceKey, fresh,
+                var engine = new ControlLifecycle.Engine(new Policy(genesis.Policy.Origin), deviceKey, fresh,
                     new TracedHttpBoundary(http));
 
                 site = "HELLO_STORE_OPEN";

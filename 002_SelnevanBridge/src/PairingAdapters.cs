@@ -346,7 +346,7 @@ namespace Selnevan.Bridge
                         !LinkCarriesOnlyCode(link, resolved, body.MatchingCode, body.QrRef)) throw new IOException("PAIRING_APPROVAL_LINK_SCOPE");
                     matching = body.MatchingCode;
                 }
-                return new InstallerPairingView(phase == EnrollmentPhase.Pending ? InstallerPairingPhase.Ready : InstallerPairingPhase.Verify, presentation != null ? "WAITING_OWNER" : (presentationRefusal == null ? "RESUMED_NO_NEW_QR" : "RESUMED_NO_NEW_QR:" + presentationRefusal), resolved, matching, null, null, null, coordinator.PairingExpires, coordinator.PairingNextPollAt(now), 0);
+                return new InstallerPairingView(phase == EnrollmentPhase.Pending ? InstallerPairingPhase.Pending : InstallerPairingPhase.Approved, presentation != null ? "WAITING_OWNER" : (presentationRefusal == null ? "RESUMED_NO_NEW_QR" : "RESUMED_NO_NEW_QR:" + presentationRefusal), resolved, matching, null, null, null, coordinator.PairingExpires, coordinator.PairingNextPollAt(now), 0);
             }
             if (phase == EnrollmentPhase.BoundObserved)
             {
@@ -356,7 +356,7 @@ namespace Selnevan.Bridge
                 // Authority is rechecked after the commit test so a stale committed flag is never
                 // shown.
                 bool committed = reconciled && handoff.IsCommitted(binding, coordinator.ConsentRevision); Current();
-                return new InstallerPairingView(committed ? InstallerPairingPhase.Provision : InstallerPairingPhase.Bound, committed ? "HELPER_COMMITTED" : "SERVER_BINDING_OBSERVED", null, null, body.Tenant.BusinessId, body.Tenant.BranchId, body.Tenant.TerminalId, 0, 0, coordinator.ConsentRevision, businessName, branchName, terminalLabel);
+                return new InstallerPairingView(committed ? InstallerPairingPhase.Completed : InstallerPairingPhase.Bound, committed ? "HELPER_COMMITTED" : "SERVER_BINDING_OBSERVED", null, null, body.Tenant.BusinessId, body.Tenant.BranchId, body.Tenant.TerminalId, 0, 0, coordinator.ConsentRevision, businessName, branchName, terminalLabel);
             }
             return InstallerPairingView.Status(phase == EnrollmentPhase.Expired ? InstallerPairingPhase.Expired : InstallerPairingPhase.Hold,
                 phase == EnrollmentPhase.Hold && deferral != null && DiagnosticCode.Is(deferral) ? deferral : phase.ToString());

@@ -448,7 +448,7 @@ namespace Selnevan.Bridge
             using (c) stage.Serve(c);
         }
 
-        internal AutomaticUpdateState UpdateState { get { HelperServiceRuntime r = Successor; if (r != null) return r.UpdateState; return updater == null ? AutomaticUpdateState.MissingConfiguration : updater.Status; } }
+        internal AutomaticUpdateState UpdateState { get { HelperServiceRuntime r = Successor; if (r != null) return r.UpdateState; return updater == null ? AutomaticUpdateState.Unconfigured : updater.Status; } }
 
         internal void Start()
         {

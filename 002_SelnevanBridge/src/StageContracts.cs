@@ -37,7 +37,7 @@ namespace Selnevan.Bridge {
     /// Genesis steps are ordered, and a higher value means genesis has progressed further.
     /// </summary>
     internal enum GenesisStep {
-        None = 0,
+        Start = 0,
         CarrierAdmitted = 1,
         KeyClaimed = 2,
         KeyCommitted = 3,

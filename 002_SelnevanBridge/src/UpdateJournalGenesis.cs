@@ -4,11 +4,11 @@ using Selnevan.Bridge.Activation;
 namespace Selnevan.Bridge {
     internal static class UpdateJournalGenesis {
         /// <summary>
-        /// The seed requires the installed image to be in slot A; it starts at revision 0 in the
+        /// The seed requires the installed image to be in the Installed slot; it starts at revision 0 in the
         /// Ready step, with current and good both set to that image.
         /// </summary>
         internal static State InstalledSeed(JournalPolicy policy, Image installed) {
-            if (policy == null || installed == null || installed.Slot != Slot.A) {
+            if (policy == null || installed == null || installed.Slot != Slot.Installed) {
                 throw new System.IO.IOException("UPDATE_SEED_INPUT");
             }
             State seed = new State();

@@ -379,7 +379,7 @@ internal sealed class UpdateAttemptFactory : IAutomaticUpdateFactory {
             // pointer leaves everything alone.
             if (worker.Pointer() != state.Current.Slot) { return; }
             // A healthy worker is left running; only an unhealthy one is restarted.
-            if (providers.Health.Probe(state.Current, permit) == HealthOutcome.Healthy) { return; }
+            if (providers.Health.Probe(state.Current, permit) == Health.Healthy) { return; }
             // If Stop throws, the handle is replaced with a fresh one before Start is tried.
             try { worker.Stop(state.Current.Slot, permit); } catch {
                 CloseOnly.Try(worker);

@@ -59,22 +59,13 @@ namespace Selnevan.Bridge
         {
             // Only short uppercase codes made of A-Z, 0-9, '_' and ':' count as constants, so
             // free-text messages never reach the log verbatim.
-            if (m == null || m.Length < 1 || m.Length > 96) return false;
-            foreach (char c in m)
-                if ((c < 'A' || c > 'Z') && (c < '0' || c > '9') && c != '_' && c != ':') return false;
-            return true;
+            return DiagnosticCode.Is(m);
         }
 
         /// <summary>Low-cardinality code: our constants verbatim; else exception type, plus the innermost cause.</summary>
         internal static string Code(Exception e)
         {
-            if (e == null) return string.Empty;
-            string code = e.GetType().Name + (Constant(e.Message) ? ":" + e.Message : string.Empty);
-            Exception inner = DiagnosticCode.Innermost(e.InnerException);
-            // The inner part is added only when its message differs from the outer one, which
-            // avoids duplicating a rethrown message.
-            if (inner != null && inner.Message != e.Message) code += "/" + inner.GetType().Name + ":" + inner.Message;
-            return code;
+            return DiagnosticCode.Of(e);
         }
 
         internal static int Win32Of(Exception e)

@@ -64,7 +64,7 @@ namespace Selnevan.Bridge.Activation
                 {
                     throw new IOException("WORKER_HEALTH_CUSTODY");
                 }
-                Health value = lifecycle.ObserveReady() ? Health.Ready : Health.NotReady;
+                Health value = lifecycle.ObserveReady() ? Health.Healthy : Health.Failed;
                 // Custody is checked again after the readiness probe so a value read across a
                 // custody change is not issued.
                 if (!Custody())
@@ -88,7 +88,7 @@ namespace Selnevan.Bridge.Activation
                     {
                         return false;
                     }
-                    Health value = lifecycle.ObserveReady() ? Health.Ready : Health.NotReady;
+                    Health value = lifecycle.ObserveReady() ? Health.Healthy : Health.Failed;
                     return value == observation.Result && Custody();
                 }
                 catch

@@ -23,7 +23,7 @@ internal sealed class DrainServerHost:IOperationGuard,IDisposable {
  /// message, up to 48 characters. For example, "HEALTH_CLIENT: peer gone" becomes
  /// "IOException:HEALTH_CLIENT", so the rest of the message never reaches LastFault.
  /// </summary>
- internal string LastFault{get{return lastFault;}} private static string Token(Exception e){string message=e.Message??string.Empty;int code=0;for(int i=0;i<message.Length;i++){char c=message[i];if((c<'A'||c>'Z')&&(c<'a'||c>'z')&&(c<'0'||c>'9')&&c!='_')break;code++;}return e.GetType().Name+":"+message.Substring(0,Math.Min(code,48));}
+ internal string LastFault{get{return lastFault;}} private static string Token(Exception e){return DiagnosticCode.Token(e);}
  internal HealthHostState State{get{return state;}}
  /// <summary>
  /// The stop flag is read both before and after the admission check, so a stop that is requested
@@ -76,14 +76,14 @@ internal static class HealthProtocol {
  private static HealthRequest Read(BinaryReader r,int magic){ if(r.ReadInt32()!=magic||r.ReadInt32()!=1)throw new IOException("HEALTH_PROFILE"); Slot slot=(Slot)r.ReadInt32(); byte[] hash=r.ReadBytes(32); if(hash.Length!=32)throw new IOException("HEALTH_SHORT"); long version=r.ReadInt64(),security=r.ReadInt64(); byte[] challenge=r.ReadBytes(32); return new HealthRequest(new Image(slot,BitConverter.ToString(hash).Replace("-",string.Empty).ToLowerInvariant(),version,security),challenge); }
  internal static byte[] EncodeRequest(HealthRequest request){if(request==null)throw new IOException("HEALTH_REQUEST");using(MemoryStream body=new MemoryStream()){using(BinaryWriter w=new BinaryWriter(body)){Write(w,RequestMagic,request.Image,request.Challenge);w.Flush();return body.ToArray();}}}
  internal static HealthRequest DecodeRequest(byte[] bytes){if(bytes==null||bytes.Length!=RequestSize)throw new IOException("HEALTH_SIZE");using(BinaryReader r=new BinaryReader(new MemoryStream(bytes,false)))return Read(r,RequestMagic);}
- internal static byte[] EncodeReply(HealthRequest request,Health result){if(request==null||(result!=Health.Passing&&result!=Health.Failed&&result!=Health.Unknown))throw new IOException("HEALTH_STATUS");using(MemoryStream body=new MemoryStream()){using(BinaryWriter w=new BinaryWriter(body)){Write(w,ReplyMagic,request.Image,request.Challenge);w.Write((int)result);w.Flush();return body.ToArray();}}}
+ internal static byte[] EncodeReply(HealthRequest request,Health result){if(request==null||(result!=Health.Healthy&&result!=Health.Failed&&result!=Health.Unknown))throw new IOException("HEALTH_STATUS");using(MemoryStream body=new MemoryStream()){using(BinaryWriter w=new BinaryWriter(body)){Write(w,ReplyMagic,request.Image,request.Challenge);w.Write((int)result);w.Flush();return body.ToArray();}}}
  /// <summary>
  /// The result is checked against the three known Health values after decoding, so any other
  /// integer on the wire is refused rather than cast through.
  /// </summary>
- internal static HealthReply DecodeReply(byte[] bytes){if(bytes==null||bytes.Length!=ReplySize)throw new IOException("HEALTH_SIZE");using(BinaryReader r=new BinaryReader(new MemoryStream(bytes,false))){HealthRequest request=Read(r,ReplyMagic);Health result=(Health)r.ReadInt32();if(result!=Health.Passing&&result!=Health.Failed&&result!=Health.Unknown)throw new IOException("HEALTH_STATUS");return new HealthReply(request.Image,request.Challenge,result);}}
+ internal static HealthReply DecodeReply(byte[] bytes){if(bytes==null||bytes.Length!=ReplySize)throw new IOException("HEALTH_SIZE");using(BinaryReader r=new BinaryReader(new MemoryStream(bytes,false))){HealthRequest request=Read(r,ReplyMagic);Health result=(Health)r.ReadInt32();if(result!=Health.Healthy&&result!=Health.Failed&&result!=Health.Unknown)throw new IOException("HEALTH_STATUS");return new HealthReply(request.Image,request.Challenge,result);}}
 }
-internal sealed class WorkerHealthObservation { internal readonly Image Image; internal readonly Health Result; internal WorkerHealthObservation(Image image,Health result){ if(image==null||(result!=Health.Passing&&result!=Health.Failed&&result!=Health.Unknown))throw new IOException("HEALTH_OBSERVATION"); Image=image; Result=result; } }
+internal sealed class WorkerHealthObservation { internal readonly Image Image; internal readonly Health Result; internal WorkerHealthObservation(Image image,Health result){ if(image==null||(result!=Health.Healthy&&result!=Health.Failed&&result!=Health.Unknown))throw new IOException("HEALTH_OBSERVATION"); Image=image; Result=result; } }
 /// <summary>
 /// The order matters. The request is decoded first, then the observation is read and has to match
 /// the requested image and still be current. After the reply is encoded, the observation is checked
@@ -136,7 +136,7 @@ internal sealed class HealthServerHost:IOperationGuard,IDisposable {
  private int stopped; private int busy; private volatile HealthHostState state; private volatile string lastFault=string.Empty;
  internal HealthServerHost(IHealthServerAcceptor transport,IWorkerHealthSource source,IOperationGuard permit){acceptor=transport;admission=permit;dispatcher=source==null?null:new HealthServerDispatcher(new WorkerHealthPublisher(source));state=transport==null||source==null||permit==null?HealthHostState.Stopped:HealthHostState.Idle;}
  internal string LastFault{get{return lastFault;}}
- private static string Token(Exception e){string message=e.Message??string.Empty;int code=0;for(int i=0;i<message.Length;i++){char c=message[i];if((c<'A'||c>'Z')&&(c<'a'||c>'z')&&(c<'0'||c>'9')&&c!='_')break;code++;}return e.GetType().Name+":"+message.Substring(0,Math.Min(code,48));}
+ private static string Token(Exception e){return DiagnosticCode.Token(e);}
  internal HealthHostState State{get{return state;}}
  public bool Check(){try{return Interlocked.CompareExchange(ref stopped,0,0)==0&&state!=HealthHostState.Hold&&state!=HealthHostState.Stopped&&admission!=null&&admission.Check()&&Interlocked.CompareExchange(ref stopped,0,0)==0;}catch{return false;}}
  internal void RequestStop(){Interlocked.Exchange(ref stopped,1);}

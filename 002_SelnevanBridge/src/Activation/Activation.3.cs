@@ -208,9 +208,9 @@ namespace Selnevan.Bridge.Activation {
     internal static class FixedImages{
         internal static string PathFor(string root,Slot slot){
             if(!Enum.IsDefined(typeof(Slot),slot))throw new IOException("SLOT_INVALID");
-            // Slot A lives at the root, and other slots under Versions. A root of C:\X with slot B
+            // The Installed slot lives at the root, and other slots under Versions. A root of C:\X with slot B
             // gives C:\X\Versions\B\BridgeService.exe.
-            return root+(slot==Slot.A?string.Empty:(@"\Versions\"+slot.ToString()))+@"\BridgeService.exe";
+            return root+(slot==Slot.Installed?string.Empty:(@"\Versions\"+slot.ToString()))+@"\BridgeService.exe";
         }
     }
     internal sealed class WindowsImages:IImages{
@@ -218,7 +218,7 @@ namespace Selnevan.Bridge.Activation {
         internal WindowsImages(){root=PermanentRoot.Resolve();}
         public IImagePin Open(Image image){return new Pin(root,image,false);}
         internal static IImagePin OpenHelper(Image image){
-            if(image==null||image.Slot!=Slot.A)throw new IOException("HELPER_IMAGE_SCOPE");
+            if(image==null||image.Slot!=Slot.Installed)throw new IOException("HELPER_IMAGE_SCOPE");
             return new Pin(PermanentRoot.Resolve(),image,true);
         }
         private sealed class Pin:IImagePin{
@@ -248,7 +248,7 @@ namespace Selnevan.Bridge.Activation {
                 // The clock is static and shared by all pins, while each pin keeps its own stamp.
                 bool rehash=rehashedAt<0||rehashClock.ElapsedMilliseconds-rehashedAt>=200000L;
                 if(rehash&&Updates.Manifest.Digest(access.Read(name))!=image.Hash)throw new IOException("CODE_IDENTITY_CHANGED");
-                if(rehash&&image.Slot==Slot.A)trust.Verify(path);
+                if(rehash&&image.Slot==Slot.Installed)trust.Verify(path);
                 if(rehash){
                     System.Diagnostics.FileVersionInfo fileVersion=System.Diagnostics.FileVersionInfo.GetVersionInfo(path);
                     // The file version must be exactly Version.0.0.0. Version must fit the 16-bit

@@ -5,7 +5,6 @@ using System.Security.AccessControl;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using System.ServiceProcess;
-using Selnevan.Bridge.Protocol;
 using Selnevan.Bridge.ControlLifecycle;
 using Selnevan.Bridge.ControlTransport;
 using Selnevan.Bridge.Updates;

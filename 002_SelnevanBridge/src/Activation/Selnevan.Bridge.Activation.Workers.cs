@@ -37,7 +37,7 @@ internal static void Transition(Selnevan.Bridge.Updates.EvidenceAnchor before,Se
 /// The comparison has no early exit, so its time depends only on length, not on where the bytes
 /// differ.
 /// </summary>
-private static bool Equal(byte[] a,byte[] b){if(a.Length!=b.Length)return false;int d=0;for(int i=0;i<a.Length;i++)d|=a[i]^b[i];return d==0;}
+private static bool Equal(byte[] a,byte[] b){return AuthorityProtocol.Equal(a,b);}
 private static string Link(byte[] bytes,int offset){if(bytes.Length==0)return Selnevan.Bridge.Updates.Manifest.Digest(new byte[0]);var f=new byte[Frame];Buffer.BlockCopy(bytes,offset,f,0,Frame);return Selnevan.Bridge.Updates.Manifest.Digest(f);}
 private byte[] Encode(Selnevan.Bridge.Updates.EvidenceAnchor value,string previous){using(var m=new System.IO.MemoryStream()){using(var w=new System.IO.BinaryWriter(m,Encoding.UTF8)){w.Write("Selnevan.LocalAnchor.1");w.Write(rootId);w.Write(fileId);w.Write(previous);value.Encode(w);w.Flush();return m.ToArray();}}}
 /// <summary>

@@ -106,7 +106,7 @@ namespace Selnevan.Bridge.Activation {
      // separate, validated copy to compare later reads against.
      before=State.Decode(s.Encode()); Check();
      if(!before.Terminal || manifest.Sequence<=before.Sequence || manifest.Version<=before.Current.Version || manifest.Floor<before.Floor || manifest.RollbackHash!=before.Good.Hash || manifest.RollbackVersion!=before.Good.Version || manifest.RollbackSecurity!=before.Good.Security) throw new IOException("STAGE_STATE");
-     // Bit 0 is always slot A, so the search starts at bit 1 and takes the first free slot. Used
+     // Bit 0 is always the Installed slot, so the search starts at bit 1 and takes the first free slot. Used
      // is always 1, 3, 7 or 15, so Used=3 gives slot 2 and Used=15 means no slot is left.
      int slot=1; for(;slot<4&&(before.Used&(1<<slot))!=0;slot++){}
      if(slot>3) throw new IOException("STAGE_EXHAUSTED");
@@ -281,15 +281,15 @@ namespace Selnevan.Bridge.Activation {
   internal Step Step;
   internal Image Current,Good,Candidate;
   internal State Copy(){ return (State)MemberwiseClone(); }
-  internal bool Terminal { get { return Step==Step.Inactive || Step==Step.Complete || Step==Step.RolledBack; } }
+  internal bool Terminal { get { return Step==Step.Ready || Step==Step.Complete || Step==Step.RolledBack; } }
   internal void Validate(){
-   // Used must be 1, 3, 7 or 15, meaning slots are filled in order starting from A. For example, a
+   // Used must be 1, 3, 7 or 15, meaning slots are filled in order starting from Installed. For example, a
    // candidate in slot 2 requires Used = (1<<3)-1 = 7.
    if(Revision<0||Sequence<0||Floor<1||Epoch<0||Time<0||Used<1||Used>15||(Used&1)==0||!Enum.IsDefined(typeof(Step),Step)||Current==null||Good==null||Current.Security<Floor||Good.Security<Floor||!Current.Same(Good)||(Used&(1<<(int)Current.Slot))==0) throw new IOException("STATE_INVALID");
    if(Used!=1&&Used!=3&&Used!=7&&Used!=15) throw new IOException("SLOT_HISTORY_INVALID");
-   // The inactive seed state holds only slot A and has no candidate.
-   if(Step==Step.Inactive){ if(Candidate!=null||Used!=1||Current.Slot!=Slot.A) throw new IOException("SEED_INVALID"); }
-   else { if(Candidate==null||(Used&(1<<(int)Candidate.Slot))==0||Candidate.Security<Floor||Candidate.Slot==Slot.A||Used!=((1<<((int)Candidate.Slot+1))-1)) throw new IOException("CANDIDATE_INVALID");
+   // The Ready seed state holds only the Installed slot and has no candidate.
+   if(Step==Step.Ready){ if(Candidate!=null||Used!=1||Current.Slot!=Slot.Installed) throw new IOException("SEED_INVALID"); }
+   else { if(Candidate==null||(Used&(1<<(int)Candidate.Slot))==0||Candidate.Security<Floor||Candidate.Slot==Slot.Installed||Used!=((1<<((int)Candidate.Slot+1))-1)) throw new IOException("CANDIDATE_INVALID");
     if(Step==Step.Complete){ if(!Current.Same(Candidate)) throw new IOException("COMPLETE_IDENTITY"); }
     else if(Candidate.Slot==Current.Slot || Candidate.Version<=Current.Version) throw new IOException("PENDING_IDENTITY");
    }

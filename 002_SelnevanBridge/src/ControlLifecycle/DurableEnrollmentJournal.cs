@@ -178,7 +178,7 @@ namespace Selnevan.Bridge.ControlLifecycle
         }
         private static bool Terminal(EnrollmentPhase p)
         {
-            return p == EnrollmentPhase.Revoked || p == EnrollmentPhase.Expired ||
+            return p == EnrollmentPhase.Revoked || p == EnrollmentPhase.Expired || p == EnrollmentPhase.ExpiredAfterApproval ||
                 p == EnrollmentPhase.Hold || p == EnrollmentPhase.Stopped;
         }
         /// <summary>
@@ -215,7 +215,7 @@ namespace Selnevan.Bridge.ControlLifecycle
                 case EnrollmentPhase.Approved:
                     valid |= b.Phase == EnrollmentPhase.Retrieving; break;
                 case EnrollmentPhase.Retrieving:
-                    valid |= b.Phase == EnrollmentPhase.Pending || b.Phase == EnrollmentPhase.BoundObserved; break;
+                    valid |= b.Phase == EnrollmentPhase.Pending || b.Phase == EnrollmentPhase.BoundObserved || b.Phase == EnrollmentPhase.ExpiredAfterApproval; break;
                 case EnrollmentPhase.BoundObserved:
                     valid |= b.Phase == EnrollmentPhase.StatusUnknown || b.Phase == EnrollmentPhase.Revoked; break;
                 case EnrollmentPhase.StatusUnknown:

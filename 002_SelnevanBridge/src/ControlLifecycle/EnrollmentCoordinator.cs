@@ -374,7 +374,7 @@ namespace Selnevan.Bridge.ControlLifecycle
                 var phase = Phase;
                 return phase == EnrollmentPhase.Unconfigured || phase == EnrollmentPhase.Hold ||
                     phase == EnrollmentPhase.Stopped || phase == EnrollmentPhase.Revoked ||
-                    phase == EnrollmentPhase.Expired;
+                    phase == EnrollmentPhase.Expired || phase == EnrollmentPhase.ExpiredAfterApproval;
             }
         }
         /// <summary>
@@ -793,7 +793,7 @@ namespace Selnevan.Bridge.ControlLifecycle
                         // top of the journal's own latest checkpoint and keeps that checkpoint's
                         // time.
                         if (poisoned && existing != null && existing.Revision < long.MaxValue &&
-                            existing.Phase != EnrollmentPhase.Revoked && existing.Phase != EnrollmentPhase.Expired &&
+                            existing.Phase != EnrollmentPhase.Revoked && existing.Phase != EnrollmentPhase.Expired && existing.Phase != EnrollmentPhase.ExpiredAfterApproval &&
                             existing.Phase != EnrollmentPhase.Hold && existing.Phase != EnrollmentPhase.Stopped)
                         {
                             var hold = new EnrollmentCheckpoint(existing.Revision + 1, EnrollmentPhase.Hold,
@@ -827,7 +827,7 @@ namespace Selnevan.Bridge.ControlLifecycle
                         if (object.ReferenceEquals(c, current) && c.Revision < long.MaxValue)
                         {
                             var next = new EnrollmentCheckpoint(c.Revision + 1,
-                                c.Phase == EnrollmentPhase.Revoked || c.Phase == EnrollmentPhase.Expired ||
+                                c.Phase == EnrollmentPhase.Revoked || c.Phase == EnrollmentPhase.Expired || c.Phase == EnrollmentPhase.ExpiredAfterApproval ||
                                 c.Phase == EnrollmentPhase.Hold ? c.Phase : EnrollmentPhase.Stopped,
                                 c.Enrollment, c.Challenge, c.Binding, c.Time, c.Expires, c.Consent, c.Sequence);
                             journal.Commit(c, next); current = next;

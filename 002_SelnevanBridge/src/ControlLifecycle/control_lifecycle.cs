@@ -176,7 +176,7 @@ namespace Selnevan.Bridge.ControlLifecycle {
             // NOT_APPROVED and SIGNATURE_STALE become Reconcile, whatever their catalog class
             // says.
             var outcome = Codes[index] == "NOT_APPROVED" || Codes[index] == "SIGNATURE_STALE"
-                ? Outcome.Reconcile : Classes[index] == "terminal" ? Outcome.Terminal : Outcome.Retryable;
+                ? Outcome.Reconcile : Classes[index] == "terminal" ? Outcome.Terminal : Outcome.RetryLater;
             return new Result(outcome, Codes[index], retry);
         }
     }

@@ -160,7 +160,7 @@ namespace Selnevan.Bridge.Updates
         /// Examines every byte regardless of where a difference occurs; arrays of different length
         /// differ at once.
         /// </summary>
-        private static bool Equal(byte[] a, byte[] b) { if (a.Length != b.Length) return false; int d = 0; for (int i = 0; i < a.Length; i++) d |= a[i] ^ b[i]; return d == 0; }
+        private static bool Equal(byte[] a, byte[] b) { return AuthorityProtocol.Equal(a, b); }
         /// <summary>
         /// A permit may be attached only once and only while the authority is live.
         /// </summary>
@@ -217,7 +217,7 @@ namespace Selnevan.Bridge.Updates
         internal bool Stage(byte[] wire, byte[] signature, Stream package)
         { lock (this) { if (spent || closed) return false; spent = true;
             if (authority.Read() == null) { status = AdmissionStatus.Hold; return false; }
-            bool ok = engine.Stage(wire, signature, package); status = ok ? AdmissionStatus.Reserved : AdmissionStatus.Hold; return ok; } }
+            bool ok = engine.Stage(wire, signature, package); status = ok ? AdmissionStatus.Staged : AdmissionStatus.Hold; return ok; } }
         internal bool CloseFailed { get { return closeFailed; } }
         public void Dispose()
         { lock (this) { if (closed) return; closed = spent = true; UpdateStorage s = store; AdmittedAuthority a = authority; store = null; authority = null;

@@ -259,8 +259,8 @@ namespace Selnevan.Bridge.Updates
                 Effect effect = ActivateSlot(); if (effect != Effect.Applied) return Fail();
                 if (!Persist(Phase.HealthPending) || !Gate(false)) return Fail();
                 Health health = ProbeApp(manifest.Hash, manifest.Version);
-                // On Ready the new build becomes both current and known-good.
-                if (health == Health.Ready)
+                // On Healthy the new build becomes both current and known-good.
+                if (health == Health.Healthy)
                 {
                     state.CurrentHash = manifest.Hash; state.CurrentVersion = manifest.Version; state.CurrentSecurity = manifest.Security;
                     state.GoodHash = manifest.Hash; state.GoodVersion = manifest.Version; state.GoodSecurity = manifest.Security;
@@ -270,8 +270,8 @@ namespace Selnevan.Bridge.Updates
                 // Only an explicit Failed probe triggers rollback; Unknown holds without rollback.
                 if (health != Health.Failed || !Persist(Phase.RollbackIntent) || !Gate(false)) return Fail();
                 Effect rb = RollbackApp(); if (rb != Effect.Applied || !Gate(false)) return Fail();
-                // The rollback counts only after the known-good build itself probes Ready.
-                if (ProbeApp(state.GoodHash, state.GoodVersion) != Health.Ready || !Gate(false)) return Fail();
+                // The rollback counts only after the known-good build itself probes Healthy.
+                if (ProbeApp(state.GoodHash, state.GoodVersion) != Health.Healthy || !Gate(false)) return Fail();
                 state.CurrentHash = state.GoodHash; state.CurrentVersion = state.GoodVersion; state.CurrentSecurity = state.GoodSecurity;
                 if (!Persist(Phase.RolledBack)) return Fail();
                 return true;

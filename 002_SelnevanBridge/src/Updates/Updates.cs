@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using System.ServiceProcess;
-using Selnevan.Bridge.Protocol;
 using Selnevan.Bridge.ControlLifecycle;
 using Selnevan.Bridge.ControlTransport;
 namespace Selnevan.Bridge.Updates{

@@ -242,7 +242,7 @@ namespace Selnevan.Bridge.ControlTransport
             HttpOwners owners = new HttpOwners();
             try
             {
-                owners.Handler = new OwnedHandler(factory == null ? PrepareHandler() : factory.Create());
+                owners.Handler = new OwnedHandler(factory == null ? PrepareHandler() : (HttpMessageHandler)factory.Create());
                 // HttpClient's own timeout is turned off; the Budget and the linked token's
                 // CancelAfter enforce timing instead.
                 owners.Client = new HttpClient(owners.Handler, true) { Timeout = Timeout.InfiniteTimeSpan };

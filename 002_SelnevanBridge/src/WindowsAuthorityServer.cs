@@ -1,0 +1,148 @@
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Runtime.InteropServices;
+using System.Security.AccessControl;
+using System.Text;
+using System.Threading;
+using Microsoft.Win32.SafeHandles;
+using Selnevan.Bridge.Activation;
+using Selnevan.Bridge.Updates;
+
+namespace Selnevan.Bridge
+{
+    /// <summary>
+    /// The helper's authority broker endpoint "Selnevan.Bridge.Authority.v1". Serve takes ownership
+    /// of the source, accepts one connection from the worker service running the expected image and
+    /// answers its requests through an AuthorityBroker until the worker disconnects or the guard
+    /// fails; the source is disposed on every path.
+    /// </summary>
+    internal static class WindowsAuthorityServer
+    {
+        internal const string Name = @"\\.\pipe\Selnevan.Bridge.Authority.v1";
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct SA { internal int Size; internal IntPtr Descriptor; internal int Inherit; }
+
+        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        private static extern SafePipeHandle CreateNamedPipe(string name, uint access, uint mode, uint instances,
+            uint output, uint input, uint timeout, ref SA security);
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool GetNamedPipeClientProcessId(SafePipeHandle pipe, out uint processId);
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern SafeWaitHandle OpenProcess(uint access, bool inherit, uint processId);
+        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        private static extern bool QueryFullProcessImageName(SafeWaitHandle process, uint flags, StringBuilder name, ref uint size);
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern uint WaitForSingleObject(SafeWaitHandle process, uint milliseconds);
+
+        internal static void Serve(IBindingLifecycleSource source, Image worker, IOperationGuard guard)
+        {
+            AuthorityBroker broker = null;
+            try
+            {
+                if (source == null || worker == null || guard == null) throw new IOException("AUTHORITY_SERVER_INPUT");
+                broker = new AuthorityBroker(source, guard);
+                source = null;
+                if (!WindowsAcl.IsWindows) throw new IOException("AUTHORITY_WINDOWS_REQUIRED");
+                UpdateStorage.Admit(guard);
+                ServeOne(broker, worker, guard);
+            }
+            finally
+            {
+                bool sourceClosed = CloseOnly.Try(source as IDisposable), brokerClosed = CloseOnly.Try(broker);
+                if (!sourceClosed || !brokerClosed) throw new IOException("AUTHORITY_SERVER_CLOSE");
+            }
+        }
+
+        private static void ServeOne(AuthorityBroker broker, Image worker, IOperationGuard guard)
+        {
+            // Protected DACL: SYSTEM full control, the worker service SID read/write, owner rights
+            // read-control only.
+            RawSecurityDescriptor descriptor = new RawSecurityDescriptor(
+                "D:P(A;;RC;;;S-1-3-4)(A;;GA;;;SY)(A;;0x12019b;;;" + StageIdentity.WorkerSid + ")");
+            byte[] binary = new byte[descriptor.BinaryLength];
+            descriptor.GetBinaryForm(binary, 0);
+            IntPtr native = Marshal.AllocHGlobal(binary.Length);
+            SafePipeHandle raw = null;
+            NamedPipeServerStream server = null;
+            SafeWaitHandle process = null;
+            IImagePin pin = null;
+            try
+            {
+                Marshal.Copy(binary, 0, native, binary.Length);
+                SA security = new SA { Size = Marshal.SizeOf(typeof(SA)), Descriptor = native };
+                // Message type and read mode, remote clients rejected, one first instance so no
+                // other process can own the name.
+                raw = CreateNamedPipe(Name, 0x40000000 | 0x00080000 | 0x00000003, 0x00000004 | 0x00000002 | 0x00000008,
+                    1, AuthorityWire.Maximum, AuthorityWire.Maximum, 0, ref security);
+                if (raw == null || raw.IsInvalid) throw new IOException("AUTHORITY_PIPE_CREATE_WIN32_" + Marshal.GetLastWin32Error());
+                server = new NamedPipeServerStream(PipeDirection.InOut, true, false, raw);
+                raw = null;
+                IAsyncResult waiting = server.BeginWaitForConnection(null, null);
+                // The guard is polled every second while no worker has connected.
+                while (!waiting.AsyncWaitHandle.WaitOne(1000, false)) if (!guard.Check()) throw new IOException("AUTHORITY_STOP");
+                server.EndWaitForConnection(waiting);
+                server.ReadMode = PipeTransmissionMode.Message;
+                uint pid;
+                if (!GetNamedPipeClientProcessId(server.SafePipeHandle, out pid) || pid == 0) throw new IOException("AUTHORITY_CLIENT_PID");
+                // SYNCHRONIZE | PROCESS_QUERY_LIMITED_INFORMATION keeps the process object, so its id
+                // cannot be reused while the connection lasts.
+                process = OpenProcess(0x00101000u, false, pid);
+                if (process == null || process.IsInvalid) throw new IOException("AUTHORITY_CLIENT_PROCESS");
+                string expected = FixedImages.PathFor(PermanentRoot.Resolve(), worker.Slot);
+                if (!string.Equals(ImagePath(process), expected, StringComparison.OrdinalIgnoreCase)) throw new IOException("AUTHORITY_CLIENT_IMAGE");
+                pin = new WindowsImages().Open(worker);
+                if (!StageIdentity.Worker(WindowsStagePipe.PeerOf(process))) throw new IOException("AUTHORITY_CLIENT_IDENTITY");
+                while (guard.Check())
+                {
+                    byte[] request = Read(server, guard);
+                    if (request == null) return;
+                    // The client is re-proved before every answer: same live process, same pinned image.
+                    uint now;
+                    if (!GetNamedPipeClientProcessId(server.SafePipeHandle, out now) || now != pid || WaitForSingleObject(process, 0) != 0x102) throw new IOException("AUTHORITY_CLIENT_CHANGED");
+                    pin.Validate();
+                    byte[] reply = broker.Handle(request);
+                    server.Write(reply, 0, reply.Length);
+                    server.Flush();
+                }
+            }
+            finally
+            {
+                bool a = CloseOnly.Try(pin), b = CloseOnly.Try(process), c = CloseOnly.Try(server), d = CloseOnly.Try(raw);
+                Marshal.FreeHGlobal(native);
+                if (!a || !b || !c || !d) throw new IOException("AUTHORITY_PIPE_CLOSE");
+            }
+        }
+
+        /// <summary>
+        /// Reads one whole message of at most AuthorityWire.Maximum bytes, polling the guard every
+        /// second. A disconnect before any byte returns null.
+        /// </summary>
+        private static byte[] Read(NamedPipeServerStream pipe, IOperationGuard guard)
+        {
+            byte[] buffer = new byte[AuthorityWire.Maximum];
+            int total = 0;
+            do
+            {
+                if (total == buffer.Length) throw new IOException("AUTHORITY_REQUEST_CAP");
+                IAsyncResult reading = pipe.BeginRead(buffer, total, buffer.Length - total, null, null);
+                while (!reading.AsyncWaitHandle.WaitOne(1000, false)) if (!guard.Check()) throw new IOException("AUTHORITY_STOP");
+                int n = pipe.EndRead(reading);
+                if (n == 0) { if (total == 0) return null; throw new IOException("AUTHORITY_REQUEST_SHORT"); }
+                total += n;
+            } while (!pipe.IsMessageComplete);
+            byte[] request = new byte[total];
+            Buffer.BlockCopy(buffer, 0, request, 0, total);
+            return request;
+        }
+
+        private static string ImagePath(SafeWaitHandle process)
+        {
+            StringBuilder name = new StringBuilder(32768);
+            uint size = (uint)name.Capacity;
+            if (!QueryFullProcessImageName(process, 0, name, ref size)) throw new IOException("AUTHORITY_CLIENT_IMAGE_WIN32_" + Marshal.GetLastWin32Error());
+            return name.ToString(0, (int)size);
+        }
+    }
+}

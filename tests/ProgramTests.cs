@@ -1,0 +1,66 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace Selnevan.Bridge.Tests
+{
+    // Starts the three built programs as a user would, under Mono: off Windows each start gives its own refusal.
+    public class ProgramTests
+    {
+        internal static string Exe(string name)
+        {
+            // CodeBase, not Location: the test runner may run a shadow copy of this assembly.
+            string here = Path.GetDirectoryName(new Uri(typeof(ProgramTests).Assembly.CodeBase).LocalPath);
+            string configuration = new DirectoryInfo(here).Parent.Name;
+            string exe = Path.GetFullPath(Path.Combine(here, "..", "..", "..", "..", "build", name, "bin", configuration, "net48", name + ".exe"));
+            Assert.True(File.Exists(exe), exe);
+            return exe;
+        }
+
+        internal static Process Start(string name, string args)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Exe(name) + "\" " + args)
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            return Process.Start(info);
+        }
+
+        internal static int Run(string name, string args)
+        {
+            using (Process p = Start(name, args))
+            {
+                p.StandardOutput.ReadToEndAsync();
+                p.StandardError.ReadToEndAsync();
+                Assert.True(p.WaitForExit(60000), name + " " + args + " did not end");
+                return p.ExitCode;
+            }
+        }
+
+        [Theory]
+        [InlineData("BridgeService", "", 2)]
+        [InlineData("BridgeStage", "", 2)]
+        [InlineData("BridgeStatus", "--runtime-health", 14)]
+        [InlineData("BridgeStatus", "--helper-status", 14)]
+        [InlineData("BridgeStatus", "--pairing-probe", 14)]
+        [InlineData("BridgeStatus", "--pair accept-scope", 14)]
+        [InlineData("BridgeStatus", "--pair other", 2)]
+        [InlineData("BridgeStatus", "--install-unconfigured", 10)]
+        [InlineData("BridgeStatus", "--unknown", 2)]
+        public void ProgramsGiveTheirOffWindowsCodes(string name, string args, int code)
+        {
+            Assert.Equal(code, Run(name, args));
+        }
+
+        [Fact]
+        public void StatusProgramOpensItsWindow()
+        {
+            using (Process p = Start("BridgeStatus", ""))
+            {
+                // The window runs its message loop until it is closed; a crash would end it with 12.
+                bool ended = p.WaitForExit(8000);
+                if (!ended) p.Kill();
+                Assert.False(ended, "exit " + (ended ? p.ExitCode : 0) + ": " + (ended ? p.StandardError.ReadToEnd() : ""));
+            }
+        }
+    }
+}
