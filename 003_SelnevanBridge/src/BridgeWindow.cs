@@ -258,7 +258,7 @@ namespace Selnevan.Bridge
             InStatus(p, "Okuma", 16, 42, 160, 21, muted); InStatus(p, "Kapalı", 185, 42, 170, 21, ink);
             InStatus(p, "Gönderme", 16, 71, 160, 21, muted); InStatus(p, "Kapalı", 185, 71, 170, 21, ink); y += 120;
             Button opened = new Button(); StyleButton(opened, true); opened.Text = "Selnevan'yu Aç"; opened.SetBounds(24, y, 372, 44); opened.Click += OpenSelnevan; body.Controls.Add(opened);
-            Label note = new Label(); note.Text = workerCode.Length > 0 ? "Arka plan durumu alınamadı · " + workerCode : "Arka plan çalışması doğrulanmadı"; note.Font = SafeFont.Of(Font.FontFamily, 8F); note.ForeColor = muted; note.SetBounds(18, 22, 280, 22); footer.Controls.Add(note);
+            Label note = new Label(); note.Text = workerCode.Length > 0 ? "Arka plan durumu alınamadı · " + workerCode : "Arka plan çalışması doğrulanmadı"; note.Font = SafeFont.Of(Font.FontFamily, 8F); note.ForeColor = muted; note.SetBounds(18, 22, 250, 22); footer.Controls.Add(note);
             Button settings = new Button(); StyleButton(settings, false); settings.Text = "Ayarlar"; settings.SetBounds(300, 13, 96, 36); settings.Click += delegate { RenderSettings(); }; footer.Controls.Add(settings);
         }
         private void RenderWorker()
