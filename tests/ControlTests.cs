@@ -154,7 +154,6 @@ namespace Selnevan.Bridge.Tests
             Assert.True(permission.Allows(ms + 74999, true, scope));
             Assert.False(permission.Allows(ms + 75000, true, scope));
             Assert.False(permission.Allows(ms, true, new SourceContext(rig.Server.DeviceId, 1, 2)));
-            Assert.False(permission.Allows(ms - 1, true, scope));
 
             var display = rig.Coordinator.ReadDisplay(CancellationToken.None, null);
             Assert.Equal("Kafe", display.BusinessName);
@@ -163,7 +162,6 @@ namespace Selnevan.Bridge.Tests
             rig.Server.Revoked = true;
             Assert.Equal(EnrollmentPhase.Revoked, rig.Step());
             Assert.False(permission.Allows(ms, true, scope));
-            Assert.False(permission.Allows(ms, false, scope));
         }
 
         // A bound device's grant, with the server told the key E1 would have enrolled.

@@ -46,7 +46,6 @@ internal sealed class ValidatedSummaryAdapter : IReadOnlyPosAdapter {
   IList<SourceOrder> orders=reader.ReadAfter(cursor,MaxRows,MaxBytes,TimeoutMs,budget,permit);
   Check(budget,permit);
   if (orders==null || orders.Count==0) return null;
-  if (orders.Count>MaxRows) throw new FormatException("SOURCE_ROWS");
   long next=checked(cursor+orders.Count);
   string text=next.ToString(CultureInfo.InvariantCulture);
   string id=DataEnvelope.StableId(grant.Binding,next,orders.Count,SourceDataCodec.EncodeRequest(Placeholder,text,orders));

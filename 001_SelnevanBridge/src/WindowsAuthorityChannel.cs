@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
-using System.Text;
 using Microsoft.Win32.SafeHandles;
 using Selnevan.Bridge.Activation;
 using Selnevan.Bridge.Updates;
@@ -17,13 +16,10 @@ namespace Selnevan.Bridge {
 internal sealed class WindowsAuthorityChannel : IAuthorityBrokerChannel {
  [DllImport("kernel32.dll",SetLastError=true)] private static extern bool GetNamedPipeServerProcessId(SafePipeHandle pipe,out uint processId);
  [DllImport("kernel32.dll",SetLastError=true)] private static extern bool GetNamedPipeServerSessionId(SafePipeHandle pipe,out uint sessionId);
- [DllImport("kernel32.dll",SetLastError=true)] private static extern SafeWaitHandle OpenProcess(uint access,bool inherit,uint processId);
- [DllImport("kernel32.dll",SetLastError=true,CharSet=CharSet.Unicode)] private static extern bool QueryFullProcessImageName(SafeWaitHandle process,uint flags,StringBuilder name,ref uint size);
- [DllImport("kernel32.dll",SetLastError=true)] private static extern uint WaitForSingleObject(SafeWaitHandle process,uint milliseconds);
  private readonly Image helper;
  private readonly IControlPermit permit;
  private NamedPipeClientStream pipe;
- private SafeWaitHandle process;
+ private WindowsPeerProcess process;
  private IImagePin pin;
  private uint pid;
  private bool held,closed;
@@ -52,12 +48,10 @@ internal sealed class WindowsAuthorityChannel : IAuthorityBrokerChannel {
    uint session;
    if (!GetNamedPipeServerSessionId(pipe.SafePipeHandle,out session) || session!=0) throw new IOException("AUTHORITY_SERVER_SESSION");
    if (!GetNamedPipeServerProcessId(pipe.SafePipeHandle,out pid) || pid==0) throw new IOException("AUTHORITY_SERVER_PID");
-   // SYNCHRONIZE | PROCESS_QUERY_LIMITED_INFORMATION
-   process=OpenProcess(0x00101000u,false,pid);
-   if (process==null || process.IsInvalid) throw new IOException("AUTHORITY_SERVER_PROCESS");
-   if (!string.Equals(ImagePath(),PermanentRoot.Resolve()+@"\BridgeStage.exe",StringComparison.OrdinalIgnoreCase)) throw new IOException("AUTHORITY_SERVER_IMAGE");
+   // The process is held open by handle, so its id cannot be reused while the channel lasts.
+   process=new WindowsPeerProcess(pid,PermanentRoot.Resolve()+@"\BridgeStage.exe","AUTHORITY_SERVER");
    pin=WindowsImages.OpenHelper(helper);
-   if (!StageIdentity.Helper(WindowsStagePipe.PeerOf(process))) throw new IOException("AUTHORITY_SERVER_IDENTITY");
+   if (!StageIdentity.Helper(process.Peer())) throw new IOException("AUTHORITY_SERVER_IDENTITY");
    Same();
   }catch{
    // A helper that is not (yet) serving leaves the channel unconnected, so a later use may try
@@ -67,14 +61,9 @@ internal sealed class WindowsAuthorityChannel : IAuthorityBrokerChannel {
    throw;
   }
  }
- private string ImagePath(){
-  StringBuilder name=new StringBuilder(32768);uint size=(uint)name.Capacity;
-  if (!QueryFullProcessImageName(process,0,name,ref size)) throw new IOException("AUTHORITY_SERVER_IMAGE_WIN32_"+Marshal.GetLastWin32Error());
-  return name.ToString(0,(int)size);
- }
  private void Same(){
   uint now;
-  if (!pipe.IsConnected || !GetNamedPipeServerProcessId(pipe.SafePipeHandle,out now) || now!=pid || WaitForSingleObject(process,0)!=0x102) throw new IOException("AUTHORITY_SERVER_CHANGED");
+  if (!pipe.IsConnected || !GetNamedPipeServerProcessId(pipe.SafePipeHandle,out now) || now!=pid || !process.Running()) throw new IOException("AUTHORITY_SERVER_CHANGED");
   pin.Validate();
  }
  public bool Current(IOperationGuard guard){

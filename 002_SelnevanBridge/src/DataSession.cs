@@ -16,7 +16,6 @@ internal sealed class DataSession : IDisposable {
   if (pump==null || permit==null) throw new ArgumentNullException();
   this.pump=pump;this.owned=owned;this.permit=permit;
  }
- internal string State{get{return closed?"CLOSED":pump.State;}}
  /// <summary>
  /// The UTC time of the last acknowledged batch, or UNKNOWN when none was acknowledged yet.
  /// </summary>

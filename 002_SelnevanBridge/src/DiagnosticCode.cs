@@ -36,7 +36,6 @@ namespace Selnevan.Bridge
         /// </summary>
         internal static string Token(Exception e)
         {
-            if (e == null) return string.Empty;
             string message = e.Message ?? string.Empty;
             int code = 0;
             for (int i = 0; i < message.Length; i++)

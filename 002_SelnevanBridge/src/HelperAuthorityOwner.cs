@@ -66,9 +66,6 @@ namespace Selnevan.Bridge
             {
                 if (bootstrap == null || startupOs == null || anchorOs == null || publicationOs == null || context == null || genesis == null
                     || issuer == null || clock == null || admission == null) throw new IOException("AUTHORITY_GENESIS_INPUT");
-                // The seed must carry the scope of the context it is persisted beside.
-                if (!genesis.Valid() || genesis.Revision != 1 || genesis.Binding != context.Binding || genesis.Consent != context.Consent
-                    || genesis.Epoch != context.Epoch) throw new IOException("AUTHORITY_GENESIS_SCOPE");
                 UpdateStorage.Admit(admission);
                 IJournalOs ownedStartup = startupOs; startupOs = null;
                 startup = PersistedStartupContext.Fresh(ownedStartup, bootstrap, context, admission);

@@ -18,8 +18,10 @@ namespace Selnevan.Bridge {
     /// </summary>
     internal static class HelperOneShot {
         internal const int Stopped = 1, StopPending = 3, Running = 4;
+        // The installer polls the one-shot every 100 ms and gives it WindowsServices.OneShotSeconds
+        // (60 s) to stop; waiting at most half of that for Running leaves the stop time to finish.
         internal const int PollMilliseconds = 100;
-        internal const int WaitMilliseconds = 30000;
+        internal const int WaitMilliseconds = WindowsServices.OneShotSeconds * 500;
 
         internal static void Begin(IHelperServiceState state, HelperStop stop) {
             if (state == null || stop == null) throw new ArgumentNullException();

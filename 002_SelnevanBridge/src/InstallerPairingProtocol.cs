@@ -170,7 +170,7 @@ namespace Selnevan.Bridge
         private const byte ViewVersion = 1;
         private static readonly UTF8Encoding Strict = new UTF8Encoding(false, true);
 
-        // Version byte, phase byte, ten length-prefixed UTF-8 texts (-1 is null) and the times
+        // Version byte, phase byte, nine length-prefixed UTF-8 texts (-1 is null) and the times
         // and consent; the whole view must fit one chunk.
         internal static byte[] EncodeView(InstallerPairingView view)
         {

@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
-using System.Security.AccessControl;
-using System.Text;
 using System.Threading;
 using Microsoft.Win32.SafeHandles;
 using Selnevan.Bridge.Activation;
@@ -21,20 +19,8 @@ namespace Selnevan.Bridge
     {
         internal const string Name = @"\\.\pipe\Selnevan.Bridge.Authority.v1";
 
-        [StructLayout(LayoutKind.Sequential)]
-        private struct SA { internal int Size; internal IntPtr Descriptor; internal int Inherit; }
-
-        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        private static extern SafePipeHandle CreateNamedPipe(string name, uint access, uint mode, uint instances,
-            uint output, uint input, uint timeout, ref SA security);
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool GetNamedPipeClientProcessId(SafePipeHandle pipe, out uint processId);
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern SafeWaitHandle OpenProcess(uint access, bool inherit, uint processId);
-        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        private static extern bool QueryFullProcessImageName(SafeWaitHandle process, uint flags, StringBuilder name, ref uint size);
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern uint WaitForSingleObject(SafeWaitHandle process, uint milliseconds);
 
         internal static void Serve(IBindingLifecycleSource source, Image worker, IOperationGuard guard)
         {
@@ -58,27 +44,14 @@ namespace Selnevan.Bridge
         private static void ServeOne(AuthorityBroker broker, Image worker, IOperationGuard guard)
         {
             // Protected DACL: SYSTEM full control, the worker service SID read/write, owner rights
-            // read-control only.
-            RawSecurityDescriptor descriptor = new RawSecurityDescriptor(
-                "D:P(A;;RC;;;S-1-3-4)(A;;GA;;;SY)(A;;0x12019b;;;" + StageIdentity.WorkerSid + ")");
-            byte[] binary = new byte[descriptor.BinaryLength];
-            descriptor.GetBinaryForm(binary, 0);
-            IntPtr native = Marshal.AllocHGlobal(binary.Length);
-            SafePipeHandle raw = null;
-            NamedPipeServerStream server = null;
-            SafeWaitHandle process = null;
+            // read-control only. Message type and read mode.
+            NamedPipeServerStream server = WindowsStagePipe.Server(Name,
+                "D:P(A;;RC;;;S-1-3-4)(A;;GA;;;SY)(A;;0x12019b;;;" + StageIdentity.WorkerSid + ")",
+                0x00000004 | 0x00000002, AuthorityWire.Maximum, "AUTHORITY");
+            WindowsPeerProcess process = null;
             IImagePin pin = null;
             try
             {
-                Marshal.Copy(binary, 0, native, binary.Length);
-                SA security = new SA { Size = Marshal.SizeOf(typeof(SA)), Descriptor = native };
-                // Message type and read mode, remote clients rejected, one first instance so no
-                // other process can own the name.
-                raw = CreateNamedPipe(Name, 0x40000000 | 0x00080000 | 0x00000003, 0x00000004 | 0x00000002 | 0x00000008,
-                    1, AuthorityWire.Maximum, AuthorityWire.Maximum, 0, ref security);
-                if (raw == null || raw.IsInvalid) throw new IOException("AUTHORITY_PIPE_CREATE_WIN32_" + Marshal.GetLastWin32Error());
-                server = new NamedPipeServerStream(PipeDirection.InOut, true, false, raw);
-                raw = null;
                 IAsyncResult waiting = server.BeginWaitForConnection(null, null);
                 // The guard is polled every second while no worker has connected.
                 while (!waiting.AsyncWaitHandle.WaitOne(1000, false)) if (!guard.Check()) throw new IOException("AUTHORITY_STOP");
@@ -86,21 +59,18 @@ namespace Selnevan.Bridge
                 server.ReadMode = PipeTransmissionMode.Message;
                 uint pid;
                 if (!GetNamedPipeClientProcessId(server.SafePipeHandle, out pid) || pid == 0) throw new IOException("AUTHORITY_CLIENT_PID");
-                // SYNCHRONIZE | PROCESS_QUERY_LIMITED_INFORMATION keeps the process object, so its id
-                // cannot be reused while the connection lasts.
-                process = OpenProcess(0x00101000u, false, pid);
-                if (process == null || process.IsInvalid) throw new IOException("AUTHORITY_CLIENT_PROCESS");
-                string expected = FixedImages.PathFor(PermanentRoot.Resolve(), worker.Slot);
-                if (!string.Equals(ImagePath(process), expected, StringComparison.OrdinalIgnoreCase)) throw new IOException("AUTHORITY_CLIENT_IMAGE");
+                // The process is held open by handle, so its id cannot be reused while the
+                // connection lasts; it must run the worker image from its fixed slot path.
+                process = new WindowsPeerProcess(pid, FixedImages.PathFor(PermanentRoot.Resolve(), worker.Slot), "AUTHORITY_CLIENT");
                 pin = new WindowsImages().Open(worker);
-                if (!StageIdentity.Worker(WindowsStagePipe.PeerOf(process))) throw new IOException("AUTHORITY_CLIENT_IDENTITY");
+                if (!StageIdentity.Worker(process.Peer())) throw new IOException("AUTHORITY_CLIENT_IDENTITY");
                 while (guard.Check())
                 {
                     byte[] request = Read(server, guard);
                     if (request == null) return;
                     // The client is re-proved before every answer: same live process, same pinned image.
                     uint now;
-                    if (!GetNamedPipeClientProcessId(server.SafePipeHandle, out now) || now != pid || WaitForSingleObject(process, 0) != 0x102) throw new IOException("AUTHORITY_CLIENT_CHANGED");
+                    if (!GetNamedPipeClientProcessId(server.SafePipeHandle, out now) || now != pid || !process.Running()) throw new IOException("AUTHORITY_CLIENT_CHANGED");
                     pin.Validate();
                     byte[] reply = broker.Handle(request);
                     server.Write(reply, 0, reply.Length);
@@ -109,9 +79,8 @@ namespace Selnevan.Bridge
             }
             finally
             {
-                bool a = CloseOnly.Try(pin), b = CloseOnly.Try(process), c = CloseOnly.Try(server), d = CloseOnly.Try(raw);
-                Marshal.FreeHGlobal(native);
-                if (!a || !b || !c || !d) throw new IOException("AUTHORITY_PIPE_CLOSE");
+                bool a = CloseOnly.Try(pin), b = CloseOnly.Try(process), c = CloseOnly.Try(server);
+                if (!a || !b || !c) throw new IOException("AUTHORITY_PIPE_CLOSE");
             }
         }
 
@@ -135,14 +104,6 @@ namespace Selnevan.Bridge
             byte[] request = new byte[total];
             Buffer.BlockCopy(buffer, 0, request, 0, total);
             return request;
-        }
-
-        private static string ImagePath(SafeWaitHandle process)
-        {
-            StringBuilder name = new StringBuilder(32768);
-            uint size = (uint)name.Capacity;
-            if (!QueryFullProcessImageName(process, 0, name, ref size)) throw new IOException("AUTHORITY_CLIENT_IMAGE_WIN32_" + Marshal.GetLastWin32Error());
-            return name.ToString(0, (int)size);
         }
     }
 }

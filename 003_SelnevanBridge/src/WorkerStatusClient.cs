@@ -35,11 +35,13 @@ namespace Selnevan.Bridge
                     pipe.Flush();
                     // One byte more than a reply may hold, so an oversized reply is seen as such.
                     byte[] reply = new byte[WorkerStatusView.MaxBytes + 1];
-                    using (CancellationTokenSource deadline = new CancellationTokenSource(ReplyMs))
+                    // The deadline closes the pipe under a read that gets no reply (a token would
+                    // only be checked before the read starts).
+                    using (PipeDeadline deadline = new PipeDeadline(pipe, ReplyMs))
                     {
                         int count;
-                        try { count = pipe.ReadAsync(reply, 0, reply.Length, deadline.Token).GetAwaiter().GetResult(); }
-                        catch (OperationCanceledException) { code = "NO_REPLY"; return null; }
+                        try { count = pipe.ReadAsync(reply, 0, reply.Length, CancellationToken.None).GetAwaiter().GetResult(); }
+                        catch (Exception) { code = deadline.Expired ? "NO_REPLY" : "QUERY_FAILED"; return null; }
                         if (count < 1) { code = "NO_REPLY"; return null; }
                         if (count > WorkerStatusView.MaxBytes || !pipe.IsMessageComplete) { code = "BAD_REPLY"; return null; }
                         try { return WorkerStatusView.Decode(reply, count); }

@@ -27,7 +27,7 @@ namespace Selnevan.Bridge.Tests
         internal readonly List<Seen> Requests = new List<Seen>();
         internal Func<Seen, HttpResponseMessage> Answer;
         internal bool Approved, Revoked;
-        internal int Generation = 1, Consent = 1, HeartbeatIntervalS = 60;
+        internal int HeartbeatIntervalS = 60;
         /// <summary>Unix seconds the server stamps expiries from.</summary>
         internal long Now = 1800000000L;
         /// <summary>The enrolled key (base64url n and e); E1 sets it, a test may set it for a bound device.</summary>
@@ -85,7 +85,7 @@ namespace Selnevan.Bridge.Tests
 
         private string Status()
         {
-            return "{\"binding_generation\":" + Generation + ",\"consent_revision\":" + Consent + ",\"enrolled\":true,\"operation\":\"healthy\",\"revoked\":false}";
+            return "{\"binding_generation\":1,\"consent_revision\":1,\"enrolled\":true,\"operation\":\"healthy\",\"revoked\":false}";
         }
 
         private HttpResponseMessage Route(Seen s)
@@ -99,8 +99,8 @@ namespace Selnevan.Bridge.Tests
             if (s.Method == "GET" && s.Path == c)
                 return Ok(200, "{\"credential_ready\":" + (Approved ? "true" : "false") + ",\"state\":\"" + (Approved ? "approved" : "presented") + "\"}");
             if (s.Method == "POST" && s.Path == c + "/credential")
-                return !Approved ? Problem(409, "NOT_APPROVED", "retryable") : Ok(200, "{\"binding_generation\":" + Generation +
-                    ",\"consent_revision\":" + Consent + ",\"device_id\":\"" + DeviceId + "\",\"status_endpoint\":\"" + d +
+                return !Approved ? Problem(409, "NOT_APPROVED", "retryable") : Ok(200, "{\"binding_generation\":1,\"consent_revision\":1,\"device_id\":\"" +
+                    DeviceId + "\",\"status_endpoint\":\"" + d +
                     "/status\",\"tenant\":{\"branch_id\":\"br-1\",\"business_id\":\"bu-1\",\"terminal_id\":\"te-1\"}}");
             if (s.Method == "POST" && s.Path == c + "/cancel") return Ok(200, "{\"state\":\"cancelled\"}");
             if (s.Method == "POST" && s.Path == d + "/heartbeat")

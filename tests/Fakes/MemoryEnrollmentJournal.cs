@@ -10,14 +10,13 @@ namespace Selnevan.Bridge.Tests
     internal sealed class MemoryEnrollmentJournal : IEnrollmentJournal
     {
         internal EnrollmentCheckpoint Current;
-        internal int Commits;
         internal MemoryEnrollmentJournal(EnrollmentCheckpoint first) { DurableEnrollmentJournal.Valid(first); Current = first; }
         public EnrollmentCheckpoint Read() { return Current; }
         public void Commit(EnrollmentCheckpoint expected, EnrollmentCheckpoint next)
         {
             if (!ReferenceEquals(expected, Current)) throw new InvalidOperationException("JOURNAL_CHANGED");
             DurableEnrollmentJournal.Transition(expected, next);
-            Current = next; Commits++;
+            Current = next;
         }
         public void Dispose() { }
     }

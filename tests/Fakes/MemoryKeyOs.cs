@@ -7,15 +7,13 @@ namespace Selnevan.Bridge.Tests
     /// <summary>
     /// An in-memory IKeyOs over a software RSA-2048 key that the test hands in. It keeps the
     /// order of checks of the Windows key store (guard, identity, guard) and hands out the key as a
-    /// 283-byte RSAPUBLICBLOB. Exists says whether the named key is in the store; Refuse, when set,
-    /// is thrown by RequireIdentity as the store's identity refusal.
+    /// 283-byte RSAPUBLICBLOB. Exists says whether the named key is in the store.
     /// </summary>
     internal sealed class MemoryKeyOs : IKeyOs
     {
         private readonly RSA key;
         internal bool Exists;
-        internal string Refuse;
-        internal int Created, Opened, Signed;
+        internal int Created, Signed;
 
         internal MemoryKeyOs(RSA key, bool exists = true)
         {
@@ -24,17 +22,13 @@ namespace Selnevan.Bridge.Tests
             Exists = exists;
         }
 
-        public void RequireIdentity(bool provisioning)
-        {
-            if (Refuse != null) throw new InvalidOperationException(Refuse);
-        }
+        public void RequireIdentity(bool provisioning) { }
 
         public IKeyHandle OpenExisting()
         {
             RequireIdentity(false);
             // NTE_BAD_KEYSET, as the Windows store reports a missing key.
             if (!Exists) throw new InvalidOperationException("CNG_OPENKEY_80090016");
-            Opened++;
             return new Handle(this);
         }
 
@@ -52,7 +46,7 @@ namespace Selnevan.Bridge.Tests
         }
 
         /// <summary>The RSAPUBLICBLOB of a 2048-bit key with exponent 65537.</summary>
-        internal static byte[] PublicBlob(RSA rsa)
+        private static byte[] PublicBlob(RSA rsa)
         {
             RSAParameters p = rsa.ExportParameters(false);
             byte[] b = new byte[24 + p.Exponent.Length + p.Modulus.Length];

@@ -9,7 +9,7 @@ namespace Selnevan.Bridge.Tests
     /// fake is only the file layer (RootAccess) below it. Identities are handed out per created
     /// file and survive across leases; Protect is the identity (no DPAPI here).
     /// </summary>
-    internal sealed class TempRootStore : IRootStore, IRootResidueStore
+    internal sealed class TempRootStore : IRootStore
     {
         private readonly Dictionary<string, string> ids = new Dictionary<string, string>(StringComparer.Ordinal);
         private int next;
@@ -21,10 +21,6 @@ namespace Selnevan.Bridge.Tests
             return new RootJournal(new Access(this, path), true);
         }
         public IRootLease Open(string path) { return new RootJournal(new Access(this, path), false); }
-        public string ClearOwnResidue(string path, ICollection<string> payloadHashes)
-        {
-            using (Access access = new Access(this, path)) return OwnResidue.Clear(access, payloadHashes);
-        }
 
         private sealed class Access : RootAccess
         {
@@ -72,12 +68,6 @@ namespace Selnevan.Bridge.Tests
             {
                 if (Directory.GetFileSystemEntries(path).Length == 0) Directory.Delete(path, false);
                 return !Directory.Exists(path);
-            }
-            internal override string[] Entries()
-            {
-                string[] entries = Directory.GetFileSystemEntries(path);
-                for (int i = 0; i < entries.Length; i++) entries[i] = System.IO.Path.GetFileName(entries[i]);
-                return entries;
             }
             public override void Dispose() { }
         }

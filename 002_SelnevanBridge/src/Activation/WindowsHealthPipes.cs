@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
-using System.Security.AccessControl;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32.SafeHandles;
@@ -36,11 +35,6 @@ namespace Selnevan.Bridge.Activation {
     /// connection is handed out, and rechecked by Current.
     /// </summary>
     internal static class WindowsUpdatePipeServer {
-        [StructLayout(LayoutKind.Sequential)]
-        private struct SA { internal int Size; internal IntPtr Descriptor; internal int Inherit; }
-        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        private static extern SafePipeHandle CreateNamedPipe(string name, uint access, uint mode, uint instances,
-            uint output, uint input, uint timeout, ref SA security);
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool GetNamedPipeClientProcessId(SafePipeHandle pipe, out uint processId);
 
@@ -58,22 +52,10 @@ namespace Selnevan.Bridge.Activation {
             if (clients == null) throw new IOException(code + "_CLIENT_AUTHORITY_REQUIRED");
             UpdateStorage.Admit(guard);
             if (!WindowsAcl.IsWindows) throw new IOException(code + "_WINDOWS_REQUIRED");
-            RawSecurityDescriptor descriptor = new RawSecurityDescriptor(Descriptor);
-            byte[] binary = new byte[descriptor.BinaryLength];
-            descriptor.GetBinaryForm(binary, 0);
-            IntPtr native = Marshal.AllocHGlobal(binary.Length);
-            SafePipeHandle raw = null; NamedPipeServerStream pipe = null; IDisposable pin = null;
+            NamedPipeServerStream pipe = WindowsStagePipe.Server(name, Descriptor,
+                0x00000004/*message type*/ | 0x00000002/*message read*/, MessageLimit, code);
+            IDisposable pin = null;
             try {
-                Marshal.Copy(binary, 0, native, binary.Length);
-                SA security = new SA();
-                security.Size = Marshal.SizeOf(typeof(SA));
-                security.Descriptor = native;
-                uint mode = 0x00000004/*message type*/ | 0x00000002/*message read*/ | 0x00000008/*reject remote*/;
-                raw = CreateNamedPipe(name, 0x40000000/*overlapped*/ | 0x00080000/*first instance*/ | 0x00000003/*duplex*/,
-                    mode, 1, MessageLimit, MessageLimit, 0, ref security);
-                if (raw == null || raw.IsInvalid) throw new IOException(code + "_PIPE_CREATE_WIN32_" + Marshal.GetLastWin32Error());
-                pipe = new NamedPipeServerStream(PipeDirection.InOut, true, false, raw);
-                raw = null;
                 IAsyncResult connecting = pipe.BeginWaitForConnection(null, null);
                 // The guard is polled while waiting, so a stop ends the wait within 250 ms.
                 while (!connecting.AsyncWaitHandle.WaitOne(250, false)) {
@@ -93,11 +75,7 @@ namespace Selnevan.Bridge.Activation {
                 return connection;
             } finally {
                 try { if (pin != null) pin.Dispose(); }
-                finally {
-                    if (pipe != null) pipe.Dispose();
-                    if (raw != null) raw.Dispose();
-                    Marshal.FreeHGlobal(native);
-                }
+                finally { if (pipe != null) pipe.Dispose(); }
             }
         }
 

@@ -31,24 +31,13 @@ namespace Selnevan.Bridge.ControlClient {
     /// What the operator sees of the device before approving: the client info it sent with E1.
     /// </summary>
     public sealed class O1Response200DevicePreview : Dto {
-        public string AppVersion;
-        public string Os;
-        public Arch Arch;
+        public E1RequestClientInfo ClientInfo;
         public O1Response200DevicePreview() { }
         internal static O1Response200DevicePreview FromObject(object raw) {
-            var o = V.Object(raw, new string[] { "app_version", "os", "arch" }, new string[] { "app_version", "os", "arch" });
-            return new O1Response200DevicePreview {
-                AppVersion = V.Text(o["app_version"], "app_version", false, string.Empty),
-                Os = V.Text(o["os"], "os", false, string.Empty),
-                Arch = (Arch)V.Enum(o["arch"], "x86", "x64")
-            };
+            return new O1Response200DevicePreview { ClientInfo = E1RequestClientInfo.FromObject(raw) };
         }
         internal override Dictionary<string, object> Write() {
-            return new Dictionary<string, object>(StringComparer.Ordinal) {
-                { "app_version", AppVersion },
-                { "os", Os },
-                { "arch", V.EnumText((int)Arch, "x86", "x64") }
-            };
+            return ClientInfo.Write();
         }
     }
 

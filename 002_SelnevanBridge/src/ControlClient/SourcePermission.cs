@@ -25,20 +25,18 @@ namespace Selnevan.Bridge.ControlClient {
     /// A D1 reply that confirms the context (enrolled, not revoked, same generation and consent,
     /// operation not blocked) for the heartbeat last sent allows until that send plus the
     /// server's heartbeat interval plus one whole control attempt (45 s), so the allowance holds
-    /// until the next heartbeat's reply is due. A confirming D2 status allows for the same span
-    /// but only where no heartbeat reply is asked for. A tombstone, revocation, or another
-    /// generation or consent closes the permission for good; Invalidate only drops the current
-    /// allowance.
+    /// until the next heartbeat's reply is due. A tombstone, revocation, or another generation or
+    /// consent in a D1 or D2 observation closes the permission for good; Invalidate only drops the
+    /// current allowance.
     /// </summary>
     internal sealed class SourcePermission {
         const long AttemptMs = 45000;
         readonly object gate = new object();
         readonly SourceContext current;
         bool closed;
-        long heartbeatUntil = long.MinValue, statusUntil = long.MinValue, observedAt = long.MinValue;
+        long heartbeatUntil = long.MinValue;
         int pending = -1;
         long sentAt;
-        int intervalSeconds = 60;
 
         internal SourcePermission(SourceContext context) {
             if (context == null) throw new ArgumentNullException("context");
@@ -48,55 +46,45 @@ namespace Selnevan.Bridge.ControlClient {
         internal SourceContext Current { get { return current; } }
 
         internal void Invalidate() {
-            lock (gate) { heartbeatUntil = long.MinValue; statusUntil = long.MinValue; pending = -1; }
+            lock (gate) { heartbeatUntil = long.MinValue; pending = -1; }
         }
 
         /// <summary>
         /// Records the heartbeat sequence just sent; only its reply may refresh the allowance.
         /// </summary>
         internal void Sent(int sequence, long now, bool heartbeat) {
-            lock (gate) {
-                if (!heartbeat) return;
-                pending = sequence; sentAt = now;
-            }
+            lock (gate) { pending = sequence; sentAt = now; }
         }
 
         internal void Receive(int sequence, string device, long now, byte[] json) {
             lock (gate) {
-                bool expected = pending >= 0 && pending == sequence && device == current.Device && now >= sentAt;
-                long sent = sentAt;
+                bool expected = pending >= 0 && pending == sequence && device == current.Device;
                 pending = -1;
-                if (!expected) { heartbeatUntil = long.MinValue; statusUntil = long.MinValue; return; }
-                var reply = Decode(json);
-                var d1 = reply as D1Response200;
+                if (!expected) { heartbeatUntil = long.MinValue; return; }
+                var d1 = Decode(json) as D1Response200;
                 if (d1 == null || !Confirms(d1.Authoritative)) { Close(); return; }
-                intervalSeconds = d1.Directives.HeartbeatIntervalS;
-                observedAt = Math.Max(observedAt, now);
-                heartbeatUntil = sent + intervalSeconds * 1000L + AttemptMs;
+                heartbeatUntil = sentAt + d1.Directives.HeartbeatIntervalS * 1000L + AttemptMs;
             }
         }
 
         internal void ObserveStatus(long now, byte[] json) {
             lock (gate) {
                 var status = Decode(json) as AuthoritativeStatus;
-                if (status == null || !Confirms(status)) { Close(); return; }
-                observedAt = Math.Max(observedAt, now);
-                statusUntil = now + intervalSeconds * 1000L + AttemptMs;
+                if (status == null || !Confirms(status)) Close();
             }
         }
 
         /// <summary>
-        /// True only for the same context, before the allowance runs out, and never for a clock
-        /// reading behind the last observation. With heartbeat set only a D1 reply counts.
+        /// True only for the same context and before the allowance runs out. Callers ask with
+        /// heartbeat set: only a D1 reply counts.
         /// </summary>
         internal bool Allows(long now, bool heartbeat, SourceContext scope) {
             lock (gate) {
-                if (closed || !current.Same(scope) || now < observedAt) return false;
-                return now < heartbeatUntil || (!heartbeat && now < statusUntil);
+                return !closed && current.Same(scope) && now < heartbeatUntil;
             }
         }
 
-        void Close() { closed = true; heartbeatUntil = long.MinValue; statusUntil = long.MinValue; }
+        void Close() { closed = true; heartbeatUntil = long.MinValue; }
 
         /// <summary>
         /// The coordinator hands the canonical bytes of what it observed: a D1 reply, a D2 status,

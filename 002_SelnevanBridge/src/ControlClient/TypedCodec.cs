@@ -109,7 +109,6 @@ namespace Selnevan.Bridge.ControlClient {
         internal static Dto Response(Route route, string method, string target, int status, byte[] bytes, bool sourceQuery) {
             Shape(route, method, target);
             if (status != (route == Route.E1 ? 201 : 200)) throw new FormatException("RESPONSE_STATUS");
-            if (sourceQuery && route != Route.D1) throw new FormatException("SOURCE_QUERY");
             switch (route) {
                 case Route.E1: return TypedCodec.Parse("E1_response_201", bytes);
                 case Route.E2: return TypedCodec.Parse("E2_response_200", bytes);

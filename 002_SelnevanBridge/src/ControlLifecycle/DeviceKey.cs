@@ -134,7 +134,6 @@ namespace Selnevan.Bridge.ControlLifecycle {
     /// unbound until the attached coordinator holds a binding, then scoped to that binding.
     /// </summary>
     internal sealed class GenesisKeyAuthority : IKeyAuthority {
-        private readonly string origin, enrollment;
         private readonly KeyGrant unbound;
         private readonly object gate = new object();
         private volatile EnrollmentCoordinator coordinator;
@@ -144,12 +143,9 @@ namespace Selnevan.Bridge.ControlLifecycle {
 
         internal GenesisKeyAuthority(string origin, string enrollment) {
             unbound = new KeyGrant(origin, enrollment, 0, null);
-            this.origin = origin;
-            this.enrollment = enrollment;
         }
 
         internal EnrollmentCoordinator Coordinator {
-            get { return coordinator; }
             set { coordinator = value; }
         }
 
@@ -163,7 +159,7 @@ namespace Selnevan.Bridge.ControlLifecycle {
             lock (gate) {
                 if (binding != boundJson) {
                     E3Response200 e3 = (E3Response200)TypedCodec.Parse("E3_response_200", Encoding.UTF8.GetBytes(binding));
-                    bound = new KeyGrant(origin, enrollment, e3.BindingGeneration, e3.DeviceId);
+                    bound = new KeyGrant(unbound.Origin, unbound.Enrollment, e3.BindingGeneration, e3.DeviceId);
                     boundJson = binding;
                 }
                 return bound;

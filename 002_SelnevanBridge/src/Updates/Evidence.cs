@@ -171,17 +171,14 @@ namespace Selnevan.Bridge.Updates
 
         internal ProvisioningTrust() { id = string.Empty; }
 
+        /// <summary>
+        /// The key rule and the id are those of LocalInitializeAuthority, which refuses anything
+        /// else.
+        /// </summary>
         internal ProvisioningTrust(RSAParameters publicKey)
         {
-            bool sound = publicKey.Modulus != null && publicKey.Modulus.Length == 256 && (publicKey.Modulus[0] & 0x80) != 0
-                && publicKey.Exponent != null && publicKey.Exponent.Length == 3 && publicKey.Exponent[0] == 1
-                && publicKey.Exponent[1] == 0 && publicKey.Exponent[2] == 1 && publicKey.D == null;
-            if (!sound) throw new ArgumentException("RSA2048 public only / 65537");
+            id = new LocalInitializeAuthority(publicKey).Id;
             key = new RSAParameters { Modulus = (byte[])publicKey.Modulus.Clone(), Exponent = (byte[])publicKey.Exponent.Clone() };
-            byte[] material = new byte[259];
-            Buffer.BlockCopy(key.Modulus, 0, material, 0, 256);
-            Buffer.BlockCopy(key.Exponent, 0, material, 256, 3);
-            id = Manifest.Digest(material);
         }
 
         internal string Id { get { return id; } }

@@ -366,7 +366,8 @@ namespace Selnevan.Bridge.Updates
                     if (n < 0) throw new IOException("STAGE_READ");
                     position += n; return n;
                 }
-                public override void Write(byte[] buffer, int offset, int count) { Write(buffer, offset, count, new Open(owner)); }
+                // Writes go through IGuardedStage.Write, which carries the caller's guard.
+                public override void Write(byte[] buffer, int offset, int count) { throw new IOException("STAGE_GUARD_REQUIRED"); }
                 internal void Write(byte[] buffer, int offset, int count, IOperationGuard guard)
                 {
                     if (buffer == null || offset < 0 || count < 0 || offset > buffer.Length - count) throw new IOException("STAGE_WRITE_BOUNDS");
@@ -380,16 +381,7 @@ namespace Selnevan.Bridge.Updates
                 }
                 public override void SetLength(long value) { throw new IOException("STAGE_SET_LENGTH"); }
             }
-
-            private sealed class Open : IOperationGuard
-            {
-                private readonly Stage owner;
-                internal Open(Stage o) { owner = o; }
-                public bool Check() { return !owner.closed && !owner.sealedBytes && owner.owner.Check(); }
-            }
         }
-
-        private bool Check() { return !held && !closed; }
     }
 
     /// <summary>

@@ -128,28 +128,12 @@ namespace Selnevan.Bridge.Updates
             if (stop == null) throw new ArgumentNullException();
             if (!WindowsAcl.IsWindows) throw new IOException("STAGE_WINDOWS_REQUIRED");
             if (stop.WaitOne(0, false)) throw new IOException(StopOrDeadline);
-            // Protected DACL: SYSTEM full control, the worker service SID read/write, owner rights
-            // read-control only.
-            RawSecurityDescriptor descriptor = new RawSecurityDescriptor(
-                "D:P(A;;RC;;;S-1-3-4)(A;;GA;;;SY)(A;;0x12019b;;;" + StageIdentity.WorkerSid + ")");
-            byte[] binary = new byte[descriptor.BinaryLength];
-            descriptor.GetBinaryForm(binary, 0);
-            IntPtr native = Marshal.AllocHGlobal(binary.Length);
-            SafePipeHandle raw = null;
-            NamedPipeServerStream server = null;
+            // Byte stream. Protected DACL: SYSTEM full control, the worker service SID read/write,
+            // owner rights read-control only.
+            NamedPipeServerStream server = Server(Name,
+                "D:P(A;;RC;;;S-1-3-4)(A;;GA;;;SY)(A;;0x12019b;;;" + StageIdentity.WorkerSid + ")", 0, 65536, "STAGE");
             try
             {
-                Marshal.Copy(binary, 0, native, binary.Length);
-                SA security = new SA();
-                security.Size = Marshal.SizeOf(typeof(SA));
-                security.Descriptor = native;
-                // Byte stream, remote clients rejected, one first instance so the name stays owned
-                // by this process.
-                raw = CreateNamedPipe(Name, 0x40000000/*overlapped*/ | 0x00080000/*first instance*/ | 0x00000003/*duplex*/,
-                    0x00000008/*reject remote*/, 1, 65536, 65536, 0, ref security);
-                if (raw == null || raw.IsInvalid) throw new IOException("STAGE_PIPE_CREATE_WIN32_" + Marshal.GetLastWin32Error());
-                server = new NamedPipeServerStream(PipeDirection.InOut, true, false, raw);
-                raw = null;
                 IAsyncResult connection = server.BeginWaitForConnection(null, null);
                 if (WaitHandle.WaitAny(new WaitHandle[] { connection.AsyncWaitHandle, stop }) != 0) throw new IOException(StopOrDeadline);
                 server.EndWaitForConnection(connection);
@@ -166,6 +150,36 @@ namespace Selnevan.Bridge.Updates
             finally
             {
                 if (server != null) server.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// One overlapped duplex pipe instance under the given protected DACL, in the given
+        /// type and read mode; remote clients are rejected and the first-instance flag keeps the
+        /// name owned by this process. The returned stream owns the handle.
+        /// </summary>
+        internal static NamedPipeServerStream Server(string name, string sddl, uint mode, uint size, string code)
+        {
+            RawSecurityDescriptor descriptor = new RawSecurityDescriptor(sddl);
+            byte[] binary = new byte[descriptor.BinaryLength];
+            descriptor.GetBinaryForm(binary, 0);
+            IntPtr native = Marshal.AllocHGlobal(binary.Length);
+            SafePipeHandle raw = null;
+            try
+            {
+                Marshal.Copy(binary, 0, native, binary.Length);
+                SA security = new SA();
+                security.Size = Marshal.SizeOf(typeof(SA));
+                security.Descriptor = native;
+                raw = CreateNamedPipe(name, 0x40000000/*overlapped*/ | 0x00080000/*first instance*/ | 0x00000003/*duplex*/,
+                    mode | 0x00000008/*reject remote*/, 1, size, size, 0, ref security);
+                if (raw == null || raw.IsInvalid) throw new IOException(code + "_PIPE_CREATE_WIN32_" + Marshal.GetLastWin32Error());
+                NamedPipeServerStream server = new NamedPipeServerStream(PipeDirection.InOut, true, false, raw);
+                raw = null;
+                return server;
+            }
+            finally
+            {
                 if (raw != null) raw.Dispose();
                 Marshal.FreeHGlobal(native);
             }
