@@ -138,14 +138,10 @@ namespace Selnevan.Bridge
             return seen == 0;
         }
 
-        // Length-then-content comparison that reads every byte, so the time taken does not tell
-        // where two equal-length values first differ.
+        // The constant-time comparison; a missing value equals nothing.
         internal static bool Equal(byte[] a, byte[] b)
         {
-            if (a == null || b == null || a.Length != b.Length) return false;
-            int diff = 0;
-            for (int i = 0; i < a.Length; i++) diff |= a[i] ^ b[i];
-            return diff == 0;
+            return a != null && b != null && AuthorityProtocol.Equal(a, b);
         }
 
         // A reason is 1 to 128 characters of A-Z, a-z, 0-9, '_' and ':', so exception type names

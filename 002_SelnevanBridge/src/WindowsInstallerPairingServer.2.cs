@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
-using System.Security.AccessControl;
 using System.Threading;
 using Microsoft.Win32.SafeHandles;
 using Selnevan.Bridge.Updates;
@@ -20,16 +19,6 @@ namespace Selnevan.Bridge {
         // write open forever.
         internal const int ReplyMilliseconds = 120000;
 
-        [StructLayout(LayoutKind.Sequential)]
-        struct SA {
-            internal int Size;
-            internal IntPtr Descriptor;
-            internal int Inherit;
-        }
-
-        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        static extern SafePipeHandle CreateNamedPipe(string name,
-            uint access, uint mode, uint instances, uint output, uint input, uint timeout, ref SA security);
         [DllImport("kernel32.dll", SetLastError = true)]
         static extern bool GetNamedPipeClientProcessId(SafePipeHandle pipe, out uint pid);
 
@@ -69,35 +58,10 @@ namespace Selnevan.Bridge {
             }
         }
 
+        // One instance with one frame of buffer each way, message type and read mode.
         static NamedPipeServerStream Create() {
-            // The descriptor is rebuilt for every instance; the kernel keeps its own copy.
-            RawSecurityDescriptor descriptor = new RawSecurityDescriptor(Descriptor);
-            byte[] binary = new byte[descriptor.BinaryLength];
-            descriptor.GetBinaryForm(binary, 0);
-            IntPtr nativeDescriptor = Marshal.AllocHGlobal(binary.Length);
-            SafePipeHandle raw = null;
-            try {
-                Marshal.Copy(binary, 0, nativeDescriptor, binary.Length);
-                SA security = new SA();
-                security.Size = Marshal.SizeOf(typeof(SA));
-                security.Descriptor = nativeDescriptor;
-                uint mode = 0x00000004/*message type*/ | 0x00000002/*message read*/ |
-                    0x00000008/*reject remote*/;
-                // One instance with one frame of buffer each way; the first-instance flag makes
-                // creation fail while another process owns the name.
-                raw = CreateNamedPipe(Name,
-                    0x40000000/*overlapped*/ | 0x00080000/*first pipe instance*/ | 0x00000003/*duplex*/,
-                    mode, 1, FrameBytes, FrameBytes, 0, ref security);
-                if (raw == null || raw.IsInvalid)
-                    throw new IOException("PAIRING_PIPE_CREATE", unchecked((int)0x80070000) | (Marshal.GetLastWin32Error() & 0xffff));
-                var server = new NamedPipeServerStream(PipeDirection.InOut, true, false, raw);
-                // The stream now owns the handle.
-                raw = null;
-                return server;
-            } finally {
-                if (raw != null) raw.Dispose();
-                Marshal.FreeHGlobal(nativeDescriptor);
-            }
+            return WindowsStagePipe.Server(Name, Descriptor, 0x00000004/*message type*/ | 0x00000002/*message read*/,
+                FrameBytes, "PAIRING");
         }
 
         // The client must be a local process the pipe can name. A refused client still gets the
