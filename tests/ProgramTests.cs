@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Selnevan.Bridge.Activation;
 using Xunit;
 
 namespace Selnevan.Bridge.Tests
@@ -49,6 +50,14 @@ namespace Selnevan.Bridge.Tests
         public void ProgramsGiveTheirOffWindowsCodes(string name, string args, int code)
         {
             Assert.Equal(code, Run(name, args));
+        }
+
+        [Fact]
+        public void UpdatePinsMeasureEachBuiltProgram()
+        {
+            // The pins take the file major version as the image's version; an unstamped exe is refused.
+            foreach (string name in new[] { "BridgeService", "BridgeStage", "BridgeStatus" })
+                Assert.Equal(1, UpdatePins.Measure(Slot.Installed, Exe(name)).Version);
         }
 
         [Fact]
