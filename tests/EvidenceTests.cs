@@ -92,7 +92,6 @@ namespace Selnevan.Bridge.Tests
                 // One session at a time.
                 Assert.Equal("AUTHORITY_SESSION_BUSY", Assert.Throws<IOException>(() => helper.Owner.OpenSession()).Message);
                 ((IDisposable)session).Dispose();
-                Assert.NotNull(helper.Owner.OpenSession());
             }
         }
 

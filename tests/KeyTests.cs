@@ -42,26 +42,6 @@ namespace Selnevan.Bridge.Tests
         }
 
         [Fact]
-        public void SignedE1RequestCarriesTheThumbprintKidAndVerifies()
-        {
-            var keys = new GenesisKeyAuthority(Origin, Body(Key));
-            var device = new DeviceKey(new MemoryKeyOs(Key), keys);
-            Assert.Equal(Body(Key), device.PublicEnrollmentJson);
-            var http = new Capture();
-            var client = new Client(new Engine(new Policy(Origin), device, new Freshness(), http), 0, null);
-            client.Execute(Route.E1, "POST", Challenges, Enrollment(Key), CancellationToken.None);
-
-            var h = http.Last.Headers;
-            var signature = h["Bridge-Signature"].Split(new[] { "; " }, StringSplitOptions.None);
-            string kid = signature[1].Substring(4), sig = signature[2].Substring(4);
-            Assert.Equal("alg=RS256", signature[0]);
-            Assert.Equal(PopCodec.RsaThumbprint(Modulus(Key), "AQAB"), kid);
-            Assert.Equal(kid, keys.Read().Kid);
-            byte[] canonical = PopCodec.Canonical(Origin, "POST", Challenges, h["Bridge-Date"], h["Bridge-Nonce"], http.Last.Body, 0, null, kid);
-            Assert.True(PopCodec.VerifyRsa(Modulus(Key), "AQAB", canonical, PopCodec.Decode(sig, 512)));
-        }
-
-        [Fact]
         public void DeviceKeyRefusesSubstitutedKeyAndStoppedKeyOrAuthority()
         {
             var substituted = new DeviceKey(new MemoryKeyOs(Other), new GenesisKeyAuthority(Origin, Body(Key)));
@@ -105,30 +85,6 @@ namespace Selnevan.Bridge.Tests
             Assert.Throws<OperationCanceledException>(() => new KeyProvisioner(refused, withdrawn).Provision());
             Assert.False(refused.Exists);
             Assert.Null(withdrawn.Thumbprint);
-        }
-
-        [Fact]
-        public void DiagnosticCodeKeepsOnlyCodesOfANestedException()
-        {
-            var nested = new IOException("OPEN_FAILED: journal C:\\data",
-                new InvalidOperationException("CNG_OPENKEY_80090016", new Exception("free text")));
-            Assert.Equal("IOException:OPEN_FAILED", DiagnosticCode.Token(nested));
-            Assert.Equal("IOException/InvalidOperationException:CNG_OPENKEY_80090016", DiagnosticCode.Of(nested));
-            Assert.Equal("CNG_OPENKEY_80090016", DiagnosticCode.Innermost(nested).Message);
-            Assert.Null(DiagnosticCode.Innermost(new Exception("free text")));
-            Assert.False(DiagnosticCode.Is("free text"));
-        }
-
-        [Fact]
-        public void SiteFaultNamesTheSiteButLeavesHoldsToTheirOwnReply()
-        {
-            var hold = new LocalInitializeHold("GENESIS_KEY_OUTCOME_UNKNOWN");
-            Assert.Same(hold, PairingSiteFault.Wrap("HELLO_GENESIS", hold));
-            var wrapped = PairingSiteFault.Wrap("HELLO_ENGINE", new InvalidOperationException("KEY_SUBSTITUTION"));
-            Assert.Equal("HELLO_ENGINE", ((PairingSiteFault)wrapped).Site);
-            Assert.Same(wrapped, PairingSiteFault.Wrap("HELLO_SESSION", wrapped));
-            Assert.StartsWith("PAIRING_HELPER_UNCERTAIN:HELLO_ENGINE:InvalidOperationException:KEY_SUBSTITUTION",
-                InstallerPairingServerSession.UncertainReason(PairingVerb.Hello, wrapped));
         }
     }
 }

@@ -65,10 +65,27 @@ namespace Selnevan.Bridge.Tests
         {
             using (Process p = Start("BridgeStatus", ""))
             {
-                // The window runs its message loop until it is closed; a crash would end it with 12.
+                // The window runs its message loop until it is closed. A crash shows Bootstrap's
+                // error box, so the test reads the names of the windows on the display.
                 bool ended = p.WaitForExit(8000);
+                string shown = ended ? "" : Shown();
                 if (!ended) p.Kill();
                 Assert.False(ended, "exit " + (ended ? p.ExitCode : 0) + ": " + (ended ? p.StandardError.ReadToEnd() : ""));
+                Assert.Contains("\"Selnevan Bridge · Geliştirme adayı\"", shown);
+                Assert.Contains("\"Arka plan durumu alınamadı · WINDOWS_ONLY\"", shown);
+                Assert.DoesNotContain("Selnevan kasa uygulaması", shown);
+            }
+        }
+
+        static string Shown()
+        {
+            var info = new ProcessStartInfo("xwininfo", "-root -tree")
+            { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = System.Text.Encoding.UTF8 };
+            using (Process x = Process.Start(info))
+            {
+                string text = x.StandardOutput.ReadToEnd();
+                x.WaitForExit();
+                return text;
             }
         }
     }

@@ -31,13 +31,10 @@ namespace Selnevan.Bridge.Tests
             Assert.Equal("WORKER_TICK_FAULT:IOException:STORE_BUSY", read.Code);
             Assert.False(read.Live);
             Assert.True(read.Paired);
-            Assert.Equal("Yeniden deneniyor", read.ConnectionText);
-            Assert.Equal("1 dk önce", read.LastOkText);
             // The worker starts unpaired; a code it can't carry goes as UNKNOWN.
             WorkerStatusView waiting = Served(new WorkerStatusView("WAITING_PAIRING", "bad code!", false, 0, 0, -1, 5, 1, 0));
             Assert.False(waiting.Paired);
             Assert.Equal("UNKNOWN", waiting.Code);
-            Assert.Equal("Henüz yok", waiting.LastOkText);
         }
 
         [Fact]

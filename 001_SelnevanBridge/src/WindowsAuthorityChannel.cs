@@ -39,8 +39,9 @@ internal sealed class WindowsAuthorityChannel : IAuthorityBrokerChannel {
   if (pipe!=null) return;
   bool connected=false;
   try{
-   // Anonymous impersonation keeps the server from acting as the worker.
-   pipe=new NamedPipeClientStream(".","Selnevan.Bridge.Authority.v1",PipeDirection.InOut,PipeOptions.None,TokenImpersonationLevel.Anonymous);
+   // Anonymous impersonation keeps the server from acting as the worker. The explicit rights
+   // 0x12019B are those the server's rule grants; InOut would also ask FILE_APPEND_DATA.
+   pipe=new NamedPipeClientStream(".","Selnevan.Bridge.Authority.v1",(PipeAccessRights)0x12019B,PipeOptions.None,TokenImpersonationLevel.Anonymous,HandleInheritability.None);
    pipe.Connect(3000);
    connected=true;
    pipe.ReadMode=PipeTransmissionMode.Message;

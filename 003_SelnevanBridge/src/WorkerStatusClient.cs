@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Security.Principal;
 using System.Threading;
 
 namespace Selnevan.Bridge
@@ -22,8 +23,10 @@ namespace Selnevan.Bridge
             try
             {
                 if (!WindowsAcl.IsWindows) { code = "WINDOWS_ONLY"; return null; }
+                // The explicit rights 0x12019B are those the server's rule grants; InOut would also ask
+                // FILE_APPEND_DATA (create pipe instance), which it refuses.
                 using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", "Selnevan.Bridge.Status.v1",
-                    PipeDirection.InOut, PipeOptions.Asynchronous))
+                    (PipeAccessRights)0x12019B, PipeOptions.Asynchronous, TokenImpersonationLevel.None, HandleInheritability.None))
                 {
                     try { pipe.Connect(ConnectMs); }
                     catch (TimeoutException) { code = "NOT_RUNNING"; return null; }

@@ -307,7 +307,12 @@ namespace Selnevan.Bridge.Activation {
             WindowsPeerProcess process = null; IImagePin image = null;
             try {
                 process = new WindowsPeerProcess(processId, PermanentRoot.Resolve() + @"\BridgeStage.exe", "HEALTH_CLIENT");
-                if (!StageIdentity.Helper(process.Peer())) throw new IOException("HEALTH_CLIENT_IDENTITY");
+                // The LocalService worker may be denied (5) the LocalSystem helper's token: then the
+                // image path and the pipe's rule (SYSTEM only) carry the check. Any other failure refuses.
+                StagePeer peer = null;
+                try { peer = process.Peer(); }
+                catch (IOException denied) when (denied.Message == "STAGE_PEER_TOKEN_WIN32_5") { }
+                if (peer != null && !StageIdentity.Helper(peer)) throw new IOException("HEALTH_CLIENT_IDENTITY");
                 UpdateStorage.Admit(guard);
                 image = WindowsImages.OpenHelper(helper);
                 Pin pin = new Pin(process, image);
