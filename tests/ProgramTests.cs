@@ -7,6 +7,8 @@ using Xunit;
 namespace Selnevan.Bridge.Tests
 {
     // Starts the three built programs as a user would, under Mono: off Windows each start gives its own refusal.
+    // The tests that show windows share one collection, so the window test reads only its own program's.
+    [Collection("Display")]
     public class ProgramTests
     {
         internal static string Exe(string name)
@@ -66,16 +68,25 @@ namespace Selnevan.Bridge.Tests
             using (Process p = Start("BridgeStatus", ""))
             {
                 // The window runs its message loop until it is closed. A crash shows Bootstrap's
-                // error box, so the test reads the names of the windows on the display.
-                bool ended = p.WaitForExit(8000);
-                string shown = ended ? "" : Shown();
+                // error box, so the test reads the names of the windows on the display: after 8 s,
+                // and once the first status poll has answered.
+                string shown = "";
+                Stopwatch watch = Stopwatch.StartNew();
+                while (!p.WaitForExit(1000) && watch.ElapsedMilliseconds < 30000)
+                {
+                    shown = Shown();
+                    if (watch.ElapsedMilliseconds >= 8000 && shown.Contains(Footer)) break;
+                }
+                bool ended = p.HasExited;
                 if (!ended) p.Kill();
                 Assert.False(ended, "exit " + (ended ? p.ExitCode : 0) + ": " + (ended ? p.StandardError.ReadToEnd() : ""));
                 Assert.Contains("\"Selnevan Bridge · Geliştirme adayı\"", shown);
-                Assert.Contains("\"Arka plan durumu alınamadı · WINDOWS_ONLY\"", shown);
+                Assert.Contains(Footer, shown);
                 Assert.DoesNotContain("Selnevan kasa uygulaması", shown);
             }
         }
+
+        const string Footer = "\"Arka plan durumu alınamadı · WINDOWS_ONLY\"";
 
         static string Shown()
         {

@@ -11,6 +11,7 @@ using Xunit;
 
 namespace Selnevan.Bridge.Tests
 {
+    [Collection("Display")]
     public class StatusTests
     {
         static WorkerStatusView Served(WorkerStatusView view)

@@ -6,6 +6,7 @@ using Xunit;
 namespace Selnevan.Bridge.Tests
 {
     // The onboarding wizard (S2), clicked through as a user would; needs a display (xvfb-run).
+    [Collection("Display")]
     public class WizardTests
     {
         static IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control parent)
