@@ -8,19 +8,54 @@ using Xunit;
 
 namespace Selnevan.Bridge.Tests
 {
-    public class PairingTests
+    /// <summary>
+    /// Each test gets the helper's side: an installed, unconfigured root in a temporary folder, the
+    /// control server, the local-initialize platform and the forget residue in memory, and the
+    /// helper's clock.
+    /// </summary>
+    public class PairingTests : IDisposable
     {
         private const long Now = 1800000000L;
+
+        // The installed payloads; each file's bytes are its name.
+        private static readonly string[] Installed = { "BridgeService.exe", "BridgeStage.exe", "BridgeStatus.exe" };
+
+        private readonly string root = Path.Combine(Path.GetTempPath(), "sb-pairing-" + Guid.NewGuid().ToString("N"));
+        private readonly TempRootStore roots = new TempRootStore();
+        private readonly ControlServer control = new ControlServer();
+        private readonly MemoryInitializePlatform platform = new MemoryInitializePlatform();
+        private readonly MemoryForgetOs forget = new MemoryForgetOs();
+        private long clock = Now;
+
+        public PairingTests()
+        {
+            using (IRootLease lease = roots.Acquire(root))
+            {
+                foreach (string name in Installed) lease.WriteNew(name, Encoding.ASCII.GetBytes(name));
+                lease.Seal();
+                lease.State("DUAL_INSTALLED_UNCONFIGURED");
+            }
+        }
+
+        public void Dispose() { Directory.Delete(root, true); }
+
+        // The first commit's host, composed as Production composes it, over this test's parts.
+        private LocalInitializePairingHost Host(LocalInitializeAuthority authority)
+        {
+            return new LocalInitializePairingHost(platform, authority, () => clock, roots, root, new HttpsBoundary(control), new Freshness())
+                { Forget = () => forget };
+        }
 
         private static RSA Key() { return new RSACryptoServiceProvider(2048) { PersistKeyInCsp = false }; }
 
         private static LocalInitializeAuthority Authority(RSA key) { return new LocalInitializeAuthority(key.ExportParameters(false)); }
 
         // A carrier signed by the test's own key: a current policy naming that key and the
-        // carrier's package set.
+        // carrier's package set, which lists the installed payloads.
         private static byte[] Carrier(RSA key, long revision = 1)
         {
-            byte[] packages = PackageSet.Encode(new[] { "BridgeStage.x64.exe" }, new[] { new string('a', 64) });
+            byte[] packages = PackageSet.Encode(Array.ConvertAll(Installed, n => PackageSet.Artifact(n, "x64")),
+                Array.ConvertAll(Installed, n => Product.Hash(Encoding.ASCII.GetBytes(n))));
             string policy = "schema=selnevan.bridge.enrollment-init.v1\npurpose=local-enrollment-initialize\n"
                 + "package_id=selnevan-bridge\npackage_version=1\npackage_sha256=" + Product.Hash(packages) + "\n"
                 + "origin=https://control.test.example\nconfig_id=test\nconfig_version=1\nconfig_sha256=" + new string('b', 64) + "\n"
@@ -42,7 +77,7 @@ namespace Selnevan.Bridge.Tests
             }
         }
 
-        private static InstallerPairingServerSession Server(MemoryPairingHost host)
+        private static InstallerPairingServerSession Server(IInstallerPairingHost host)
         {
             return new InstallerPairingServerSession(host, new MemoryGuard(() => true));
         }
@@ -51,33 +86,56 @@ namespace Selnevan.Bridge.Tests
         public void ControllerPairsThroughTheFrameStream()
         {
             var key = Key();
-            var wire = Carrier(key);
-            var host = new MemoryPairingHost(Authority(key));
-            var admitted = new WindowsAdmittedInstallerPairing(wire, Authority(key), c => new MemoryPairingChannel(Server(host)));
+            var host = Host(Authority(key));
+            var admitted = new WindowsAdmittedInstallerPairing(Carrier(key), Authority(key), c => new MemoryPairingChannel(Server(host)));
             using (var controller = new InstallerPairingController(new WindowsInstallerPairingPlatform(admitted)))
             {
-                Assert.True(controller.Begin(Now));
+                Assert.True(controller.Begin(clock));
                 Assert.Equal(InstallerPairingPhase.Pending, controller.View.Phase);
                 Assert.Equal("123456", controller.View.MatchingCode);
-                Assert.True(controller.NeedsPoll(Now));
-                Assert.True(controller.Poll(Now));
+                control.Approved = true;
+                clock += 10;
+                Assert.True(controller.NeedsPoll(clock));
+                Assert.True(controller.Poll(clock));
+                clock += 10;
+                Assert.True(controller.Poll(clock));
                 var bound = controller.View;
                 Assert.Equal(InstallerPairingPhase.Bound, bound.Phase);
-                Assert.Equal("Kafe Selnevan", bound.BusinessName);
-                Assert.True(controller.Connect(bound, true, Now));
+                Assert.Equal("Kafe", bound.BusinessName);
+                Assert.True(controller.Connect(bound, true, clock));
                 Assert.True(controller.Finished);
                 Assert.Equal(InstallerPairingPhase.Completed, controller.View.Phase);
-                Assert.Equal("term-1", host.Hosted.Committed.Terminal);
+                Assert.Equal("te-1", controller.View.Terminal);
+                Assert.True(platform.InitialBindingExists());
             }
-            Assert.True(host.Hosted.Disposed);
+        }
+
+        [Fact]
+        public void ResetAfterACancelForgetsTheUnboundResidue()
+        {
+            var key = Key();
+            var host = Host(Authority(key));
+            forget.Present.UnionWith(LocalPairingForget.UnboundResidues);
+            var admitted = new WindowsAdmittedInstallerPairing(Carrier(key), Authority(key), c => new MemoryPairingChannel(Server(host)));
+            using (var controller = new InstallerPairingController(new WindowsInstallerPairingPlatform(admitted)))
+            {
+                Assert.True(controller.Begin(clock));
+                Assert.True(controller.Cancel(clock));
+                Assert.Equal(InstallerPairingPhase.Cancelled, controller.View.Phase);
+                // The server reports the challenge closed, so the reopened helper resets it.
+                control.Answer = s => s.Method == "GET" && s.Path.StartsWith(ControlServer.Challenges)
+                    ? ControlServer.Ok(200, "{\"credential_ready\":false,\"state\":\"cancelled\"}") : null;
+                Assert.True(controller.Renew(clock));
+                Assert.Equal(string.Empty, controller.Diagnostic);
+                Assert.Empty(forget.Present);
+            }
         }
 
         [Fact]
         public void RefusedFramesHoldTheStream()
         {
             var key = Key();
-            var host = new MemoryPairingHost(Authority(key));
-            var server = Server(host);
+            var server = Server(Host(Authority(key)));
             var channel = new MemoryPairingChannel(server);
             var session = new RemoteInstallerPairingSession(channel, Carrier(key), CancellationToken.None);
             Assert.Equal(InstallerPairingPhase.Ready, session.Read(Now).Phase);
@@ -90,7 +148,7 @@ namespace Selnevan.Bridge.Tests
             Assert.Throws<IOException>(() => session.Read(Now));
 
             // A reply that does not echo the request's nonce is refused by the client.
-            var other = new MemoryPairingChannel(Server(host));
+            var other = new MemoryPairingChannel(Server(Host(Authority(key))));
             other.Rewrite = reply => { reply[40] ^= 1; return reply; };
             var unbound = Assert.Throws<PairingClientFailure>(() => new RemoteInstallerPairingSession(other, Carrier(key), CancellationToken.None));
             Assert.Equal("PAIRING_REPLY_BINDING", unbound.Reason);
@@ -102,11 +160,9 @@ namespace Selnevan.Bridge.Tests
         {
             var key = Key();
             var wire = Carrier(key);
-            var host = new MemoryPairingHost(Authority(key));
             var output = new StringWriter();
-            Assert.Equal(0, PairingProbe.Run(output, wire, Authority(key), c => new MemoryPairingChannel(Server(host))));
+            Assert.Equal(0, PairingProbe.Run(output, wire, Authority(key), c => new MemoryPairingChannel(Server(Host(Authority(key))))));
             Assert.Equal("probe=OK", output.ToString().Trim());
-            Assert.Equal(1, host.Probes);
 
             // A carrier changed after signing is refused before the helper is asked.
             var tampered = (byte[])wire.Clone();
@@ -116,7 +172,7 @@ namespace Selnevan.Bridge.Tests
             Assert.Contains("reason=LOCAL_INITIALIZE_CARRIER_SIGNATURE_INVALID", output.ToString());
 
             // A helper that trusts another key answers NotConfigured.
-            var stranger = new MemoryPairingHost(Authority(Key()));
+            var stranger = Host(Authority(Key()));
             output = new StringWriter();
             Assert.Equal(40, PairingProbe.Run(output, wire, Authority(key), c => new MemoryPairingChannel(Server(stranger))));
             Assert.Contains("reason=SERVER_NOT_CONFIGURED:LOCAL_INITIALIZE_CARRIER_SIGNATURE_INVALID", output.ToString());

@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Threading;
+using System.Security.Cryptography;
+using Selnevan.Bridge.Activation;
+using Selnevan.Bridge.ControlLifecycle;
 using Selnevan.Bridge.Updates;
 
 namespace Selnevan.Bridge.Tests
@@ -43,73 +44,24 @@ namespace Selnevan.Bridge.Tests
     }
 
     /// <summary>
-    /// A helper pairing host that checks the carrier against the authority it is given, as the
-    /// production host does first, and hosts a MemoryPairingSession.
+    /// The helper's local-initialize platform in memory: genesis and initial-binding journals,
+    /// enrollment store and device key (missing until genesis provisions it). Each journal or
+    /// store handed out reopens the files the earlier ones wrote.
     /// </summary>
-    internal sealed class MemoryPairingHost : IInstallerPairingHost, IInstallerPairingProbeHost
+    internal sealed class MemoryInitializePlatform : ILocalInitializePlatform
     {
-        private readonly LocalInitializeAuthority authority;
-        internal long Clock = 1800000000L;
-        internal MemoryPairingSession Hosted;
-        internal int Probes;
+        private readonly MemoryKeyOs keys = new MemoryKeyOs(new RSACryptoServiceProvider(2048) { PersistKeyInCsp = false }, false);
+        private readonly MemoryEnrollmentStore store = new MemoryEnrollmentStore();
+        private MemoryJournalOs genesis = new MemoryJournalOs(), binding = new MemoryJournalOs();
 
-        internal MemoryPairingHost(LocalInitializeAuthority authority) { this.authority = authority; }
-
-        public long Now() { return Clock; }
-
-        public IInstallerPairingSession Open(byte[] carrier, IOperationGuard peer, CancellationToken cancel)
-        {
-            LocalInitializeCarrier.Verify(carrier, authority);
-            Hosted = new MemoryPairingSession();
-            return Hosted;
-        }
-
-        public void Probe(byte[] carrier, IOperationGuard peer, CancellationToken cancel)
-        {
-            LocalInitializeCarrier.Verify(carrier, authority);
-            Probes++;
-        }
-    }
-
-    /// <summary>
-    /// A hosted pairing flow: Advance moves Ready to Pending (matching code 123456) and Pending to
-    /// Bound (scope biz-1/br-1/term-1, consent 1, with display names); Commit of exactly that
-    /// scope completes it.
-    /// </summary>
-    internal sealed class MemoryPairingSession : IInstallerPairingSession
-    {
-        internal InstallerPairingPhase Phase = InstallerPairingPhase.Ready;
-        internal InstallerPairingView Committed;
-        internal bool Disposed;
-
-        public InstallerPairingView Read(long now)
-        {
-            if (Phase == InstallerPairingPhase.Pending)
-                return new InstallerPairingView(Phase, "WAITING_OWNER", "https://control.test.example/kasa/bagla?kod=123456",
-                    "123456", null, null, null, now + 600, now, 0);
-            if (Phase == InstallerPairingPhase.Bound || Phase == InstallerPairingPhase.Completed)
-                return new InstallerPairingView(Phase, Phase == InstallerPairingPhase.Bound ? "SERVER_BINDING_OBSERVED" : "HELPER_COMMITTED",
-                    null, null, "biz-1", "br-1", "term-1", 0, 0, 1, "Kafe \t Selnevan", "Merkez", "Kasa 1");
-            return InstallerPairingView.Status(Phase, Phase.ToString().ToUpperInvariant());
-        }
-
-        public void Advance(long now, CancellationToken cancel)
-        {
-            if (Phase == InstallerPairingPhase.Ready) Phase = InstallerPairingPhase.Pending;
-            else if (Phase == InstallerPairingPhase.Pending) Phase = InstallerPairingPhase.Bound;
-        }
-
-        public void Cancel(long now, CancellationToken cancel) { Phase = InstallerPairingPhase.Cancelled; }
-
-        public void Commit(InstallerPairingView scope, long now, CancellationToken cancel)
-        {
-            if (Phase != InstallerPairingPhase.Bound || scope.Phase != InstallerPairingPhase.Bound || scope.Business != "biz-1"
-                || scope.Branch != "br-1" || scope.Terminal != "term-1" || scope.Consent != 1)
-                throw new IOException("PAIRING_CONFIRMATION_REQUIRED");
-            Committed = scope;
-            Phase = InstallerPairingPhase.Completed;
-        }
-
-        public void Dispose() { Disposed = true; }
+        public string Architecture { get { return "x64"; } }
+        public bool GenesisExists() { return genesis.File != null; }
+        public IJournalOs GenesisJournal() { return genesis = new MemoryJournalOs(genesis); }
+        public IKeyOs Keys() { return keys; }
+        public bool EnrollmentStoreExists() { return store.Exists; }
+        public IProvisionableEnrollmentStore CreateEnrollmentStore() { return new MemoryEnrollmentStore(store); }
+        public IEnrollmentStore OpenEnrollmentStore() { return new MemoryEnrollmentStore(store); }
+        public bool InitialBindingExists() { return binding.File != null; }
+        public IJournalOs InitialBindingJournal() { return binding = new MemoryJournalOs(binding); }
     }
 }
