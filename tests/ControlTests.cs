@@ -11,6 +11,9 @@ using Xunit;
 
 namespace Selnevan.Bridge.Tests
 {
+    // The rigs sign with one shared software key, which is not safe across threads: tests that
+    // use it elsewhere (ServiceTests) join this collection so they never run beside these.
+    [Collection("ControlTests.Key")]
     public class ControlTests
     {
         static readonly RSA Key = NewKey();
@@ -31,14 +34,15 @@ namespace Selnevan.Bridge.Tests
 
         /// <summary>
         /// The helper's pairing composition: genesis key authority, device key, engine over
-        /// HttpsBoundary with the fake server as handler factory, coordinator over a journal.
+        /// HttpsBoundary with the fake server as handler factory, coordinator over the durable
+        /// journal on a provisioned in-memory enrollment store.
         /// </summary>
-        sealed class Rig
+        internal sealed class Rig
         {
             internal readonly ControlServer Server = new ControlServer();
-            internal readonly MemoryEnrollmentJournal Journal;
+            internal readonly MemoryEnrollmentStore Store = new MemoryEnrollmentStore();
+            internal readonly DurableEnrollmentJournal Journal;
             internal readonly EnrollmentCoordinator Coordinator;
-            internal readonly Engine Engine;
             internal long Now;
 
             internal Rig()
@@ -46,10 +50,12 @@ namespace Selnevan.Bridge.Tests
                 string body = Enrollment();
                 var authority = new GenesisKeyAuthority(ControlServer.Origin, body);
                 var key = new DeviceKey(new MemoryKeyOs(Key), authority);
-                Engine = new Engine(new Policy(ControlServer.Origin), key, new Freshness(), new HttpsBoundary(Server));
+                var engine = new Engine(new Policy(ControlServer.Origin), key, new Freshness(), new HttpsBoundary(Server));
                 Now = Server.Now;
-                Journal = new MemoryEnrollmentJournal(new EnrollmentCheckpoint(0, EnrollmentPhase.Prepared, body, null, null, Now, 0, 0, 0));
-                Coordinator = new EnrollmentCoordinator(Engine, key, Journal);
+                var context = new EnrollmentContext(Guid.NewGuid().ToString("D"), ControlServer.Origin, body, null);
+                DurableEnrollmentJournal.Provision(Store, context, null);
+                Journal = new DurableEnrollmentJournal(Store, context);
+                Coordinator = new EnrollmentCoordinator(engine, key, Journal);
                 authority.Coordinator = Coordinator;
             }
 
@@ -58,19 +64,24 @@ namespace Selnevan.Bridge.Tests
 
             internal ControlServer.Seen Last { get { return Server.Requests[Server.Requests.Count - 1]; } }
 
+            /// <summary>Pairs the device, then releases the store as the helper's pairing does on close.</summary>
             internal void Bind()
             {
                 Step(); Server.Approved = true; Step();
                 Assert.Equal(EnrollmentPhase.BoundObserved, Step());
+                Coordinator.CloseForRestart();
             }
+
+            /// <summary>The worker's platform over this rig's store, device key and server.</summary>
+            internal MemoryBoundControlPlatform Worker() { return new MemoryBoundControlPlatform(Store, Key, Server); }
         }
 
         [Fact]
-        public void EnrollmentRunsE1E2E3ThenStatusD2()
+        public void EnrollmentRunsE1E2E3ThenStatusD2AndDisplayD3()
         {
             var rig = new Rig();
             Assert.Equal(EnrollmentPhase.Pending, rig.Step());
-            Assert.Equal(Encoding.UTF8.GetString(rig.Last.Body), rig.Journal.Current.Enrollment);
+            Assert.Equal(Encoding.UTF8.GetString(rig.Last.Body), rig.Journal.Read().Enrollment);
             Assert.Equal("0", rig.Last.Headers["Bridge-Key-Generation"]);
             Assert.Contains(rig.Server.ChallengeId, rig.Coordinator.PairingPresentation);
 
@@ -87,6 +98,9 @@ namespace Selnevan.Bridge.Tests
             Assert.Equal(rig.Server.DeviceId, rig.Last.Headers["Bridge-Device-Id"]);
             Assert.Equal("1", rig.Last.Headers["Bridge-Key-Generation"]);
             Assert.Equal(1, rig.Coordinator.StatusObservations);
+            var display = rig.Coordinator.ReadDisplay(CancellationToken.None, null);
+            Assert.Equal("Kafe", display.BusinessName);
+            Assert.Equal("Kasa 1", display.TerminalLabel);
 
             // Cancel (E5) applies only to an open challenge: journaled Hold first, then confirmed.
             var cancelled = new Rig();
@@ -94,7 +108,7 @@ namespace Selnevan.Bridge.Tests
             Assert.Equal(EnrollmentPhase.Hold, cancelled.Coordinator.CancelPairing(cancelled.Now, CancellationToken.None, null));
             Assert.EndsWith("/cancel", cancelled.Last.Path);
             Assert.True(cancelled.Coordinator.PairingCancelled);
-            Assert.Equal(EnrollmentPhase.Hold, cancelled.Journal.Current.Phase);
+            Assert.Equal(EnrollmentPhase.Hold, cancelled.Journal.Read().Phase);
         }
 
         [Fact]
@@ -116,7 +130,7 @@ namespace Selnevan.Bridge.Tests
             held.Server.Answer = s => ControlServer.Problem(400, "MALFORMED", "terminal");
             Assert.Equal(EnrollmentPhase.Hold, held.Step());
             Assert.Equal("SEND_E2_TERMINAL_MALFORMED", held.Coordinator.LastDeferral);
-            Assert.Equal(EnrollmentPhase.Hold, held.Journal.Current.Phase);
+            Assert.Equal(EnrollmentPhase.Hold, held.Journal.Read().Phase);
         }
 
         [Fact]
@@ -128,39 +142,34 @@ namespace Selnevan.Bridge.Tests
             Assert.Equal(EnrollmentPhase.Retrieving, rig.Step());
             rig.Now = rig.Server.Now + 600;
             Assert.Equal(EnrollmentPhase.ExpiredAfterApproval, rig.Coordinator.Step(rig.Now, CancellationToken.None));
-            Assert.Equal(EnrollmentPhase.ExpiredAfterApproval, rig.Journal.Current.Phase);
+            Assert.Equal(EnrollmentPhase.ExpiredAfterApproval, rig.Journal.Read().Phase);
             int sent = rig.Server.Requests.Count;
             Assert.Equal(EnrollmentPhase.ExpiredAfterApproval, rig.Step());
             Assert.Equal(sent, rig.Server.Requests.Count);
         }
 
         [Fact]
-        public void BoundHeartbeatFeedsSourcePermissionAndDisplayAndRevocationCloses()
+        public void BoundHeartbeatOpensSourcePermissionAndRevocationClosesIt()
         {
             var rig = new Rig();
             rig.Server.HeartbeatIntervalS = 30;
             rig.Bind();
+            string code;
+            var bound = (BoundEnrollment)rig.Worker().Open(out code);
             long ms = 1000;
             var scope = new SourceContext(rig.Server.DeviceId, 1, 1);
             var permission = new SourcePermission(scope);
-            rig.Coordinator.AttachSourceObservation(permission, () => ms);
+            bound.AttachSourceObservation(permission, () => ms);
             Assert.False(permission.Allows(ms, true, scope));
 
-            Assert.Equal(EnrollmentPhase.BoundObserved, rig.Coordinator.Heartbeat(rig.Now + 1, CancellationToken.None));
-            Assert.EndsWith("/heartbeat", rig.Last.Path);
-            Assert.Equal(1L, rig.Last.Json["seq"]);
-            Assert.Equal(30, rig.Coordinator.HeartbeatIntervalSeconds);
-            // Allowed until the send plus the interval plus one control attempt (45 s).
+            Assert.Equal(EnrollmentPhase.BoundObserved, bound.Heartbeat(rig.Server.Now, CancellationToken.None, new ControlOnlyHeartbeatReports().Read()));
+            // Allowed until the send plus the interval (30 s) plus one control attempt (45 s).
             Assert.True(permission.Allows(ms + 74999, true, scope));
             Assert.False(permission.Allows(ms + 75000, true, scope));
             Assert.False(permission.Allows(ms, true, new SourceContext(rig.Server.DeviceId, 1, 2)));
 
-            var display = rig.Coordinator.ReadDisplay(CancellationToken.None, null);
-            Assert.Equal("Kafe", display.BusinessName);
-            Assert.Equal("Kasa 1", display.TerminalLabel);
-
             rig.Server.Revoked = true;
-            Assert.Equal(EnrollmentPhase.Revoked, rig.Step());
+            Assert.Equal(EnrollmentPhase.Revoked, bound.Heartbeat(rig.Server.Now, CancellationToken.None, new ControlOnlyHeartbeatReports().Read()));
             Assert.False(permission.Allows(ms, true, scope));
         }
 

@@ -1,5 +1,5 @@
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -11,6 +11,7 @@ using Xunit;
 
 namespace Selnevan.Bridge.Tests
 {
+    [Collection("ControlTests.Key")]
     public class ServiceTests
     {
         static readonly Image Worker = new Image(default(Slot), new string('a', 64), 2, 1);
@@ -18,52 +19,71 @@ namespace Selnevan.Bridge.Tests
         static byte[] Nonce() { byte[] b = new byte[32]; new Random(7).NextBytes(b); return b; }
 
         [Fact]
-        public void WorkerRuntimeServesHealthAndDrainThenStopsWithinBudget()
+        public void WorkerRuntimeHeartbeatsOverThePairedEnrollmentThenDrainsAndStops()
         {
-            BindingLifecycle control = BindingLifecycle.Production();
-            var source = new MemoryHealthSource(Worker, Health.Healthy);
-            var health = new MemoryServerAcceptor();
-            var runtime = new WorkerServiceRuntime(control, new HealthServerHost(health, source, new MemoryGuard(control.Valid)), source);
+            // The helper pairs the device; the worker runs Default()'s composition over its store.
+            var rig = new ControlTests.Rig();
+            rig.Bind();
+            int paired = rig.Server.Requests.Count;
+            MemoryBoundControlPlatform platform = rig.Worker();
+            var control = new BoundControlRuntime(new BeaconBoundControlPlatform(platform), new ControlOnlyHeartbeatReports(), new ServiceClock());
+            var runtime = new WorkerServiceRuntime(control, new WorkerStatusServer(() => control.Status));
             runtime.Start();
-            byte[] challenge = Nonce();
-            MemoryServerConnection probe = health.Offer(HealthProtocol.EncodeRequest(new HealthRequest(Worker, challenge)));
-            Assert.True(probe.Closed.Wait(10000));
-            HealthReply reply = HealthProtocol.DecodeReply(probe.Reply);
-            Assert.Equal(Health.Healthy, reply.Result);
-            Assert.True(reply.Matches(challenge) && reply.Image.Same(Worker));
+            // Off Windows the beacon platform's NarPos discovery spends its SQL Express connect
+            // timeout (10 s) inside Open and then leaves the source off.
+            Assert.True(SpinWait.SpinUntil(() => control.Status.Live, 30000), control.Status.Code);
+            Assert.Equal("D1:S200", control.Status.Code);
+            ControlServer.Seen heartbeat;
+            lock (rig.Server)
+            {
+                Assert.Equal(paired + 1, rig.Server.Requests.Count);
+                heartbeat = rig.Server.Requests[paired];
+            }
+            Assert.Equal("POST", heartbeat.Method);
+            Assert.Equal("/api/bridge/v1/devices/" + rig.Server.DeviceId + "/heartbeat", heartbeat.Path);
+            Assert.Equal("1", heartbeat.Headers["Bridge-Key-Generation"]);
+            Assert.Equal(1L, heartbeat.Json["seq"]);
+            Assert.Equal("degraded", ((Dictionary<string, object>)heartbeat.Json["reported"])["health"]);
 
             // The helper's drain requests before it stops the service (it retries, as its safe
-            // window does, while a worker tick holds the loop): the worker loop completes its drain.
+            // window does, while a worker tick holds the loop): the enrollment closes and its
+            // store is released.
             var drains = new MemoryServerAcceptor();
             var drainHost = new DrainServerHost(drains, new WorkerDrainSource(control, Worker), new MemoryGuard(() => true));
             DrainState state = DrainState.NotDrained;
             for (int attempt = 0; attempt < 20 && state != DrainState.Drained; attempt++)
             {
-                MemoryServerConnection drain = drains.Offer(DrainProtocol.EncodeRequest(new DrainRequest(Worker, challenge)));
+                MemoryServerConnection drain = drains.Offer(DrainProtocol.EncodeRequest(new DrainRequest(Worker, Nonce())));
                 drainHost.Tick();
                 Assert.Equal(HealthHostState.Served, drainHost.State);
                 state = DrainProtocol.DecodeReply(drain.Reply).State;
                 if (state != DrainState.Drained) Thread.Sleep(100);
             }
             Assert.Equal(DrainState.Drained, state);
-
-            Stopwatch watch = Stopwatch.StartNew();
+            Assert.True(platform.Opened.Disposed);
+            Assert.Equal("STOPPED", control.Status.State);
             Assert.True(runtime.Stop(35000));
-            Assert.InRange(watch.ElapsedMilliseconds, 0, 35000);
-            Assert.True(source.Disposed);
+            Assert.Equal(paired + 1, rig.Server.Requests.Count);
         }
 
         [Fact]
-        public void HealthHostRefusesProbeForAnotherImage()
+        public void HealthHostAnswersItsImageAndRefusesAnother()
         {
             var source = new MemoryHealthSource(Worker, Health.Healthy);
             var health = new MemoryServerAcceptor();
             var host = new HealthServerHost(health, source, new MemoryGuard(() => true));
-            MemoryServerConnection probe = health.Offer(HealthProtocol.EncodeRequest(new HealthRequest(new Image(default(Slot), new string('b', 64), 2, 1), Nonce())));
+            byte[] challenge = Nonce();
+            MemoryServerConnection probe = health.Offer(HealthProtocol.EncodeRequest(new HealthRequest(Worker, challenge)));
+            host.Tick();
+            HealthReply reply = HealthProtocol.DecodeReply(probe.Reply);
+            Assert.Equal(Health.Healthy, reply.Result);
+            Assert.True(reply.Matches(challenge) && reply.Image.Same(Worker));
+
+            MemoryServerConnection other = health.Offer(HealthProtocol.EncodeRequest(new HealthRequest(new Image(default(Slot), new string('b', 64), 2, 1), Nonce())));
             host.Tick();
             Assert.Equal(HealthHostState.Refused, host.State);
-            Assert.Null(probe.Reply);
-            Assert.True(probe.Closed.IsSet);
+            Assert.Null(other.Reply);
+            Assert.True(other.Closed.IsSet);
         }
 
         [Fact]
