@@ -8,14 +8,13 @@ namespace Selnevan.Bridge.Tests
     /// The worker's bound control platform over in-memory seams, in place of
     /// WindowsBoundControlPlatform: Open reopens the enrollment store the helper's pairing bound and
     /// hands it to BoundEnrollment.Open with the device key and the fake control server. The
-    /// binding marker answers Presence, and the clock is the server's.
+    /// binding marker is present, and the clock is the server's.
     /// </summary>
     internal sealed class MemoryBoundControlPlatform : IBoundControlPlatform
     {
         private readonly MemoryEnrollmentStore bound;
         private readonly RSA key;
         private readonly ControlServer server;
-        internal BindingPresence Presence = BindingPresence.Present;
         /// <summary>The store instance the last Open handed over.</summary>
         internal MemoryEnrollmentStore Opened;
 
@@ -27,7 +26,7 @@ namespace Selnevan.Bridge.Tests
             this.server = server;
         }
 
-        public BindingPresence InitialBinding(out string detail) { detail = string.Empty; return Presence; }
+        public BindingPresence InitialBinding(out string detail) { detail = string.Empty; return BindingPresence.Present; }
 
         public long UtcSeconds { get { return server.Now; } }
 
