@@ -34,11 +34,10 @@ namespace Selnevan.Bridge.Tests
 
         static string Body(RSA key) { return Encoding.UTF8.GetString(TypedCodec.Serialize("E1_request", Enrollment(key))); }
 
-        // Keeps the request and then fails the exchange, as a lost connection would.
+        // Fails the exchange, as a lost connection would.
         sealed class Capture : ControlLifecycle.IHttpBoundary
         {
-            internal Request Last;
-            public WireResponse Open(Request request, ControlLifecycle.Budget budget) { Last = request; throw new IOException("TEST_CAPTURED"); }
+            public WireResponse Open(Request request, ControlLifecycle.Budget budget) { throw new IOException("TEST_CAPTURED"); }
         }
 
         [Fact]
