@@ -64,7 +64,7 @@ identity=Id(root,false)+"/"+Id(data,true)+"/"+Id(witness,true)+"/"+Id(anchor,tru
 Validate();
 }catch{Dispose();throw;}
 }
-internal const int AncestorMask=0x1200BF;
+internal const int AncestorMask=0x1201BF;
 private const string Leaf="SelnevanBridgeEnrollment";
 internal static string Descriptor(bool directory)
 {
