@@ -87,6 +87,8 @@ namespace Selnevan.Bridge.ControlLifecycle
             if (value == null || value.Length > 16384)
                 throw new IOException("DTO_CAP");
             byte[] raw = new UTF8Encoding(false, true).GetBytes(value);
+            if (raw.Length > 16384)
+                throw new IOException("DTO_CAP");
             byte[] serialized = TypedCodec.Serialize(schema, TypedCodec.Parse(schema, raw));
             if (!KeyPublic.Equal(raw, serialized))
                 throw new IOException("NONCANONICAL_DTO");
