@@ -15,6 +15,8 @@ static extern int NCryptCreatePersistedKey(Handle provider,out Handle key,string
 static extern int NCryptSetProperty(Handle key,string name,byte[] data,int size,int flags);
 [DllImport("ncrypt.dll")]
 static extern int NCryptFinalizeKey(Handle key,int flags);
+[DllImport("ncrypt.dll")]
+static extern int NCryptDeleteKey(Handle key,int flags);
 [DllImport("ncrypt.dll",CharSet=CharSet.Unicode)]
 static extern int NCryptOpenStorageProvider(out Handle provider,string name,int flags);
 [DllImport("ncrypt.dll",CharSet=CharSet.Unicode)]
@@ -70,9 +72,9 @@ using(var provider=OpenProvider()){
 // applied, so creation stops here.
 if(Number(provider,"Security Descr Support")!=1)throw new InvalidOperationException("CNG_ACL_UNSUPPORTED");
 guard.Check();
-Handle h=null;bool keep=false;
-// Until NCryptFinalizeKey succeeds, the key is not persisted. Disposing the handle in finally on
-// any failure leaves no key in the store.
+Handle h=null;bool keep=false,finalized=false;
+// Until NCryptFinalizeKey succeeds, the key is not persisted. On any failure, finally deletes a
+// finalized key and disposes the handle, so no key is left in the store.
 try{var status=NCryptCreatePersistedKey(provider,out h,"RSA",Name,0,Machine);
 Check(status);
 if(h==null||h.IsInvalid)throw new InvalidOperationException("CNG_HANDLE");
@@ -83,11 +85,11 @@ Set(h,"Key Usage",BitConverter.GetBytes(Pkcs1),0,guard);
 // Flags 4|1|2 apply the DACL, owner and group from the descriptor.
 Set(h,"Security Descr",DescriptorBytes(),4|1|2,guard);
 guard.Check();
-Check(NCryptFinalizeKey(h,Silent));
+Check(NCryptFinalizeKey(h,Silent));finalized=true;
 // The provider is closed explicitly so a failed release surfaces as an error before the key is
 // handed to the caller.
 var key=new Key(h);key.Validate();provider.Dispose();if(provider.ReleaseFailed)throw new InvalidOperationException("CNG_PROVIDER_CLOSE_FAILED");guard.Check();keep=true;return key;}
-finally{try{if(!provider.IsClosed)provider.Dispose();}finally{if(!keep&&h!=null)h.Dispose();}}}}
+finally{try{if(!provider.IsClosed)provider.Dispose();}finally{if(!keep&&h!=null){if(finalized&&!h.IsClosed&&NCryptDeleteKey(h,Silent)==0)h.SetHandleAsInvalid();else h.Dispose();}}}}}
 static void Set(Handle k,string name,byte[] data,int flags,KeyProvisioner.ProvisioningGuard guard){var size=data.Length;guard.Check();Check(NCryptSetProperty(k,name,data,size,flags));}
 /// <summary>
 /// The first call only asks for the size. The 8192 cap bounds the allocation, and a changed size
