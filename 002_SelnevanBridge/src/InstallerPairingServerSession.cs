@@ -390,6 +390,8 @@ namespace Selnevan.Bridge
         public void Dispose()
         {
             IInstallerPairingSession drop;
+            // Signalled before taking the lock, so a host call running under Handle can end.
+            Stop();
             lock (this)
             {
                 // Dispose acts only once; closing marks the stream held and takes the hosted
@@ -400,9 +402,6 @@ namespace Selnevan.Bridge
                 drop = hosted;
                 hosted = null;
             }
-            // Cancelling happens outside the lock, so a running host call can see the
-            // cancellation.
-            Stop();
             var dropped = CloseOnly.Try(drop);
             try { cancel.Dispose(); } catch { }
             // Disposing the token source is best effort; only a failure to close the hosted
