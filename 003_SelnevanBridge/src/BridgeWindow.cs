@@ -12,6 +12,7 @@ namespace Selnevan.Bridge
         private readonly WizardState wizard = new WizardState();
         private readonly bool status;
         private bool installConsent;
+        private bool installed;
         private readonly Panel body = new Panel();
         private readonly Panel footer = new Panel();
         private readonly Button next = new Button();
@@ -235,9 +236,9 @@ namespace Selnevan.Bridge
             }
             else
             {
-                Kicker("04 / 04 · Sonuç"); Heading("Kasaya dönebilirsiniz", 34); Copy("Bridge kurulmadı ve bağlanmadı. Okuma ile gönderme kapalıdır.", 42);
+                Kicker("04 / 04 · Sonuç"); Heading("Kasaya dönebilirsiniz", 34); Copy(installed ? "Bridge kuruldu ancak bağlanmadı. Okuma ile gönderme kapalıdır." : "Bridge kurulmadı ve bağlanmadı. Okuma ile gönderme kapalıdır.", 42);
                 Panel p = Card(94, Color.FromArgb(252,246,235)); In(p, "!", 18, 13, 36, 40, 20F, FontStyle.Bold, Color.FromArgb(180,112,28)); In(p, result, 58, 13, 470, 70, 10F, FontStyle.Bold, ink);
-                Panel p2 = Card(145, Color.White); In(p2, "Arka plan aracısı", 18, 13, 300, 22, 9F, FontStyle.Regular, muted); In(p2, "Kurulmadı", 365, 13, 160, 22, 9F, FontStyle.Bold, ink); In(p2, "İşletme ve kaynak", 18, 48, 300, 22, 9F, FontStyle.Regular, muted); In(p2, "Bağlanmadı", 365, 48, 160, 22, 9F, FontStyle.Bold, ink); In(p2, "İlk veri paketi", 18, 83, 300, 22, 9F, FontStyle.Regular, muted); In(p2, "Onaylanmadı", 365, 83, 160, 22, 9F, FontStyle.Bold, ink); In(p2, "Okuma / gönderme", 18, 113, 300, 22, 9F, FontStyle.Regular, muted); In(p2, "Kapalı", 365, 113, 160, 22, 9F, FontStyle.Bold, ink);
+                Panel p2 = Card(145, Color.White); In(p2, "Arka plan aracısı", 18, 13, 300, 22, 9F, FontStyle.Regular, muted); In(p2, installed ? "Kuruldu" : "Kurulmadı", 365, 13, 160, 22, 9F, FontStyle.Bold, ink); In(p2, "İşletme ve kaynak", 18, 48, 300, 22, 9F, FontStyle.Regular, muted); In(p2, "Bağlanmadı", 365, 48, 160, 22, 9F, FontStyle.Bold, ink); In(p2, "İlk veri paketi", 18, 83, 300, 22, 9F, FontStyle.Regular, muted); In(p2, "Onaylanmadı", 365, 83, 160, 22, 9F, FontStyle.Bold, ink); In(p2, "Okuma / gönderme", 18, 113, 300, 22, 9F, FontStyle.Regular, muted); In(p2, "Kapalı", 365, 113, 160, 22, 9F, FontStyle.Bold, ink);
                 Copy("“Bitti” yalnızca bu pencereyi kapatır. Tarayıcı veya durum ekranı otomatik açılmaz.", 45); Footer(4, "Bitti", true);
             }
         }
@@ -248,7 +249,7 @@ namespace Selnevan.Bridge
         /// </summary>
         private void RenderStatus()
         {
-            settingsShown = false; body.Controls.Clear(); y = 27; footer.Controls.Clear();
+            settingsShown = false; ClearDisposing(body.Controls); y = 27; ClearDisposing(footer.Controls);
             if (worker != null && worker.Paired) { RenderWorker(); return; }
             Label("●  YAPILANDIRILMADI", 24, y, 365, 22, 8F, FontStyle.Bold, Color.FromArgb(180,112,28)); y += 30;
             Label("Bridge henüz bağlı değil", 24, y, 370, 34, 17F, FontStyle.Bold, ink); y += 38;
@@ -260,6 +261,14 @@ namespace Selnevan.Bridge
             Button opened = new Button(); StyleButton(opened, true); opened.Text = "Selnevan'yu Aç"; opened.SetBounds(24, y, 372, 44); opened.Click += OpenSelnevan; body.Controls.Add(opened);
             Label note = new Label(); note.Text = workerCode.Length > 0 ? "Arka plan durumu alınamadı · " + workerCode : "Arka plan çalışması doğrulanmadı"; note.Font = SafeFont.Of(Font.FontFamily, 8F); note.ForeColor = muted; note.SetBounds(18, 22, 250, 22); footer.Controls.Add(note);
             Button settings = new Button(); StyleButton(settings, false); settings.Text = "Ayarlar"; settings.SetBounds(300, 13, 96, 36); settings.Click += delegate { RenderSettings(); }; footer.Controls.Add(settings);
+        }
+        private void ClearDisposing(System.Windows.Forms.Control.ControlCollection controls)
+        {
+            for (int i = controls.Count - 1; i >= 0; i--)
+            {
+                System.Windows.Forms.Control c = controls[i];
+                if (c == back || c == next) controls.RemoveAt(i); else c.Dispose();
+            }
         }
         private void RenderWorker()
         {
@@ -338,8 +347,8 @@ namespace Selnevan.Bridge
                 if (!installConsent) return;
                 // Any exception from elevation is treated as "not installed". The result text is
                 // chosen before the result step is rendered.
-                try { Bootstrap.Elevate("--install-unconfigured"); result = "Arka plan aracısı kuruldu, ancak yapılandırılmadı.\nOkuma ve gönderme kapalıdır."; }
-                catch (Exception) { result = "KURULUM YAPILMADI\nYayın imzası, Windows uyumluluğu veya kurulum yetkisi doğrulanamadı.\nBu imzasız geliştirme adayı kasaya kurulamaz."; }
+                try { Bootstrap.Elevate("--install-unconfigured"); installed = true; result = "Arka plan aracısı kuruldu, ancak yapılandırılmadı.\nOkuma ve gönderme kapalıdır."; }
+                catch (Exception) { installed = false; result = "KURULUM YAPILMADI\nYayın imzası, Windows uyumluluğu veya kurulum yetkisi doğrulanamadı.\nBu imzasız geliştirme adayı kasaya kurulamaz."; }
             }
             wizard.Next(); Render();
         }
