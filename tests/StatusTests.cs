@@ -177,6 +177,10 @@ namespace Selnevan.Bridge.Tests
                 Assert.False(s.Worker.Installed || s.Helper.Installed || Directory.Exists(s.Root));
                 // Recovery never runs the forget one-shot.
                 Assert.Equal(1, s.Helper.Calls.FindAll(c => c.StartsWith("once:")).Count);
+                // A rerun over an install interrupted after Versions was made undoes it and installs again.
+                s.Install();
+                using (IRootLease owned = s.Store.Open(s.Root)) owned.State("DUAL_REGISTERING");
+                Assert.Equal("INSTALLED_UNCONFIGURED", s.Install());
             }
         }
 

@@ -72,7 +72,7 @@ internal sealed class DualInstaller {
 	/// </summary>
 	private static readonly string[] OwnedNames = {
 		"transaction", "owner", "BridgeService.exe", "BridgeStage.exe",
-		"BridgeStatus.exe", "BridgePackageSet.v1"
+		"BridgeStatus.exe", "BridgePackageSet.v1", "Versions"
 	};
 	private static void Close(IServiceLease value) {
 		if(value != null) value.Dispose();
