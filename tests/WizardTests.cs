@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Selnevan.Bridge.Tests
 {
-    // The onboarding wizard (S2), clicked through as a user would; needs a display (xvfb-run).
+    // The onboarding wizard, clicked through as a user would; needs a display (xvfb-run).
     [Collection("Display")]
     public class WizardTests
     {
