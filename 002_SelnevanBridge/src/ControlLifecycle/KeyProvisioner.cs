@@ -1,19 +1,45 @@
-using System.IO.Pipes;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-using System.Net.Http;
+using System;
 using System.Threading;
-namespace Selnevan.Bridge.ControlLifecycle{
-/// <summary>Provisioning intent authority.</summary>
-interface IProvisionIntent{bool Claim();bool Current();void Commit(string publicJwk,string thumbprint);}
-/// <summary>
-/// The cancellation token lets a caller abandon a signing call that blocks.
-/// </summary>
-interface IOwnedDeviceKey {string PublicEnrollmentJson{get;}byte[] Sign(byte[] canonical,CancellationToken cancel);}
-/// <summary>
-/// Each signature binds the operation, date and nonce along with the canonical bytes.
-/// </summary>
-interface IPurposeDeviceKey {byte[] SignRequest(Operation op,string date,string nonce,byte[] canonical,CancellationToken cancel);}
-interface IFreshness {string Date();string Nonce();}
+
+namespace Selnevan.Bridge.ControlLifecycle {
+    /// <summary>
+    /// Creates the key once under a claimed intent and commits its public JWK and thumbprint to
+    /// that intent. The key store is reached only through IKeyOs.
+    /// </summary>
+    internal sealed class KeyProvisioner {
+        private readonly IKeyOs os;
+        private readonly IProvisionIntent intent;
+
+        internal KeyProvisioner(IKeyOs os, IProvisionIntent intent) {
+            if (os == null || intent == null) throw new ArgumentNullException();
+            this.os = os;
+            this.intent = intent;
+        }
+
+        /// <summary>
+        /// The intent is claimed before anything is created, and the guard rechecks it between
+        /// the key-store steps, so a withdrawn intent stops before the next change.
+        /// </summary>
+        internal void Provision() {
+            if (!intent.Claim()) throw new InvalidOperationException("PROVISION_CLAIM_REFUSED");
+            ProvisioningGuard guard = new ProvisioningGuard(intent);
+            guard.Check();
+            using (IKeyHandle key = os.CreateNew(guard)) {
+                guard.Check();
+                key.Validate();
+                string[] parts = KeyPublic.Parse(key.PublicBlob());
+                guard.Check();
+                intent.Commit(parts[0], parts[1]);
+            }
+        }
+
+        /// <summary>The scope a key may be created under: live only while the intent is current.</summary>
+        internal sealed class ProvisioningGuard {
+            private readonly IProvisionIntent intent;
+            internal ProvisioningGuard(IProvisionIntent intent) { this.intent = intent; }
+            internal void Check() {
+                if (intent == null || !intent.Current()) throw new OperationCanceledException("PROVISION_CANCELLED");
+            }
+        }
+    }
 }
