@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Selnevan.Bridge.Tests
 {
-    // The onboarding wizard, clicked through as a user would; needs a display (xvfb-run).
+    // The setup program's windows, clicked through as a user would; needs a display (xvfb-run).
     [Collection("Display")]
     public class WizardTests
     {
@@ -21,6 +21,27 @@ namespace Selnevan.Bridge.Tests
         static Button Next(Form window)
         {
             return All(window).OfType<Button>().Single(b => b.Visible && b.Text != "Geri");
+        }
+
+        static void Pump(System.Func<bool> done)
+        {
+            var until = System.DateTime.UtcNow.AddSeconds(20);
+            while (!done() && System.DateTime.UtcNow < until) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+            Assert.True(done());
+        }
+
+        [Fact]
+        public void StatusWindowReleasesTheControlsEachRefreshReplaces()
+        {
+            using (var window = new BridgeWindow(true))
+            {
+                window.Show();
+                Pump(() => All(window).Any(c => c.Text.EndsWith("WINDOWS_ONLY")));
+                var shown = All(window).Where(c => c.Parent != window).ToList();
+                // The 5 s refresh builds the status view again; what it replaced must not hold its window handles.
+                Pump(() => !All(window).Contains(shown[0]));
+                Assert.All(shown, c => Assert.True(c.IsDisposed));
+            }
         }
 
         [Fact]
