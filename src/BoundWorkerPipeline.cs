@@ -102,9 +102,9 @@ internal sealed class BoundWorkerPipeline : IDisposable {
     if (selftest){
      beacon.Report("selftest","DIAG_SELFTEST",null,"beacon reachability self-test","0.2.0-candidate");
     }
-   }catch(Exception panel){
+   }catch(Exception error){
     WorkerDiagnostic.Write(350u,2,"beacon","FAILED",
-     "BEACON_COMPOSE_FAIL",DiagnosticCode.Of(panel));
+     "BEACON_COMPOSE_FAIL",DiagnosticCode.Of(error));
    }
    return pipeline;
   }finally{

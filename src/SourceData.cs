@@ -179,15 +179,15 @@ namespace Selnevan.Bridge
                     // The cursor must advance by exactly the row count: from cursor 40 with 5
                     // rows, the envelope cursor must be 45.
                     if (e.Binding != binding || e.Cursor != cursor + e.Rows) throw new InvalidOperationException("ENVELOPE_SCOPE_OR_CURSOR_INVALID");
-                    string id = e.Id, hash = e.PayloadHash, bndr = e.Binding;
-                    long cur = e.Cursor;
-                    int rs = e.Rows;
+                    string id = e.Id, hash = e.PayloadHash, stagedBinding = e.Binding;
+                    long stagedCursor = e.Cursor;
+                    int stagedRows = e.Rows;
                     // The batch is staged before sending and then read back. A crash after sending
                     // therefore resends the same bytes and id rather than reading new ones.
                     checkpoint.Stage(e, budget, permit);
                     budget.Check();
                     e = checkpoint.Pending;
-                    if (e == null || e.Id != id || e.PayloadHash != hash || e.Binding != bndr || e.Cursor != cur || e.Rows != rs) throw new InvalidOperationException("PENDING_STAGE_MISMATCH");
+                    if (e == null || e.Id != id || e.PayloadHash != hash || e.Binding != stagedBinding || e.Cursor != stagedCursor || e.Rows != stagedRows) throw new InvalidOperationException("PENDING_STAGE_MISMATCH");
                 }
                 // Checks again so that a pending batch staged earlier is held to the same scope
                 // and cursor rules.

@@ -78,27 +78,27 @@ namespace Selnevan.Bridge {
             b.AttachCustody(custody);
             // When a reason is given it is reported. Otherwise the state is reported in its place.
             WorkerDiagnostic.Beacon=delegate(uint id,string state,string reason,string detail){custody.Report("hold",reason!=null&&reason.Length>0?reason:state,state,detail,"0.2.0-candidate");};
-            bool st=DiagBeacon.SelfTestArmed();
-            WorkerDiagnostic.Write(350u,(ushort)4,"beacon","COMPOSED",st?"SELFTEST_ARMED":"BEACON_READY",null);
-            if(st){custody.Report("selftest","DIAG_SELFTEST",null,"beacon reachability self-test","0.2.0-candidate");}
+            bool selfTestArmed=DiagBeacon.SelfTestArmed();
+            WorkerDiagnostic.Write(350u,(ushort)4,"beacon","COMPOSED",selfTestArmed?"SELFTEST_ARMED":"BEACON_READY",null);
+            if(selfTestArmed){custody.Report("selftest","DIAG_SELFTEST",null,"beacon reachability self-test","0.2.0-candidate");}
         }catch(Exception e){WorkerDiagnostic.Write(350u,(ushort)2,"beacon","FAILED","BEACON_COMPOSE_FAIL",DiagnosticCode.Of(e));}
         AttachSource(b);
 }return h;}
         private static void AttachSource(BoundEnrollment b){
-            var state=NarPosDiscovery.Resolve();
+            var connection=NarPosDiscovery.Resolve();
             // Without discovered point-of-sale state the source stays off. This is logged, not
             // raised.
-            if(string.IsNullOrEmpty(state)){WorkerDiagnostic.Write(360u,(ushort)4,"source","OFF","SOURCE_NOT_DISCOVERED",null);return;}
+            if(string.IsNullOrEmpty(connection)){WorkerDiagnostic.Write(360u,(ushort)4,"source","OFF","SOURCE_NOT_DISCOVERED",null);return;}
             try{
-                string cur;try{cur=System.Environment.GetEnvironmentVariable("SELNEVAN_BRIDGE_NARPOS_STATE",System.EnvironmentVariableTarget.Machine);}catch{cur=null;}
+                string statePath;try{statePath=System.Environment.GetEnvironmentVariable("SELNEVAN_BRIDGE_NARPOS_STATE",System.EnvironmentVariableTarget.Machine);}catch{statePath=null;}
                 // When the machine variable is unset or unreadable, the cursor goes under the
                 // common application data folder. The folder is created when needed.
-                if(string.IsNullOrEmpty(cur)){var pd=System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);var dir=Path.Combine(pd,"SelnevanBridge");Directory.CreateDirectory(dir);cur=Path.Combine(dir,"narpos-cursor.v1");}
-                var sw=Stopwatch.StartNew();Func<long> _mono=delegate(){return sw.ElapsedMilliseconds;};
+                if(string.IsNullOrEmpty(statePath)){var programData=System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);var dir=Path.Combine(programData,"SelnevanBridge");Directory.CreateDirectory(dir);statePath=Path.Combine(dir,"narpos-cursor.v1");}
+                var sw=Stopwatch.StartNew();Func<long> monotonicMs=delegate(){return sw.ElapsedMilliseconds;};
                 // The checked cast throws if ConsentRevision is larger than Int32. The catch below
                 // logs this as a source compose failure.
-                var per=new SourcePermission(new SourceContext(b.Grant.Device,b.Grant.Generation,checked((int)b.ConsentRevision)));b.AttachSourceObservation(per,_mono);
-                var src=NarPosControlSourceAdapter.Open(b.Grant,b.BindingRecord,b.ConsentRevision,per,_mono,state,cur);
+                var permission=new SourcePermission(new SourceContext(b.Grant.Device,b.Grant.Generation,checked((int)b.ConsentRevision)));b.AttachSourceObservation(permission,monotonicMs);
+                var src=NarPosControlSourceAdapter.Open(b.Grant,b.BindingRecord,b.ConsentRevision,permission,monotonicMs,connection,statePath);
                 b.AttachCustody(src);
                 // The source is started only after it is attached to the enrollment's custody.
                 src.Start();WorkerDiagnostic.Write(360u,(ushort)4,"source","COMPOSED","SOURCE_PUMP_READY",null);
