@@ -26,7 +26,7 @@ internal sealed class SourceDataRuntime : IDataIngest, IReceiptVerifier {
  internal SourceDataRuntime(string origin,string device,int generation,string binding,ISourceDataSigner signer,IHttpHandlerFactory testFactory){
   this.origin=new Policy(origin).Origin;this.device=device;this.generation=generation;this.binding=binding;this.signer=signer;
   if(signer==null||string.IsNullOrEmpty(binding)||binding.Length>64) throw new FormatException("S1_BINDING");kid=signer.KeyId;
-  var z=new SourceDataPurpose(origin,device,generation,"2026-01-01T00:00:00Z",PopCodec.Encode(new byte[32]),kid,new byte[0]);
+  new SourceDataPurpose(origin,device,generation,"2026-01-01T00:00:00Z",PopCodec.Encode(new byte[32]),kid,new byte[0]);
   http=testFactory==null?new HttpsBoundary():new HttpsBoundary(testFactory);
  }
  internal Exception TerminalFailure{get{lock(gate)return terminalFailure;}}

@@ -178,7 +178,7 @@ namespace Selnevan.Bridge.Control
             if (l == null) throw new FormatException("line");
             // A null item id fails in Scalar, since Label is given the value unchanged. An empty
             // string is allowed because the minimum is 0.
-            Label(l.SourceItemId == null ? null : l.SourceItemId, 0, 80, "source_item_id");
+            Label(l.SourceItemId, 0, 80, "source_item_id");
             Label(l.DisplayName, 1, 80, "display_name");
             QuantityText(l.Quantity);
             Minor(l.UnitAmountMinor, "unit_amount_minor");
