@@ -204,12 +204,12 @@ namespace Selnevan.Bridge
                     using (CancellationTokenSource timeout = new CancellationTokenSource(SendBudgetMs))
                     {
                         Result result = client.Execute(Route.DIAG, "POST", target, item, timeout.Token);
-                        WorkerDiagnostic.Write(350, result.Outcome == Outcome.Observation ? InformationType : WarningType, "beacon", result.Outcome.ToString(), "DIAG_SEND", result.Code);
+                        WorkerDiagnostic.Write(WorkerDiagnostic.BeaconState, result.Outcome == Outcome.Observation ? InformationType : WarningType, "beacon", result.Outcome.ToString(), "DIAG_SEND", result.Code);
                     }
                 }
                 catch (Exception error)
                 {
-                    WorkerDiagnostic.Write(350, WarningType, "beacon", "FAULT", "DIAG_SEND_FAULT", DiagnosticCode.Of(error));
+                    WorkerDiagnostic.Write(WorkerDiagnostic.BeaconState, WarningType, "beacon", "FAULT", "DIAG_SEND_FAULT", DiagnosticCode.Of(error));
                 }
                 // The gap is measured from the end of a send, including a failed send, so faults
                 // are rate limited too.

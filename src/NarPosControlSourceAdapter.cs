@@ -91,11 +91,11 @@ internal sealed class NarPosControlSourceAdapter : IDisposable {
     DataEnvelope batch=reader.ReadAfter(cursor,Budget.DataCycle(),permit);
     if (batch==null) continue;
     transport.Send(batch,Budget.DataCycle(),permit);
-    WorkerDiagnostic.Write(360u,4,"source","SENT","S1_BATCH_OK","cursor="+batch.Cursor+"+rows="+batch.Rows);
+    WorkerDiagnostic.Write(WorkerDiagnostic.SourceState,4,"source","SENT","S1_BATCH_OK","cursor="+batch.Cursor+"+rows="+batch.Rows);
     // A clean send resets the backoff, and the next Cursor call reads from the newest checkpoint.
     replayed=true;faultMs=0;wait=2000;
    }catch (SourceDataRevokedException){
-    WorkerDiagnostic.Write(361u,2,"source","STOPPED","S1_REVOKED",null);
+    WorkerDiagnostic.Write(WorkerDiagnostic.SourceHold,2,"source","STOPPED","S1_REVOKED",null);
     return;
    }catch (Exception fault){
     // Clearing replayed makes the next cycle resend from the previous checkpoint.
@@ -103,10 +103,10 @@ internal sealed class NarPosControlSourceAdapter : IDisposable {
     // The backoff runs 15000, 30000, 60000, 120000, 240000, then stays at 300000.
     faultMs=Math.Min(HoldMaxMs,faultMs<15000?15000:faultMs*2);
     wait=faultMs;
-    WorkerDiagnostic.Write(361u,2,"source","HOLD","S1_CYCLE_FAULT",DiagnosticCode.Of(fault)+"+retry_ms="+wait);
+    WorkerDiagnostic.Write(WorkerDiagnostic.SourceHold,2,"source","HOLD","S1_CYCLE_FAULT",DiagnosticCode.Of(fault)+"+retry_ms="+wait);
     try{Recompose();
     }catch (Exception e){
-     WorkerDiagnostic.Write(361u,2,"source","HOLD","S1_RECOMPOSE_FAIL",DiagnosticCode.Of(e));
+     WorkerDiagnostic.Write(WorkerDiagnostic.SourceHold,2,"source","HOLD","S1_RECOMPOSE_FAIL",DiagnosticCode.Of(e));
     }
    }
   }

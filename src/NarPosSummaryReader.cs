@@ -178,8 +178,8 @@ internal sealed class NarPosSummaryReader : IValidatedSummaryReader {
   IList<SourceLine> lines=null;
   try{
    IList<NarPosLineRow> raw=query.LinesFor(row.Id,timeoutMilliseconds);
-   // A null result or more than 19 lines sends the order header without lines.
-   if (raw!=null && raw.Count<=19){
+   // A null result or more than SourceDataCodec.LinesMax lines sends the order header without lines.
+   if (raw!=null && raw.Count<=SourceDataCodec.LinesMax){
     List<SourceLine> mapped=new List<SourceLine>();
     foreach(NarPosLineRow l in raw)
      mapped.Add(new SourceLine(l.SourceItemId,l.DisplayName,l.Quantity,l.UnitMinor,l.LineMinor));

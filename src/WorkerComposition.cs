@@ -79,16 +79,16 @@ namespace Selnevan.Bridge {
             // When a reason is given it is reported. Otherwise the state is reported in its place.
             WorkerDiagnostic.Beacon=delegate(uint id,string state,string reason,string detail){custody.Report("hold",reason!=null&&reason.Length>0?reason:state,state,detail,"0.2.0-candidate");};
             bool selfTestArmed=DiagBeacon.SelfTestArmed();
-            WorkerDiagnostic.Write(350u,4,"beacon","COMPOSED",selfTestArmed?"SELFTEST_ARMED":"BEACON_READY",null);
+            WorkerDiagnostic.Write(WorkerDiagnostic.BeaconState,4,"beacon","COMPOSED",selfTestArmed?"SELFTEST_ARMED":"BEACON_READY",null);
             if(selfTestArmed){custody.Report("selftest","DIAG_SELFTEST",null,"beacon reachability self-test","0.2.0-candidate");}
-        }catch(Exception e){WorkerDiagnostic.Write(350u,2,"beacon","FAILED","BEACON_COMPOSE_FAIL",DiagnosticCode.Of(e));}
+        }catch(Exception e){WorkerDiagnostic.Write(WorkerDiagnostic.BeaconState,2,"beacon","FAILED","BEACON_COMPOSE_FAIL",DiagnosticCode.Of(e));}
         AttachSource(b);
 }return h;}
         private static void AttachSource(BoundEnrollment b){
             var connection=NarPosDiscovery.Resolve();
             // Without discovered point-of-sale state the source stays off. This is logged, not
             // raised.
-            if(string.IsNullOrEmpty(connection)){WorkerDiagnostic.Write(360u,4,"source","OFF","SOURCE_NOT_DISCOVERED",null);return;}
+            if(string.IsNullOrEmpty(connection)){WorkerDiagnostic.Write(WorkerDiagnostic.SourceState,4,"source","OFF","SOURCE_NOT_DISCOVERED",null);return;}
             try{
                 string statePath;try{statePath=System.Environment.GetEnvironmentVariable("SELNEVAN_BRIDGE_NARPOS_STATE",System.EnvironmentVariableTarget.Machine);}catch{statePath=null;}
                 // When the machine variable is unset or unreadable, the cursor goes under the
@@ -101,8 +101,8 @@ namespace Selnevan.Bridge {
                 var src=NarPosControlSourceAdapter.Open(b.Grant,b.BindingRecord,b.ConsentRevision,permission,monotonicMs,connection,statePath);
                 b.AttachCustody(src);
                 // The source is started only after it is attached to the enrollment's custody.
-                src.Start();WorkerDiagnostic.Write(360u,4,"source","COMPOSED","SOURCE_PUMP_READY",null);
-            }catch(Exception e){WorkerDiagnostic.Write(360u,2,"source","FAILED","SOURCE_COMPOSE_FAIL",DiagnosticCode.Of(e));}
+                src.Start();WorkerDiagnostic.Write(WorkerDiagnostic.SourceState,4,"source","COMPOSED","SOURCE_PUMP_READY",null);
+            }catch(Exception e){WorkerDiagnostic.Write(WorkerDiagnostic.SourceState,2,"source","FAILED","SOURCE_COMPOSE_FAIL",DiagnosticCode.Of(e));}
         }
     }
 }

@@ -109,14 +109,14 @@ namespace Selnevan.Bridge
         {
             if (!UpdatePolicy.Enabled)
             {
-                WorkerDiagnostic.Write(300u,
+                WorkerDiagnostic.Write(WorkerDiagnostic.Composition,
                     4,"drain-composition","DISABLED","UPDATE_POLICY_OFF",string.Empty);
                 return;
             }
             try
             {
                 drain=WorkerDrainComposition.Host(control,new DrainPermit(this));
-                WorkerDiagnostic.Write(300u,
+                WorkerDiagnostic.Write(WorkerDiagnostic.Composition,
                     4,"drain-composition","COMPOSED","DRAIN_ENDPOINT_READY",string.Empty);
             }
             catch (Exception fault)
@@ -130,7 +130,7 @@ namespace Selnevan.Bridge
         {
             if (!UpdatePolicy.Enabled)
             {
-                WorkerDiagnostic.Write(300u,
+                WorkerDiagnostic.Write(WorkerDiagnostic.Composition,
                     4,"health-composition","DISABLED","UPDATE_POLICY_OFF",string.Empty);
                 return;
             }
@@ -149,7 +149,7 @@ namespace Selnevan.Bridge
                 // Selects ServeHealth, which logs its exit, over Listen, which stops the whole
                 // runtime when the health host ends.
                 healthIsolated=true;
-                WorkerDiagnostic.Write(300u,
+                WorkerDiagnostic.Write(WorkerDiagnostic.Composition,
                     4,"health-composition","COMPOSED","HEALTH_ENDPOINT_READY",string.Empty);
             }
             catch (Exception fault)
@@ -329,7 +329,7 @@ namespace Selnevan.Bridge
             {
                 // A Hold state is logged with code 321 and level 2. Any other exit is logged with
                 // 340 and level 4.
-                WorkerDiagnostic.Write((health.State==HealthHostState.Hold ? 321u : 340u),
+                WorkerDiagnostic.Write((health.State==HealthHostState.Hold ? WorkerDiagnostic.Hold : WorkerDiagnostic.Stop),
                     health.State==HealthHostState.Hold ? (ushort)2 : (ushort)4,"health",
                     health.State.ToString().ToUpperInvariant(),"HEALTH_HOST_EXIT",
                     health.LastFault+"+"+fault);
@@ -358,7 +358,7 @@ namespace Selnevan.Bridge
             }
             finally
             {
-                WorkerDiagnostic.Write(drain.State==HealthHostState.Hold ? 321u : 340u,
+                WorkerDiagnostic.Write(drain.State==HealthHostState.Hold ? WorkerDiagnostic.Hold : WorkerDiagnostic.Stop,
                     drain.State==HealthHostState.Hold ? (ushort)2 : (ushort)4,"drain",
                     drain.State.ToString().ToUpperInvariant(),"DRAIN_HOST_EXIT",
                     drain.LastFault+"+"+fault);
@@ -377,7 +377,7 @@ namespace Selnevan.Bridge
                 {
                     string caller=new StackTrace().ToString().Replace("\r"," ").Replace("\n"," ");
                     if (caller.Length>220) caller=caller.Substring(0,220);
-                    WorkerDiagnostic.Write(340u,4,
+                    WorkerDiagnostic.Write(WorkerDiagnostic.Stop,4,
                         "worker-stop-caller","REQUESTED","WORKER_STOP_REQUESTED",caller);
                 }
                 catch { }

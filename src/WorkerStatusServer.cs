@@ -67,7 +67,7 @@ namespace Selnevan.Bridge
                 {
                     // A pipe failure is logged and retried after a five second pause, unless a
                     // stop arrives during that pause.
-                    WorkerDiagnostic.Write(330, 2, "status", "STATUS_SERVER", "STATUS_PIPE_FAILED",
+                    WorkerDiagnostic.Write(WorkerDiagnostic.StatusServer, 2, "status", "STATUS_SERVER", "STATUS_PIPE_FAILED",
                         DiagnosticCode.Of(error) + "+win32=" + Marshal.GetLastWin32Error());
                     if (stop.WaitOne(5000, false)) break;
                 }
