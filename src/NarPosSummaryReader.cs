@@ -186,7 +186,7 @@ internal sealed class NarPosSummaryReader : IValidatedSummaryReader {
     lines=mapped;
    }
   }catch(FormatException){
-   // MF1: besleme satiri bozuksa SIPARISi dusurme - basligi tam gonder
+   // besleme satiri bozuksa SIPARISi dusurme - basligi tam gonder
    lines=null;
   }
   return new SourceOrder(sourceId,Utc(row.PaidAtLocal),row.GrossTotal,
