@@ -37,14 +37,14 @@ namespace Selnevan.Bridge
         internal static string Token(Exception e)
         {
             string message = e.Message ?? string.Empty;
-            int code = 0;
+            int length = 0;
             for (int i = 0; i < message.Length; i++)
             {
                 char c = message[i];
                 if ((c < 'A' || c > 'Z') && (c < 'a' || c > 'z') && (c < '0' || c > '9') && c != '_') break;
-                code++;
+                length++;
             }
-            return e.GetType().Name + ":" + message.Substring(0, Math.Min(code, 48));
+            return e.GetType().Name + ":" + message.Substring(0, Math.Min(length, 48));
         }
 
         /// <summary>Our codes verbatim; else the exception type, plus the innermost coded cause.</summary>

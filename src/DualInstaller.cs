@@ -417,9 +417,9 @@ internal sealed class DualInstaller {
 					IServiceOneShot once = createdHelper as IServiceOneShot;
 					if(once == null)
 						throw new HelperForgetFailedException(536892161);
-					int once_status = once.RunOnce("SelnevanBridge.ForgetLocalPairing.v1");
-					if(once_status != 536892160)
-						throw new HelperForgetFailedException(once_status);
+					int exitCode = once.RunOnce("SelnevanBridge.ForgetLocalPairing.v1");
+					if(exitCode != 536892160)
+						throw new HelperForgetFailedException(exitCode);
 					owned.Validate();
 				}
 				// The helper is started and confirmed running before the worker.

@@ -168,13 +168,13 @@ namespace Selnevan.Bridge {
             var message = error == null ? string.Empty : error.Message ?? string.Empty;
             // An IOException whose message is a recognised diagnostic code becomes the reason
             // itself. Any other error is reported as PAIRING_SERVER_FAILED.
-            bool cancel = error is System.IO.IOException && DiagnosticCode.Is(message);
+            bool coded = error is System.IO.IOException && DiagnosticCode.Is(message);
             var refusal = error as PairingPeerRefused;
             var detail = Code(error)
                 + (refusal != null && refusal.Detail.Length > 0
                     ? "+" + refusal.Detail : string.Empty);
             return Record("pairing", "Pairing",
-                cancel ? message : "PAIRING_SERVER_FAILED", step, 0, win32, detail);
+                coded ? message : "PAIRING_SERVER_FAILED", step, 0, win32, detail);
         }
         internal static void Failure(string step, int win32, Exception error) {
             var record = FailureRecord(step, win32, error);

@@ -18,7 +18,7 @@ namespace Selnevan.Bridge
   /// x86 or x64. Builds from 22000 on also require x64. Any other case is UNSUPPORTED, and a
   /// supported case is only marked TARGET_UNVERIFIED.
   /// </summary>
-  internal Target(int major,int minor,int build,string arch,bool workstation){Architecture=arch;bool winVista=(major==6&&minor==1&&build>=7601)||(major==10&&minor==0&&build>=14393);bool supported=arch=="x86"||arch=="x64";State=workstation&&winVista&&supported&&!(major==10&&build>=22000&&arch!="x64")?"TARGET_UNVERIFIED":"UNSUPPORTED";}
+  internal Target(int major,int minor,int build,string arch,bool workstation){Architecture=arch;bool supportedVersion=(major==6&&minor==1&&build>=7601)||(major==10&&minor==0&&build>=14393);bool supported=arch=="x86"||arch=="x64";State=workstation&&supportedVersion&&supported&&!(major==10&&build>=22000&&arch!="x64")?"TARGET_UNVERIFIED":"UNSUPPORTED";}
   /// <summary>
   /// Callers must check State first, because this throws for any target that is not
   /// TARGET_UNVERIFIED. The official-api route needs no local components. Any route other than

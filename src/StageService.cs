@@ -87,11 +87,11 @@ namespace Selnevan.Bridge {
                 long tTrust = sw.ElapsedMilliseconds;
                 // Current and good are both taken from the installed worker image, as separate
                 // reads.
-                Image left = UpdatePins.InstalledWorkerImage();
-                Image right = UpdatePins.InstalledWorkerImage();
+                Image current = UpdatePins.InstalledWorkerImage();
+                Image good = UpdatePins.InstalledWorkerImage();
                 long tImages = sw.ElapsedMilliseconds;
                 UpdateActivationRuntime created = UpdateActivationComposition.Activation(
-                    active, release, issuer, left, right,
+                    active, release, issuer, current, good,
                     UpdatePins.FeedRoot, UpdatePins.Clock, UpdatePins.ConsentGate());
                 // Swaps in the new activation and disposes any earlier one, so only one holds the
                 // journal handles.

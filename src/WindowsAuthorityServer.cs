@@ -69,8 +69,8 @@ namespace Selnevan.Bridge
                     byte[] request = Read(server, guard);
                     if (request == null) return;
                     // The client is re-proved before every answer: same live process, same pinned image.
-                    uint now;
-                    if (!GetNamedPipeClientProcessId(server.SafePipeHandle, out now) || now != pid || !process.Running()) throw new IOException("AUTHORITY_CLIENT_CHANGED");
+                    uint currentPid;
+                    if (!GetNamedPipeClientProcessId(server.SafePipeHandle, out currentPid) || currentPid != pid || !process.Running()) throw new IOException("AUTHORITY_CLIENT_CHANGED");
                     pin.Validate();
                     byte[] reply = broker.Handle(request);
                     server.Write(reply, 0, reply.Length);

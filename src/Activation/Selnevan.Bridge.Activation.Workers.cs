@@ -131,7 +131,7 @@ internal sealed class LocalReceiptPurpose { internal readonly string IssuerId; p
 internal LocalReceiptPurpose(Selnevan.Bridge.Updates.LocalReceipt receipt) { transcript = receipt.Transcript(); IssuerId = receipt.Origin; }
 internal byte[] Transcript => (byte[])transcript.Clone(); }
 internal static class LocalReceiptPublisher { static void Current(LocalAnchorJournal journal, Selnevan.Bridge.Updates.EvidenceAnchor admitted, Selnevan.Bridge.Updates.IOperationGuard guard) {
-Selnevan.Bridge.Updates.UpdateStorage.Admit(guard); var now = journal.Read(); if (now == null || !now.Same(admitted)) throw new System.IO.IOException("ISSUER_HEAD_CHANGED"); Selnevan.Bridge.Updates.UpdateStorage.Admit(guard); }
+Selnevan.Bridge.Updates.UpdateStorage.Admit(guard); var head = journal.Read(); if (head == null || !head.Same(admitted)) throw new System.IO.IOException("ISSUER_HEAD_CHANGED"); Selnevan.Bridge.Updates.UpdateStorage.Admit(guard); }
 static Selnevan.Bridge.Updates.AppEvidence App(Selnevan.Bridge.Updates.IReadOnlyAppEvidence file, Image image, Selnevan.Bridge.Updates.IOperationGuard guard) {
 if (file == null || image == null) throw new System.IO.IOException("ISSUER_APP_REQUIRED"); Selnevan.Bridge.Updates.UpdateStorage.Admit(guard); file.Validate(); var identity = file.Identity; var size = file.Length;
 if (!Selnevan.Bridge.Updates.EvidenceAnchor.Token(identity) || size < 1 || size > 8388608L) throw new System.IO.IOException("ISSUER_APP_BOUNDS"); var buffer = new byte[65536]; long at = 0; string digest;
