@@ -75,7 +75,7 @@ internal static class SetupLog {
       var handle=RegisterEventSourceW(null,Source); if (handle==IntPtr.Zero) return;
       // Exit 0 writes an information entry (type 4) with id 200; any other exit writes an error
       // entry (type 1) with id 201.
-      try { ReportEventW(handle,exit==0?(ushort)4:(ushort)1,0,(uint)(exit==0? 200u:201u),IntPtr.Zero,1,0,new[]{record},IntPtr.Zero); }
+      try { ReportEventW(handle,exit==0?(ushort)4:(ushort)1,0,exit==0? 200u:201u,IntPtr.Zero,1,0,new[]{record},IntPtr.Zero); }
       finally { DeregisterEventSource(handle); } } catch {} }
 }
 }

@@ -205,7 +205,7 @@ internal sealed class InstallationBootstrapLease : IDisposable {
 		ITrust trust;
 		// Release trust is preferred when configured; otherwise the trust recorded in the root is
 		// chosen, and the lease is disposed if selection throws.
-		try { trust = ReleaseTrust.PublisherConfigured ? (ITrust)new ReleaseTrust() :
+		try { trust = ReleaseTrust.PublisherConfigured ? new ReleaseTrust() :
 			InstalledTrust.Select(InstalledTrust.Recorded(owned), authority, arch); }
 		catch { owned.Dispose(); throw; }
 		return new InstallationBootstrapLease(owned, trust);

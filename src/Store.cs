@@ -66,8 +66,7 @@ namespace Selnevan.Bridge {
    // setting layout and rejected rather than read.
    if(size||error!=122||value!=4){throw new IOException("SERVICE_POLICY_PROBE");}
    byte[] bytes=new byte[4];os.ValidateOwned();
-   bool read=os.QueryDword(level,bytes,4,out value,out error);
-   if(!read){throw new IOException("SERVICE_POLICY_READBACK");}
+   if(!os.QueryDword(level,bytes,4,out value,out error)){throw new IOException("SERVICE_POLICY_READBACK");}
    os.ValidateOwned();
    return BitConverter.ToInt32(bytes,0);
   }

@@ -423,7 +423,7 @@ namespace Selnevan.Bridge {
                          parent = System.IO.Path.GetDirectoryName(parent))
                         parents.Insert(0, parent);
                     foreach (string parent in parents) held.Add(OpenDirectory(parent));
-                    SafeFileHandle file = CreateFile(full, unchecked((uint)0x80000000), 1,
+                    SafeFileHandle file = CreateFile(full, 0x80000000, 1,
                         IntPtr.Zero, 3, 0x00200000, IntPtr.Zero);
                     if (file.IsInvalid) { file.Dispose(); throw new Win32Exception(Marshal.GetLastWin32Error()); }
                     held.Add(file);
