@@ -139,7 +139,7 @@ internal sealed class DualInstaller {
 			owned.State("DUAL_FORGETTING");
 			// The helper is stopped first so the one-shot run does not race the running service,
 			// and the journal records DUAL_FORGETTING before it runs.
-			return once.RunOnce("SelnevanBridge.ForgetLocalPairing.v1") == 536892160;
+			return once.RunOnce("SelnevanBridge.ForgetLocalPairing.v1") == HelperForget.Forgotten;
 		} catch(Exception) {
 			return false;
 		}
@@ -416,9 +416,9 @@ internal sealed class DualInstaller {
 				if(forget) {
 					IServiceOneShot once = createdHelper as IServiceOneShot;
 					if(once == null)
-						throw new HelperForgetFailedException(536892161);
+						throw new HelperForgetFailedException(HelperForget.Failed);
 					int exitCode = once.RunOnce("SelnevanBridge.ForgetLocalPairing.v1");
-					if(exitCode != 536892160)
+					if(exitCode != HelperForget.Forgotten)
 						throw new HelperForgetFailedException(exitCode);
 					owned.Validate();
 				}

@@ -119,10 +119,10 @@ namespace Selnevan.Bridge {
         /// Every other code is an Error under ForgetFailed.
         /// </summary>
         internal static void Forget(int code, string reason) {
-            Write(code == 536892160
+            Write(code == HelperForget.Forgotten
                     ? (ushort)EventLogEntryType.Information
                     : (ushort)EventLogEntryType.Error,
-                code == 536892160 ? ForgetDone : ForgetFailed,
+                code == HelperForget.Forgotten ? ForgetDone : ForgetFailed,
                 Record("forget", "Forget", reason, "forget", 0, 0,
                     "exit=0x" + code.ToString("x8")));
         }

@@ -170,13 +170,13 @@ namespace Selnevan.Bridge {
             string detail;
             try {
                 if (!StageIdentity.Helper(WindowsStagePipe.CurrentPeer())) {
-                    code = unchecked((int)0x20005302);
+                    code = HelperForget.IdentityRefused;
                     detail = "FORGET_IDENTITY_REFUSED";
                 } else {
                     code = LocalPairingForget.Run(new WindowsLocalPairingForgetOs(), out detail);
                 }
             } catch (Exception error) {
-                code = unchecked((int)0x20005301);
+                code = HelperForget.Failed;
                 detail = "FORGET_FAILED:" + error.GetType().Name;
             }
             ExitCode = code;
@@ -201,10 +201,10 @@ namespace Selnevan.Bridge {
                 throw new InvalidOperationException("HELPER_DRAIN_UNCONFIRMED");
             }
             if (!drained) {
-                ExitCode = unchecked((int)0x20005310);
+                ExitCode = HelperForget.DrainUnconfirmed;
                 HelperDiagnostic.Stopped("HELPER_DRAIN_UNCONFIRMED");
             } else if (runtime.Faulted) {
-                ExitCode = unchecked((int)0x20005311);
+                ExitCode = HelperForget.RuntimeFaulted;
                 HelperDiagnostic.Stopped("HELPER_RUNTIME_FAULTED");
             }
             // Release the live activation so its journal/operation-file

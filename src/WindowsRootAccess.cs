@@ -323,8 +323,8 @@ namespace Selnevan.Bridge {
                 handle.Dispose();
                 // Only sharing violations (error 32) are retried, up to 40 times 100 ms, about
                 // four seconds. Any other open error is reported as an identity change.
-                if (error != 32 || attempt >= WindowsRootAccess.RewriteSharingAttempts)
-                    throw new InvalidOperationException(error == 32 ? "FILE_SHARING_VIOLATION" : "FILE_IDENTITY_CHANGED");
+                if (error != LockedDelete.SharingViolation || attempt >= WindowsRootAccess.RewriteSharingAttempts)
+                    throw new InvalidOperationException(error == LockedDelete.SharingViolation ? "FILE_SHARING_VIOLATION" : "FILE_IDENTITY_CHANGED");
                 Thread.Sleep(WindowsRootAccess.RewriteSharingDelayMs);
             }
         }
@@ -385,7 +385,7 @@ namespace Selnevan.Bridge {
             step = "pending";
             // 303 reports that the name is still visible because another handle still holds the
             // pending-delete file.
-            return File.Exists(Name(name)) ? 303 : 0;
+            return File.Exists(Name(name)) ? LockedDelete.DeletePending : 0;
         }
         // DPAPI binding outside the root defeats files replaced together with
         // their copied integrity artifact, not an attacker able to read

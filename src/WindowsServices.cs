@@ -58,10 +58,9 @@ namespace Selnevan.Bridge {
   /// <summary>
   /// Builds the per-service SID from the service name: the upper-cased name is hashed with SHA-1
   /// over its UTF-16 bytes, and the 20-byte digest is read as five little-endian uint
-  /// sub-authorities under S-1-5-80. The loop bound reuses ProcessExitSeconds (20) as the digest
-  /// length. Changing that constant would change the SID or read past the digest.
+  /// sub-authorities under S-1-5-80.
   /// </summary>
-  internal static string ServiceSid(bool helper) { using(var hash=SHA1.Create()){ byte[] raw=hash.ComputeHash(Encoding.Unicode.GetBytes((helper?"SelnevanBridgeStage":"SelnevanBridge").ToUpperInvariant())); string sid="S-1-5-80"; for(int i=0;i<ProcessExitSeconds;i+=4) sid+="-"+BitConverter.ToUInt32(raw,i).ToString(CultureInfo.InvariantCulture); return sid; } }
+  internal static string ServiceSid(bool helper) { using(var hash=SHA1.Create()){ byte[] raw=hash.ComputeHash(Encoding.Unicode.GetBytes((helper?"SelnevanBridgeStage":"SelnevanBridge").ToUpperInvariant())); string sid="S-1-5-80"; for(int i=0;i<raw.Length;i+=4) sid+="-"+BitConverter.ToUInt32(raw,i).ToString(CultureInfo.InvariantCulture); return sid; } }
   /// <summary>
   /// The names form a double-null-terminated multi-string, the layout that required-privileges
   /// configuration expects. The helper additionally keeps SeImpersonatePrivilege, and every other
@@ -75,7 +74,7 @@ namespace Selnevan.Bridge {
   /// "service does not exist", or any exception) reports true. A caller then treats the product as
   /// possibly installed instead of assuming a clean machine.
   /// </summary>
-  internal static bool AnyServiceInstalled() { try{ if(!WindowsAcl.IsWindows) return true; IntPtr scm=OpenSCManager(null,null,0x0001); if(scm==IntPtr.Zero) return true; try{ foreach(string name in new[]{"SelnevanBridge","SelnevanBridgeStage"}){ IntPtr h=OpenService(scm,name,0x0004); if(h!=IntPtr.Zero){ CloseServiceHandle(h); return true;} if(Marshal.GetLastWin32Error()!=1060) return true; } return false; }finally{CloseServiceHandle(scm);} }catch(Exception){ return true; } }
+  internal static bool AnyServiceInstalled() { try{ if(!WindowsAcl.IsWindows) return true; IntPtr scm=OpenSCManager(null,null,OpenSC); if(scm==IntPtr.Zero) return true; try{ foreach(string name in new[]{"SelnevanBridge","SelnevanBridgeStage"}){ IntPtr h=OpenService(scm,name,0x0004); if(h!=IntPtr.Zero){ CloseServiceHandle(h); return true;} if(Marshal.GetLastWin32Error()!=1060) return true; } return false; }finally{CloseServiceHandle(scm);} }catch(Exception){ return true; } }
   private IntPtr Open(IntPtr scm,uint access) { IntPtr h=OpenService(scm,Name,access); if(h==IntPtr.Zero && Marshal.GetLastWin32Error()!=1060) throw new Win32Exception(Marshal.GetLastWin32Error()); return h; }
   private string ServiceSddl { get { return ServiceRoleProof.Sddl(helper); } }
   private byte[] ServiceDescriptor() {
@@ -121,7 +120,7 @@ namespace Selnevan.Bridge {
     // The image path and the service's current pid are rechecked after the process is opened. The
     // pid could otherwise have been recycled by an unrelated process between the status query and
     // the open. The wait is best effort, capped at TerminateSeconds worth of milliseconds.
-    StringBuilder text=new StringBuilder(1024); uint size=1024; Check(QueryFullProcessImageName(process,0,text,ref size)); if(!string.Equals(text.ToString(),executable,StringComparison.OrdinalIgnoreCase)||ServicePid(s)!=pid)throw new InvalidOperationException("SERVICE_PROCESS_FOREIGN"); Check(TerminateProcess(process,0x20005310u)); WaitForSingleObject(process,10000);
+    StringBuilder text=new StringBuilder(1024); uint size=1024; Check(QueryFullProcessImageName(process,0,text,ref size)); if(!string.Equals(text.ToString(),executable,StringComparison.OrdinalIgnoreCase)||ServicePid(s)!=pid)throw new InvalidOperationException("SERVICE_PROCESS_FOREIGN"); Check(TerminateProcess(process,0x20005310u)); WaitForSingleObject(process,TerminateSeconds*1000);
    }finally{CloseHandle(process); try{Process.LeaveDebugMode();}catch(Exception){}}
   }
   /// <summary>
@@ -131,7 +130,7 @@ namespace Selnevan.Bridge {
   /// plain open fails.
   /// </summary>
   private IntPtr OwnProcess(IntPtr s) { uint pid;try{pid=ServicePid(s);}catch(Win32Exception){return IntPtr.Zero;} if(pid==0||pid==4)return IntPtr.Zero; IntPtr process=OpenProcess(ProcessQueryAccess|Synchronize,false,pid); if(process==IntPtr.Zero){ try{Process.EnterDebugMode(); process=OpenProcess(ProcessQueryAccess|Synchronize,false,pid);}catch(Exception){}finally{try{Process.LeaveDebugMode();}catch(Exception){}} } if(process==IntPtr.Zero)return IntPtr.Zero; bool owned=false; try{StringBuilder text=new StringBuilder(1024); uint size=1024; owned=QueryFullProcessImageName(process,0,text,ref size)&&string.Equals(text.ToString(),executable,StringComparison.OrdinalIgnoreCase)&&ServicePid(s)==pid; return owned?process:IntPtr.Zero;}catch(Win32Exception){owned=false;return IntPtr.Zero;}finally{if(!owned)CloseHandle(process);} }
-  private static bool AwaitExit(IntPtr process) { return process==IntPtr.Zero || WaitForSingleObject(process,20000)==0; }
+  private static bool AwaitExit(IntPtr process) { return process==IntPtr.Zero || WaitForSingleObject(process,ProcessExitSeconds*1000)==0; }
   private static void Release(IntPtr process) { if(process!=IntPtr.Zero) CloseHandle(process); }
   /// <summary>
   /// A lease created by Create is "fresh": it has no provenance tag yet and may be configured. A
@@ -155,7 +154,7 @@ namespace Selnevan.Bridge {
    /// Validate and a fresh-start and failure readback follow. roleReady is set only after all of
    /// these pass, and Start and RunOnce refuse to run without it.
    /// </summary>
-   public void Configure() { Live(); policy.Configure(this); IntPtr names=Marshal.StringToHGlobalUni(Privileges(owner.helper)); try{ RequiredPrivileges privileges=new RequiredPrivileges(); privileges.Names=names; Check(SetPrivileges(handle,ConfigPrivileges,ref privileges)); } finally { Marshal.FreeHGlobal(names); } FailureActions actions=new FailureActions(); IntPtr data=IntPtr.Zero;try{uint[] types=ServiceRoleProof.RestartTypes(owner.helper),delays=ServiceRoleProof.RestartDelays(owner.helper); data=Marshal.AllocHGlobal(8*types.Length); for(int i=0;i<types.Length;i++){Marshal.WriteInt32(data,i*8,(int)types[i]);Marshal.WriteInt32(data,i*8+4,(int)delays[i]);} actions.Reset=86400;actions.Count=(uint)types.Length;actions.Actions=data; Check(SetFailureActions(handle,ConfigFailureActions,ref actions)); }finally{if(data!=IntPtr.Zero)Marshal.FreeHGlobal(data);} owner.Validate(handle,token,true); OwnedServiceConfig config=new OwnedServiceConfig();ReadConfig(handle,config);ServiceRoleProof.Require(ServiceRoleProof.FreshStart(config,owner.helper));OwnedServiceConfig policyRead=new OwnedServiceConfig();ReadPolicy(handle,policyRead);ServiceRoleProof.Require(ServiceRoleProof.Failure(policyRead,owner.helper,false)); roleReady=true; }
+   public void Configure() { Live(); policy.Configure(this); IntPtr names=Marshal.StringToHGlobalUni(Privileges(owner.helper)); try{ RequiredPrivileges privileges=new RequiredPrivileges(); privileges.Names=names; Check(SetPrivileges(handle,ConfigPrivileges,ref privileges)); } finally { Marshal.FreeHGlobal(names); } FailureActions actions=new FailureActions(); IntPtr data=IntPtr.Zero;try{uint[] types=ServiceRoleProof.RestartTypes(owner.helper),delays=ServiceRoleProof.RestartDelays(owner.helper); data=Marshal.AllocHGlobal(8*types.Length); for(int i=0;i<types.Length;i++){Marshal.WriteInt32(data,i*8,(int)types[i]);Marshal.WriteInt32(data,i*8+4,(int)delays[i]);} actions.Reset=ServiceRoleProof.HelperResetSeconds;actions.Count=(uint)types.Length;actions.Actions=data; Check(SetFailureActions(handle,ConfigFailureActions,ref actions)); }finally{if(data!=IntPtr.Zero)Marshal.FreeHGlobal(data);} owner.Validate(handle,token,true); OwnedServiceConfig config=new OwnedServiceConfig();ReadConfig(handle,config);ServiceRoleProof.Require(ServiceRoleProof.FreshStart(config,owner.helper));OwnedServiceConfig policyRead=new OwnedServiceConfig();ReadPolicy(handle,policyRead);ServiceRoleProof.Require(ServiceRoleProof.Failure(policyRead,owner.helper,false)); roleReady=true; }
    public void Start() { Live(); if(!roleReady)throw new InvalidOperationException("SERVICE_ROLE_POLICY_UNPROVEN"); policy.RequireReady(this); owner.Validate(handle,token,true); Check(StartService(handle,0,IntPtr.Zero)); Wait(handle,Status.Running); }
    public bool Running() { Live(); ServiceRoleProof.RequireRole(fresh,roleReady); if(fresh)policy.RequireReady(this); owner.Validate(handle,token,true); Status status; Check(QueryServiceStatus(handle,out status)); return status.state==Status.Running; }
    /// <summary>
@@ -197,7 +196,7 @@ namespace Selnevan.Bridge {
     // identity to match the worker role.
     Status status; Check(QueryServiceStatus(handle,out status)); return new ServiceFacts{Slot=observed,Type=status.type,State=status.state,Account="NT AUTHORITY\\LocalService",Ownership=token,Sid=ServiceSid(false),Policy=true};
    }
-   private void Expect(Slot expected,uint allowedState){ ServiceFacts facts=Inspect(); if(facts.Slot!=expected||facts.State!=allowedState||facts.Type!=0x10)throw new IOException("SCM_EXPECTATION_CONFLICT"); }
+   private void Expect(Slot expected,uint allowedState){ ServiceFacts facts=Inspect(); if(facts.Slot!=expected||facts.State!=allowedState||facts.Type!=Own)throw new IOException("SCM_EXPECTATION_CONFLICT"); }
    /// <summary>
    /// Any failure sets poison, which makes every later Inspect, and so every operation, fail until
    /// a new instance is made. A half-finished step cannot be followed by another.

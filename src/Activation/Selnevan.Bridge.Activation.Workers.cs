@@ -160,7 +160,7 @@ internal RestrictedWorker(IScm s,string token){if(s==null||token==null||token.Le
 /// Type 16 is an own-process service. Any service whose account, ownership tag, SID or policy
 /// differs is treated as foreign. Only states 1 to 7 are accepted.
 /// </summary>
-private ServiceFacts Inspect(){if(closed||poison)throw new System.IO.IOException("SCM_HOLD");var f=scm.Inspect();if(f==null||!Enum.IsDefined(typeof(Slot),f.Slot)||f.Type!=16||f.Account!="NT AUTHORITY\\LocalService"||f.Ownership!=ownership||f.Sid!=Selnevan.Bridge.Updates.StageIdentity.WorkerSid||!f.Policy||f.State<1||f.State>7)throw new System.IO.IOException("FOREIGN_SERVICE");return f;}
+private ServiceFacts Inspect(){if(closed||poison)throw new System.IO.IOException("SCM_HOLD");var f=scm.Inspect();if(f==null||!Enum.IsDefined(typeof(Slot),f.Slot)||f.Type!=ServiceRoleProof.OwnProcess||f.Account!="NT AUTHORITY\\LocalService"||f.Ownership!=ownership||f.Sid!=Selnevan.Bridge.Updates.StageIdentity.WorkerSid||!f.Policy||f.State<1||f.State>7)throw new System.IO.IOException("FOREIGN_SERVICE");return f;}
 private static void Admit(Selnevan.Bridge.Updates.IOperationGuard g){Selnevan.Bridge.Updates.UpdateStorage.Admit(g);}
 private ServiceFacts Expected(Slot slot,Selnevan.Bridge.Updates.IOperationGuard g){var f=Inspect();if(f.Slot!=slot)throw new System.IO.IOException("POINTER_MISMATCH");Admit(g);return f;}
 public Slot Pointer(){try{return Inspect().Slot;}catch{poison=true;throw;}}
