@@ -4,7 +4,7 @@ using System.Threading;
 
 namespace Selnevan.Bridge {
     /// <summary>
-    /// Exit codes of the forget residues, the values 003 HelperForget gives the one-shot.
+    /// Exit codes of the forget residues, the values HelperForget gives the one-shot.
     /// </summary>
     internal enum Code {
         ForgetResidue = HelperForget.Failed,
