@@ -87,11 +87,11 @@ namespace Selnevan.Bridge {
                 long tTrust = sw.ElapsedMilliseconds;
                 // Current and good are both taken from the installed worker image, as separate
                 // reads.
-                Image left = UpdatePins.InstalledWorkerImage();
-                Image right = UpdatePins.InstalledWorkerImage();
+                Image current = UpdatePins.InstalledWorkerImage();
+                Image good = UpdatePins.InstalledWorkerImage();
                 long tImages = sw.ElapsedMilliseconds;
                 UpdateActivationRuntime created = UpdateActivationComposition.Activation(
-                    active, release, issuer, left, right,
+                    active, release, issuer, current, good,
                     UpdatePins.FeedRoot, UpdatePins.Clock, UpdatePins.ConsentGate());
                 // Swaps in the new activation and disposes any earlier one, so only one holds the
                 // journal handles.
@@ -170,13 +170,13 @@ namespace Selnevan.Bridge {
             string detail;
             try {
                 if (!StageIdentity.Helper(WindowsStagePipe.CurrentPeer())) {
-                    code = unchecked((int)0x20005302);
+                    code = HelperForget.IdentityRefused;
                     detail = "FORGET_IDENTITY_REFUSED";
                 } else {
                     code = LocalPairingForget.Run(new WindowsLocalPairingForgetOs(), out detail);
                 }
             } catch (Exception error) {
-                code = unchecked((int)0x20005301);
+                code = HelperForget.Failed;
                 detail = "FORGET_FAILED:" + error.GetType().Name;
             }
             ExitCode = code;
@@ -201,10 +201,10 @@ namespace Selnevan.Bridge {
                 throw new InvalidOperationException("HELPER_DRAIN_UNCONFIRMED");
             }
             if (!drained) {
-                ExitCode = unchecked((int)0x20005310);
+                ExitCode = HelperForget.DrainUnconfirmed;
                 HelperDiagnostic.Stopped("HELPER_DRAIN_UNCONFIRMED");
             } else if (runtime.Faulted) {
-                ExitCode = unchecked((int)0x20005311);
+                ExitCode = HelperForget.RuntimeFaulted;
                 HelperDiagnostic.Stopped("HELPER_RUNTIME_FAULTED");
             }
             // Release the live activation so its journal/operation-file

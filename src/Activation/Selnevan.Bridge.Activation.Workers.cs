@@ -131,7 +131,7 @@ internal sealed class LocalReceiptPurpose { internal readonly string IssuerId; p
 internal LocalReceiptPurpose(Selnevan.Bridge.Updates.LocalReceipt receipt) { transcript = receipt.Transcript(); IssuerId = receipt.Origin; }
 internal byte[] Transcript => (byte[])transcript.Clone(); }
 internal static class LocalReceiptPublisher { static void Current(LocalAnchorJournal journal, Selnevan.Bridge.Updates.EvidenceAnchor admitted, Selnevan.Bridge.Updates.IOperationGuard guard) {
-Selnevan.Bridge.Updates.UpdateStorage.Admit(guard); var now = journal.Read(); if (now == null || !now.Same(admitted)) throw new System.IO.IOException("ISSUER_HEAD_CHANGED"); Selnevan.Bridge.Updates.UpdateStorage.Admit(guard); }
+Selnevan.Bridge.Updates.UpdateStorage.Admit(guard); var head = journal.Read(); if (head == null || !head.Same(admitted)) throw new System.IO.IOException("ISSUER_HEAD_CHANGED"); Selnevan.Bridge.Updates.UpdateStorage.Admit(guard); }
 static Selnevan.Bridge.Updates.AppEvidence App(Selnevan.Bridge.Updates.IReadOnlyAppEvidence file, Image image, Selnevan.Bridge.Updates.IOperationGuard guard) {
 if (file == null || image == null) throw new System.IO.IOException("ISSUER_APP_REQUIRED"); Selnevan.Bridge.Updates.UpdateStorage.Admit(guard); file.Validate(); var identity = file.Identity; var size = file.Length;
 if (!Selnevan.Bridge.Updates.EvidenceAnchor.Token(identity) || size < 1 || size > 8388608L) throw new System.IO.IOException("ISSUER_APP_BOUNDS"); var buffer = new byte[65536]; long at = 0; string digest;
@@ -160,7 +160,7 @@ internal RestrictedWorker(IScm s,string token){if(s==null||token==null||token.Le
 /// Type 16 is an own-process service. Any service whose account, ownership tag, SID or policy
 /// differs is treated as foreign. Only states 1 to 7 are accepted.
 /// </summary>
-private ServiceFacts Inspect(){if(closed||poison)throw new System.IO.IOException("SCM_HOLD");var f=scm.Inspect();if(f==null||!Enum.IsDefined(typeof(Slot),f.Slot)||f.Type!=16||f.Account!="NT AUTHORITY\\LocalService"||f.Ownership!=ownership||f.Sid!=Selnevan.Bridge.Updates.StageIdentity.WorkerSid||!f.Policy||f.State<1||f.State>7)throw new System.IO.IOException("FOREIGN_SERVICE");return f;}
+private ServiceFacts Inspect(){if(closed||poison)throw new System.IO.IOException("SCM_HOLD");var f=scm.Inspect();if(f==null||!Enum.IsDefined(typeof(Slot),f.Slot)||f.Type!=ServiceRoleProof.OwnProcess||f.Account!="NT AUTHORITY\\LocalService"||f.Ownership!=ownership||f.Sid!=Selnevan.Bridge.Updates.StageIdentity.WorkerSid||!f.Policy||f.State<1||f.State>7)throw new System.IO.IOException("FOREIGN_SERVICE");return f;}
 private static void Admit(Selnevan.Bridge.Updates.IOperationGuard g){Selnevan.Bridge.Updates.UpdateStorage.Admit(g);}
 private ServiceFacts Expected(Slot slot,Selnevan.Bridge.Updates.IOperationGuard g){var f=Inspect();if(f.Slot!=slot)throw new System.IO.IOException("POINTER_MISMATCH");Admit(g);return f;}
 public Slot Pointer(){try{return Inspect().Slot;}catch{poison=true;throw;}}
