@@ -340,11 +340,11 @@ namespace Selnevan.Bridge {
                     throw;
                 } catch (Exception cause) {
                     string report = PairingClientDiagnostic.Report(cause);
-                    InstallerPairingView now2;
-                    lock (gate) { now2 = view; }
+                    InstallerPairingView observed;
+                    lock (gate) { observed = view; }
                     // Failures that leave neither Completed nor Bound fall through to Run as Hold.
                     // Otherwise the completed view is kept and another retry is scheduled.
-                    if (now2.Phase != InstallerPairingPhase.Completed && now2.Phase != InstallerPairingPhase.Bound) throw;
+                    if (observed.Phase != InstallerPairingPhase.Completed && observed.Phase != InstallerPairingPhase.Bound) throw;
                     lock (gate) { view = current; diagnostic = report; finishFailedAt = now; finishFailedTick = TickNow(); }
                 }
             }, true);

@@ -324,9 +324,9 @@ namespace Selnevan.Bridge
             var fault = e as PairingSiteFault;
             var site = fault != null ? fault.Site : "HELLO_OPEN";
             // The site's own failure, not its wrapper, supplies the token and status.
-            var read = fault != null ? fault.InnerException : null;
-            var token = DiagnosticCode.Token(read != null ? read : e);
-            var status = "H" + HelperDiagnostic.Status(read != null ? read : e).ToString("X8");
+            var siteError = fault != null ? fault.InnerException : null;
+            var token = DiagnosticCode.Token(siteError != null ? siteError : e);
+            var status = "H" + HelperDiagnostic.Status(siteError != null ? siteError : e).ToString("X8");
             // The longest reason that passes ValidReason wins: site, token and status first, then
             // site and status, then the site alone, and finally the plain sentinel.
             var candidates = new[] { "PAIRING_HELPER_UNCERTAIN:" + site + ":" + token + ":" + status,

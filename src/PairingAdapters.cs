@@ -410,8 +410,8 @@ namespace Selnevan.Bridge
             // An existing binding refuses a reset; null means no challenge is open and the reset
             // may go ahead.
             Full(); if (coordinator.BindingJson != null) return "BOUND"; if (coordinator.PairingChallenge == null) return null;
-            bool cancelled = coordinator.ChallengeClosed(now, cancel, Guarded); Full();
-            if (!cancelled) { string diagnostic = coordinator.LastDeferral; return diagnostic != null && DiagnosticCode.Is(diagnostic) ? diagnostic : "CHALLENGE_UNCONFIRMED"; }
+            bool challengeClosed = coordinator.ChallengeClosed(now, cancel, Guarded); Full();
+            if (!challengeClosed) { string diagnostic = coordinator.LastDeferral; return diagnostic != null && DiagnosticCode.Is(diagnostic) ? diagnostic : "CHALLENGE_UNCONFIRMED"; }
             return coordinator.BindingJson != null ? "BOUND" : null;
         }
         public void Cancel(long now, System.Threading.CancellationToken cancel)

@@ -597,12 +597,12 @@ namespace Selnevan.Bridge
                         // afterwards, so this reason marks the request outcome as unknown rather
                         // than unsent.
                         if (!Current()) throw new PairingClientFailure("exchange-write", "PAIRING_WRITE_UNKNOWN", 0);
-                        byte[] outbound = new byte[4096];
+                        byte[] reply = new byte[4096];
                         int total = 0;
-                        while (total < outbound.Length)
+                        while (total < reply.Length)
                         {
                             int read;
-                            try { read = pipe.ReadAsync(outbound, total, outbound.Length - total, CancellationToken.None).GetAwaiter().GetResult(); }
+                            try { read = pipe.ReadAsync(reply, total, reply.Length - total, CancellationToken.None).GetAwaiter().GetResult(); }
                             catch (Exception e) { throw Fail("exchange-read", deadline.Expired ? "CLIENT_EXCHANGE_TIMEOUT" :
                                     (total == 0 ? "SERVER_CLOSED_NO_REPLY" : "CLIENT_PIPE_READ"), e); }
                             if (read < 1) throw new PairingClientFailure("exchange-read",
@@ -611,14 +611,14 @@ namespace Selnevan.Bridge
                             // A reply is complete only once 4096 bytes arrive in one message; a
                             // message that ends early is a framing error, not a short read to
                             // retry.
-                            if (!Current() || (pipe.IsMessageComplete && total != outbound.Length))
+                            if (!Current() || (pipe.IsMessageComplete && total != reply.Length))
                                 throw new PairingClientFailure("exchange-read", "PAIRING_REPLY_FRAME", 0);
                         }
                         // After the full 4096 bytes the message must also be finished; leftover
                         // bytes in the same message mean the server sent more than one frame.
                         if (!pipe.IsMessageComplete || !Current())
                             throw new PairingClientFailure("exchange-read", "PAIRING_REPLY_EXTRA", 0);
-                        return outbound;
+                        return reply;
                     }
                 }
                 catch

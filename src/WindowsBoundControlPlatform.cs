@@ -39,23 +39,23 @@ namespace Selnevan.Bridge
                 detail = "NOT_WINDOWS";
                 return BindingPresence.Unknown;
             }
-            string appData;
+            string programFiles;
             try
             {
-                appData = Environment.GetFolderPath(
+                programFiles = Environment.GetFolderPath(
                     Environment.Is64BitOperatingSystem
                         ? Environment.SpecialFolder.ProgramFilesX86
                         : Environment.SpecialFolder.ProgramFiles);
             }
             catch (Exception) { detail = "FOLDER"; return BindingPresence.Unknown; }
-            if (string.IsNullOrEmpty(appData) || !WindowsEnrollmentStore.LocalPath(appData))
+            if (string.IsNullOrEmpty(programFiles) || !WindowsEnrollmentStore.LocalPath(programFiles))
             {
                 detail = "FOLDER"; return BindingPresence.Unknown;
             }
             // First checks a name that should never exist. Unless that lookup reports not found,
             // the probe result for the target is not trusted.
-            int control = Probe(Path.Combine(appData, "SelnevanBridgeInitialBinding.absent-probe"));
-            int target = Probe(Path.Combine(appData, "SelnevanBridgeInitialBinding"));
+            int control = Probe(Path.Combine(programFiles, "SelnevanBridgeInitialBinding.absent-probe"));
+            int target = Probe(Path.Combine(programFiles, "SelnevanBridgeInitialBinding"));
             return Classify(control, target, out detail);
         }
 
@@ -139,16 +139,16 @@ namespace Selnevan.Bridge
             {
                 throw new IOException("BOUND_CONTEXT_FRAME");
             }
-            byte[] protect = new byte[n];
-            Buffer.BlockCopy(sealedBytes, 4, protect, 0, n);
-            byte[] identity = store.Unprotect(protect);
-            if (identity == null) { throw new IOException("BOUND_CONTEXT_PROTECTION"); }
-            using (MemoryStream memory = new MemoryStream(identity, false))
+            byte[] protectedBytes = new byte[n];
+            Buffer.BlockCopy(sealedBytes, 4, protectedBytes, 0, n);
+            byte[] plain = store.Unprotect(protectedBytes);
+            if (plain == null) { throw new IOException("BOUND_CONTEXT_PROTECTION"); }
+            using (MemoryStream memory = new MemoryStream(plain, false))
             using (BinaryReader r = new BinaryReader(memory, Encoding.UTF8))
             {
                 string magic = Text(r, 64);
-                bool current = magic == "Selnevan.Enrollment.2";
-                if (!current && magic != "Selnevan.Enrollment.1")
+                bool hasConfiguration = magic == "Selnevan.Enrollment.2";
+                if (!hasConfiguration && magic != "Selnevan.Enrollment.1")
                 {
                     throw new IOException("BOUND_CONTEXT_VERSION");
                 }
@@ -158,18 +158,19 @@ namespace Selnevan.Bridge
                 {
                     throw new IOException("BOUND_CONTEXT_STORE");
                 }
-                string deviceId = Text(r, 36);
+                string operationId = Text(r, 36);
                 string origin = Text(r, 2048);
-                // Only version 2 records hold an invite id. For version 1 the value stays null.
-                string inviteId = current ? Text(r, 64) : null;
+                // Only version 2 records hold a configuration fingerprint. For version 1 the value
+                // stays null.
+                string configurationFingerprint = hasConfiguration ? Text(r, 64) : null;
                 Text(r, 64);
                 Text(r, 64);
                 Text(r, 1024);
-                byte[] first = r.ReadBytes(32);
-                if (first.Length != 32) { throw new IOException("BOUND_CONTEXT_TRUNCATED"); }
+                byte[] previousHash = r.ReadBytes(32);
+                if (previousHash.Length != 32) { throw new IOException("BOUND_CONTEXT_TRUNCATED"); }
                 // The 32-byte field, the following Int64 and the Int32 have to be all zeros, 0 and
                 // 1. Any other value is rejected.
-                foreach (byte j in first)
+                foreach (byte j in previousHash)
                 {
                     if (j != 0) { throw new IOException("BOUND_CONTEXT_FIRST"); }
                 }
@@ -181,12 +182,12 @@ namespace Selnevan.Bridge
                 r.ReadInt64();
                 r.ReadInt32();
                 r.ReadInt32();
-                string pairingToken = Text(r, 16384);
+                string enrollment = Text(r, 16384);
                 // The origin is validated through Policy before the context is returned, and a
                 // format error is reported as an IOException.
                 try { new Policy(origin); }
                 catch (FormatException) { throw new IOException("BOUND_CONTEXT_ORIGIN"); }
-                return new EnrollmentContext(deviceId, origin, pairingToken, null, inviteId);
+                return new EnrollmentContext(operationId, origin, enrollment, null, configurationFingerprint);
             }
         }
     }

@@ -347,8 +347,8 @@ namespace Selnevan.Bridge.ControlLifecycle
                 // non-terminal.
                 if (observation == null || monotonic == null || sourceObservation != null || operationGuard != null ||
                     Terminal || current.Binding == null) throw new InvalidOperationException("SOURCE_OBSERVATION_ATTACHMENT");
-                var status = (E3Response200)TypedCodec.Parse("E3_response_200", Encoding.UTF8.GetBytes(current.Binding));
-                if (status.DeviceId != observation.Current.Device || status.BindingGeneration != observation.Current.Generation ||
+                var binding = (E3Response200)TypedCodec.Parse("E3_response_200", Encoding.UTF8.GetBytes(current.Binding));
+                if (binding.DeviceId != observation.Current.Device || binding.BindingGeneration != observation.Current.Generation ||
                     current.Consent != observation.Current.Consent) throw new InvalidOperationException("SOURCE_CURRENT_MISMATCH");
                 // The observation is invalidated before being adopted, so nothing it held earlier
                 // counts until this coordinator reports afresh.
@@ -577,8 +577,8 @@ namespace Selnevan.Bridge.ControlLifecycle
             int generation = 0; string device = null;
             if (route == Route.D1 || route == Route.D2)
             {
-                var status = (E3Response200)TypedCodec.Parse("E3_response_200", Encoding.UTF8.GetBytes(current.Binding));
-                generation = status.BindingGeneration; device = status.DeviceId;
+                var binding = (E3Response200)TypedCodec.Parse("E3_response_200", Encoding.UTF8.GetBytes(current.Binding));
+                generation = binding.BindingGeneration; device = binding.DeviceId;
             }
             // The heartbeat is registered as sent before the request, so a reply cannot arrive for
             // a sequence the observation has not seen.
@@ -610,8 +610,8 @@ namespace Selnevan.Bridge.ControlLifecycle
                 }
                 return Phase;
             }
-            var observation = result.Observation; var legacy = observation as D1SourceResponse;
-            var envelope = route == Route.D1 ? (legacy != null ? legacy.Binding : observation as D1Response200) : null;
+            var observation = result.Observation; var sourceReply = observation as D1SourceResponse;
+            var envelope = route == Route.D1 ? (sourceReply != null ? sourceReply.Binding : observation as D1Response200) : null;
             if (route == Route.E1)
             {
                 var created = (E1Response201)observation; var expires = Epoch(created.ExpiresAt);
@@ -673,19 +673,19 @@ namespace Selnevan.Bridge.ControlLifecycle
                     Save(EnrollmentPhase.Revoked, now); key.Stop(); return Phase;
                 }
                 var status = route == Route.D1 ? envelope.Authoritative : (AuthoritativeStatus)observation;
-                // This local shadows the field, so the field is reached as this.current below.
-                var current = (E3Response200)TypedCodec.Parse("E3_response_200", Encoding.UTF8.GetBytes(this.current.Binding));
+                // Parsed from the journaled binding; current is the field holding the checkpoint.
+                var binding = (E3Response200)TypedCodec.Parse("E3_response_200", Encoding.UTF8.GetBytes(current.Binding));
                 // The status must match the binding generation, must not lower consent, and must
                 // agree with the attached observation's consent.
-                if (status.BindingGeneration != current.BindingGeneration || status.ConsentRevision < this.current.Consent ||
+                if (status.BindingGeneration != binding.BindingGeneration || status.ConsentRevision < current.Consent ||
                     (sourceObservation != null && status.ConsentRevision != sourceObservation.Current.Consent))
                     throw new System.FormatException("STATUS_CROSS_BINDING_OR_REPLAY");
                 if (status.Revoked) { Save(EnrollmentPhase.Revoked, now); key.Stop(); }
                 else {
                     if (!status.Enrolled) throw new System.FormatException("NOT_ENROLLED");
                     // D2 proves the revocation epoch but creates no addressability/effect/diagnostics.
-                    Save(EnrollmentPhase.BoundObserved, now, this.current.Challenge, this.current.Binding,
-                        this.current.Expires, status.ConsentRevision, this.current.Sequence);
+                    Save(EnrollmentPhase.BoundObserved, now, current.Challenge, current.Binding,
+                        current.Expires, status.ConsentRevision, current.Sequence);
                     heartbeatUnknown = false;
                 }
             }
@@ -742,7 +742,7 @@ namespace Selnevan.Bridge.ControlLifecycle
                     // closed.
                     if (current.Sequence == int.MaxValue && sentSequence >= current.Sequence) throw new System.FormatException();
                     if (ClockRefused(now)) return Phase;
-                    var status = (E3Response200)TypedCodec.Parse("E3_response_200", Encoding.UTF8.GetBytes(current.Binding));
+                    var binding = (E3Response200)TypedCodec.Parse("E3_response_200", Encoding.UTF8.GetBytes(current.Binding));
                     // Reserve a contiguous wire range for journal-count failures;
                     // ambiguous transport can still skip numbers, never reuse.
                     long reserved;
@@ -764,7 +764,7 @@ namespace Selnevan.Bridge.ControlLifecycle
                     var heartbeat = HeartbeatDto(sequence, reported);
                     var outbound = sourceObservation == null ? (Dto)heartbeat : new D1SourceRequest(heartbeat);
                     return Send(Route.D1, "POST",
-                        "/api/bridge/v1/devices/" + status.DeviceId + "/heartbeat", outbound, now, cancel, sequence);
+                        "/api/bridge/v1/devices/" + binding.DeviceId + "/heartbeat", outbound, now, cancel, sequence);
                 }
                 catch (OperationCanceledException) { RequestStop(); return Phase; }
                 catch { FailClosed(now); return Phase; }
