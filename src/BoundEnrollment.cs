@@ -174,10 +174,9 @@ namespace Selnevan.Bridge
         {
             get
             {
-                string deferral = coordinator.LastDeferral;
                 // A deferral from the coordinator, when there is one, is reported in place of the
                 // HTTP outcome.
-                return deferral ?? http.Last;
+                return coordinator.LastDeferral ?? http.Last;
             }
         }
 

@@ -98,9 +98,8 @@ namespace Selnevan.Bridge.ControlLifecycle {
                 var headers = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>();
                 Collect(response.Headers, headers);
                 Collect(response.Content.Headers, headers);
-                var contentValue = response.Content;
                 budget.Remaining(15000);
-                var readTask = contentValue.ReadAsStreamAsync();
+                var readTask = response.Content.ReadAsStreamAsync();
                 budget.Wait(readTask, 15000, owners.Close);
                 return new WireResponse((int)response.StatusCode, response.RequestMessage.RequestUri.AbsoluteUri,
                     true, headers, readTask.GetAwaiter().GetResult(), owners.Close, true);

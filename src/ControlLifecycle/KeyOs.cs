@@ -75,8 +75,7 @@ guard.Check();
 Handle h=null;bool keep=false,finalized=false;
 // Until NCryptFinalizeKey succeeds, the key is not persisted. On any failure, finally deletes a
 // finalized key and disposes the handle, so no key is left in the store.
-try{var status=NCryptCreatePersistedKey(provider,out h,"RSA",Name,0,Machine);
-Check(status);
+try{Check(NCryptCreatePersistedKey(provider,out h,"RSA",Name,0,Machine));
 if(h==null||h.IsInvalid)throw new InvalidOperationException("CNG_HANDLE");
 Set(h,"Length",BitConverter.GetBytes(2048),0,guard);
 // Export policy 0 allows no export of the private key. Only the public blob leaves the provider.
@@ -90,7 +89,7 @@ Check(NCryptFinalizeKey(h,Silent));finalized=true;
 // handed to the caller.
 var key=new Key(h);key.Validate();provider.Dispose();if(provider.ReleaseFailed)throw new InvalidOperationException("CNG_PROVIDER_CLOSE_FAILED");guard.Check();keep=true;return key;}
 finally{try{if(!provider.IsClosed)provider.Dispose();}finally{if(!keep&&h!=null){if(finalized&&!h.IsClosed&&NCryptDeleteKey(h,Silent)==0)h.SetHandleAsInvalid();else h.Dispose();}}}}}
-static void Set(Handle k,string name,byte[] data,int flags,KeyProvisioner.ProvisioningGuard guard){var size=data.Length;guard.Check();Check(NCryptSetProperty(k,name,data,size,flags));}
+static void Set(Handle k,string name,byte[] data,int flags,KeyProvisioner.ProvisioningGuard guard){guard.Check();Check(NCryptSetProperty(k,name,data,data.Length,flags));}
 /// <summary>
 /// The first call only asks for the size. The 8192 cap bounds the allocation, and a changed size
 /// between the two calls is rejected.

@@ -215,9 +215,8 @@ namespace Selnevan.Bridge.ControlLifecycle {
                     throw new InvalidOperationException("CNG_ACL_UNSUPPORTED");
                 }
                 guard.Check();
-                int st = NCryptCreatePersistedKey(
-                    p, out k, "RSA", Name, 0, Machine);
-                Check("CREATE", st);
+                Check("CREATE", NCryptCreatePersistedKey(
+                    p, out k, "RSA", Name, 0, Machine));
                 if (k == null || k.IsInvalid) {
                     throw new InvalidOperationException("CNG_HANDLE");
                 }
@@ -259,7 +258,7 @@ namespace Selnevan.Bridge.ControlLifecycle {
             }
         }
         private static void Set(Handle k, string name, byte[] data, int flags, KeyProvisioner.ProvisioningGuard guard) {
-            int size = data.Length; guard.Check(); Check("SETPROP_" + Op(name), NCryptSetProperty(k, name, data, size, flags));
+            guard.Check(); Check("SETPROP_" + Op(name), NCryptSetProperty(k, name, data, data.Length, flags));
         }
         private static byte[] Get(Handle k, string name, int flags) {
             int size; Check("GETPROP_" + Op(name), NCryptGetProperty(k, name, null, 0, out size, flags));
