@@ -450,7 +450,7 @@ namespace Selnevan.Bridge {
                 }
             }
             if (abandoned != null) PairingClientDiagnostic.Write(2,
-                210u, ClosedBusyRecord(abandoned, busyFor));
+                PairingClientDiagnostic.ClientFailure, ClosedBusyRecord(abandoned, busyFor));
             if (toRelease != null) try { toRelease.Dispose(); } catch {
                 lock (gate) { view = InstallerPairingView.Status(InstallerPairingPhase.Hold, "PAIRING_CLOSE_UNCERTAIN"); }
             }

@@ -159,7 +159,7 @@ namespace Selnevan.Bridge
             // chunks sum to the exact declared length.
             Require(frame.Index == frame.Count - 1
                     ? pending.Length + frame.Payload.Length == pendingLength
-                    : frame.Payload.Length == 4000,
+                    : frame.Payload.Length == InstallerPairingProtocol.ChunkBytes,
                 "PAIRING_CHUNK_LENGTH");
             pending.Write(frame.Payload, 0, frame.Payload.Length);
             if (frame.Index < frame.Count - 1)

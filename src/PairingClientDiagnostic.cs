@@ -579,7 +579,7 @@ namespace Selnevan.Bridge
                 {
                     // Requests are fixed 4096-byte frames; any other length is refused before
                     // anything touches the pipe.
-                    if (frame == null || frame.Length != 4096)
+                    if (frame == null || frame.Length != InstallerPairingProtocol.FrameBytes)
                         throw new PairingClientFailure("exchange", "PAIRING_REQUEST", 0);
                     if (!Current()) throw new PairingClientFailure("exchange", "CLIENT_SERVER_CHANGED", 0);
                     NamedPipeClientStream channel = pipe;
@@ -597,7 +597,7 @@ namespace Selnevan.Bridge
                         // afterwards, so this reason marks the request outcome as unknown rather
                         // than unsent.
                         if (!Current()) throw new PairingClientFailure("exchange-write", "PAIRING_WRITE_UNKNOWN", 0);
-                        byte[] reply = new byte[4096];
+                        byte[] reply = new byte[InstallerPairingProtocol.FrameBytes];
                         int total = 0;
                         while (total < reply.Length)
                         {

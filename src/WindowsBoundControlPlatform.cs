@@ -125,9 +125,9 @@ namespace Selnevan.Bridge
         {
             long length = store.Length(false);
             // The store has to hold 8 bytes to 8 MiB, but at most the first 64 KiB are read.
-            if (length < 8 || length > 8388608) { throw new IOException("BOUND_CONTEXT_EMPTY"); }
+            if (length < 8 || length > DurableEnrollmentJournal.MaxBytes) { throw new IOException("BOUND_CONTEXT_EMPTY"); }
             byte[] sealedBytes = store.Read(false, 0,
-                (int)Math.Min(length, 65536));
+                (int)Math.Min(length, DurableEnrollmentJournal.MaxFrame));
             if (sealedBytes == null || sealedBytes.Length < 4)
             {
                 throw new IOException("BOUND_CONTEXT_READ");
@@ -135,7 +135,7 @@ namespace Selnevan.Bridge
             int n = BitConverter.ToInt32(sealedBytes, 0);
             // The protected blob has a 4-byte length prefix. Its length must be between 1 and
             // 65532 and must fit within the bytes that were read.
-            if (n < 1 || n > 65532 || n > sealedBytes.Length - 4)
+            if (n < 1 || n > DurableEnrollmentJournal.MaxFrame - 4 || n > sealedBytes.Length - 4)
             {
                 throw new IOException("BOUND_CONTEXT_FRAME");
             }

@@ -108,7 +108,7 @@ return null;
 private static void Acl(SafeFileHandle h,bool strict)
 {
 IntPtr owner,group,dacl,sacl,descriptor;
-uint status=GetSecurityInfo(h,1,0x00000007,out owner,out group,out dacl,out sacl,out descriptor);
+uint status=GetSecurityInfo(h,1,DescriptorInformation,out owner,out group,out dacl,out sacl,out descriptor);
 if(status!=0) throw Win32("ENROLLMENT_ACL_UNAVAILABLE",(int)status);
 try{
 uint count=GetSecurityDescriptorLength(descriptor);

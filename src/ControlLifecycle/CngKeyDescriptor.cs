@@ -96,7 +96,7 @@ namespace Selnevan.Bridge.ControlLifecycle {
                 throw new Refusal(Owner, 255);
             }
             if (got.DiscretionaryAcl == null) {
-                throw new Refusal(3, 255);
+                throw new Refusal(NoDacl, 255);
             }
             // Without the protected flag the key could inherit extra entries from its parent.
             if ((got.ControlFlags & ControlFlags.DiscretionaryAclProtected)

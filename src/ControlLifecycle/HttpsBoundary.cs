@@ -70,7 +70,7 @@ namespace Selnevan.Bridge.ControlLifecycle {
                 var client = owners.Client;
                 var request = owners.Request;
                 using (var cancellation = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(budget.Cancel)) {
-                    cancellation.CancelAfter(budget.Remaining(15000));
+                    cancellation.CancelAfter(budget.Remaining(Policy.ConnectMs));
                     // This returns once the headers arrive. The body stays open as a stream handed
                     // to WireResponse, which closes through owners.Close.
                     var send = client.SendAsync(request, System.Net.Http.HttpCompletionOption.ResponseHeadersRead, cancellation.Token);
@@ -78,7 +78,7 @@ namespace Selnevan.Bridge.ControlLifecycle {
                     // run even when the send faults or is cancelled.
                     var observed = send.ContinueWith(owners.Complete, System.Threading.CancellationToken.None, System.Threading.Tasks.TaskContinuationOptions.ExecuteSynchronously, System.Threading.Tasks.TaskScheduler.Default);
                     try {
-                        budget.Wait(observed, 15000, owners.Close);
+                        budget.Wait(observed, Policy.ConnectMs, owners.Close);
                         owners.RetainedResponse();
                     } catch (System.OperationCanceledException) {
                         // If the caller's token was not cancelled, the local deadline fired, so
@@ -89,7 +89,7 @@ namespace Selnevan.Bridge.ControlLifecycle {
                     }
                 }
                 var response = owners.RetainedResponse();
-                budget.Remaining(15000);
+                budget.Remaining(Policy.ReadMs);
                 // Checked again after the send because a global certificate callback could be
                 // installed meanwhile. AbsoluteUri is the normalized form, so a URL that is not
                 // already canonical never equals it and is rejected here.
@@ -98,9 +98,9 @@ namespace Selnevan.Bridge.ControlLifecycle {
                 var headers = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>();
                 Collect(response.Headers, headers);
                 Collect(response.Content.Headers, headers);
-                budget.Remaining(15000);
+                budget.Remaining(Policy.ReadMs);
                 var readTask = response.Content.ReadAsStreamAsync();
-                budget.Wait(readTask, 15000, owners.Close);
+                budget.Wait(readTask, Policy.ReadMs, owners.Close);
                 return new WireResponse((int)response.StatusCode, response.RequestMessage.RequestUri.AbsoluteUri,
                     true, headers, readTask.GetAwaiter().GetResult(), owners.Close, true);
             } catch {
