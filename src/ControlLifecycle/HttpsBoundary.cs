@@ -10,8 +10,8 @@ namespace Selnevan.Bridge.ControlLifecycle {
                 throw new System.NotSupportedException("GLOBAL_TLS_OVERRIDE");
             var h = new System.Net.Http.HttpClientHandler();
             try {
-                // A 3xx is returned as is and never followed. Line 80 rejects any change of the
-                // final request URI.
+                // A 3xx is returned as is and never followed. The AbsoluteUri check after the send
+                // rejects any change of the final request URI.
                 h.AllowAutoRedirect = false;
                 h.UseProxy = false;
                 h.Proxy = null;
