@@ -122,8 +122,8 @@ namespace Selnevan.Bridge{
             // On resume the stored intent must equal the values recomputed now. This ties the
             // request body to the committed modulus and thumbprint and to this installation and
             // carrier.
-            LocalInitializeJournal.Record intent2=journal.Find(GenesisStep.EnrollmentIntent);if(intent2==null)Hold("GENESIS_INTENT_MISSING");if(intent2.A!=OperationId(journal.Installation,journal.Carrier)||intent2.B!=Enrollment(commit.B,journal.Installation,journal.Carrier,commit.A,arch))Hold("GENESIS_INTENT_MISMATCH");
-            Site="GENESIS_CONTEXT";Context=new EnrollmentContext(intent2.A,Policy.Origin,intent2.B,null,Policy.ConfigurationHash);
+            LocalInitializeJournal.Record intentRecord=journal.Find(GenesisStep.EnrollmentIntent);if(intentRecord==null)Hold("GENESIS_INTENT_MISSING");if(intentRecord.A!=OperationId(journal.Installation,journal.Carrier)||intentRecord.B!=Enrollment(commit.B,journal.Installation,journal.Carrier,commit.A,arch))Hold("GENESIS_INTENT_MISMATCH");
+            Site="GENESIS_CONTEXT";Context=new EnrollmentContext(intentRecord.A,Policy.Origin,intentRecord.B,null,Policy.ConfigurationHash);
             // The store is created only in the same run that appended the intent. If a resumed run
             // finds the journal ending at EnrollmentIntent, an earlier attempt may have partly
             // written the store, so it halts.

@@ -46,36 +46,36 @@ namespace Selnevan.Bridge
 
         public EvidenceLease Issue(LocalAnchorJournal journal, IOperationGuard guard)
         {
-            IReadOnlyAppEvidence access = null;
-            IReadOnlyAppEvidence good = null;
+            IReadOnlyAppEvidence currentEvidence = null;
+            IReadOnlyAppEvidence goodEvidence = null;
             try
             {
                 // The guard is re-checked between each open, so a revoked operation stops before
                 // the next handle is taken.
                 UpdateStorage.Admit(guard);
-                access = files.Open(current);
+                currentEvidence = files.Open(current);
                 UpdateStorage.Admit(guard);
-                good = files.Open(this.good);
+                goodEvidence = files.Open(good);
                 UpdateStorage.Admit(guard);
-                byte[] receipt = LocalReceiptPublisher.Issue(journal, access, good, current, this.good, os, arch,
+                byte[] receipt = LocalReceiptPublisher.Issue(journal, currentEvidence, goodEvidence, current, good, os, arch,
                     channel, clock, signer, trust, release, guard);
                 // Both locals are cleared only after the receipt is issued, so the finally block
                 // closes handles when Issue fails and leaves them alone once the lease owns them.
-                IReadOnlyAppEvidence ownedAccess = access;
-                IReadOnlyAppEvidence ownedGood = good;
-                good = null;
-                access = null;
+                IReadOnlyAppEvidence ownedAccess = currentEvidence;
+                IReadOnlyAppEvidence ownedGood = goodEvidence;
+                goodEvidence = null;
+                currentEvidence = null;
                 return new LocalEvidenceLease(journal, receipt, trust, release, ownedAccess, ownedGood, clock, guard);
             }
             finally
             {
-                bool closedAccess = CloseOnly.Try(access);
+                bool closedCurrent = CloseOnly.Try(currentEvidence);
                 // When both locals point to the same object, one close is enough, and closing it a
                 // second time would report a false failure.
-                bool closedGood = ReferenceEquals(access, good) || CloseOnly.Try(good);
+                bool closedGood = ReferenceEquals(currentEvidence, goodEvidence) || CloseOnly.Try(goodEvidence);
                 // A close failure is raised even while another exception is in flight, and in that
                 // case it replaces that exception.
-                if (!closedAccess || !closedGood) throw new IOException("LOCAL_ISSUER_CLOSE_HOLD");
+                if (!closedCurrent || !closedGood) throw new IOException("LOCAL_ISSUER_CLOSE_HOLD");
             }
         }
     }

@@ -22,7 +22,7 @@ namespace Selnevan.Bridge
         const uint ShareReadWrite = 3, ShareAll = 7, OpenExisting = 3, OpenFile = 1;
         const uint BackupSemantics = 0x02000000, OpenReparsePoint = 0x00200000;
         const uint Directory = 16, ReparsePoint = 1024;
-        const uint Direct = 2097185, Leaf = 2097248;
+        const uint DirectoryOptions = 2097185, LeafOptions = 2097248;
         const int MachineKey = 0x20, Silent = 0x40;
         const int NotFound = -1073741772, PathNotFound = -1073741766, BadKeyset = -2146893802, KeyNotFound = -2146893807;
         const string ProgramFiles = "ProgramFilesX86", ProgramData = "ProgramData";
@@ -258,7 +258,7 @@ namespace Selnevan.Bridge
                 var attributes = new Attributes { length = (uint)Marshal.SizeOf(typeof(Attributes)), root = parent.DangerousGetHandle(), name = name, flags = 64 };
                 IntPtr raw;
                 IoStatus status;
-                int code = NtCreateFile(out raw, access, ref attributes, out status, IntPtr.Zero, 0, ShareAll, OpenFile, directory ? Direct : Leaf, IntPtr.Zero, 0);
+                int code = NtCreateFile(out raw, access, ref attributes, out status, IntPtr.Zero, 0, ShareAll, OpenFile, directory ? DirectoryOptions : LeafOptions, IntPtr.Zero, 0);
                 // A missing leaf or path returns null rather than throwing. Exists and Delete both
                 // treat null as "nothing there".
                 if (code == NotFound || code == PathNotFound) return null;

@@ -355,12 +355,12 @@ internal sealed class UpdateAttemptFactory : IAutomaticUpdateFactory {
             if (!ok) {
                 // Every resource is closed even when an earlier close fails; any single failure
                 // sets the cleanup hold.
-                bool release = CloseOnly.Try(stager);
+                bool closedStager = CloseOnly.Try(stager);
                 bool closedWorker = CloseOnly.Try(worker);
                 bool closedJournal = CloseOnly.Try(journal);
                 bool closedAuthority = CloseOnly.Try(authority as IDisposable);
                 bool closedFeed = CloseOnly.Try(feed as IDisposable);
-                if (!release || !closedWorker || !closedJournal || !closedAuthority || !closedFeed) {
+                if (!closedStager || !closedWorker || !closedJournal || !closedAuthority || !closedFeed) {
                     lock (this) { cleanupFailed = true; }
                 }
             }
@@ -463,9 +463,9 @@ internal sealed class LocalUpdateAuthoritySource {
         } finally {
             bool releaseAdmitted = CloseOnly.Try(admitted);
             bool releaseLease = CloseOnly.Try(lease);
-            bool closedEvidence = CloseOnly.Try(currentEvidence);
+            bool closedCurrent = CloseOnly.Try(currentEvidence);
             bool closedGood = CloseOnly.Try(goodEvidence);
-            if (!releaseAdmitted || !releaseLease || !closedEvidence || !closedGood) {
+            if (!releaseAdmitted || !releaseLease || !closedCurrent || !closedGood) {
                 // A failed close holds the source, and every later Acquire throws.
                 closeFailed = true;
             }

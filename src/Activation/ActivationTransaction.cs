@@ -188,9 +188,9 @@ namespace Selnevan.Bridge.Activation {
         }
         internal void Run(CancellationToken cancellation){
             using(CancellationTokenRegistration reg=cancellation.Register(new Action(RequestStop))){
-                try{var c=Stopwatch.StartNew();var last=status;
+                try{var c=Stopwatch.StartNew();var lastStatus=status;
                     while(!cancellation.IsCancellationRequested&&Interlocked.CompareExchange(ref stopped,0,0)==0){Tick(c.ElapsedMilliseconds);
-                        if(status!=last){AutomaticUpdate.Report("poller",last+">"+status+" t="+c.ElapsedMilliseconds);last=status;}
+                        if(status!=lastStatus){AutomaticUpdate.Report("poller",lastStatus+">"+status+" t="+c.ElapsedMilliseconds);lastStatus=status;}
                         // Polling runs once a second and ends for good on Hold.
                         if(status==AutomaticUpdateState.Hold||status==default(AutomaticUpdateState))break;cancellation.WaitHandle.WaitOne(1000);}
                     AutomaticUpdate.Report("poller","exit "+status+" t="+c.ElapsedMilliseconds);
@@ -320,7 +320,7 @@ namespace Selnevan.Bridge.Activation {
         }
         private sealed class Connection:IDrainConnection{
             private NamedPipeClientStream pipe;private IHealthPeerPin pin;private readonly uint pid;private readonly Image image;private int used;
-            internal Connection(NamedPipeClientStream p,IHealthPeerPin authority,uint process,Image expected){pipe=p;pin=authority;pid=process;image=expected;}
+            internal Connection(NamedPipeClientStream p,IHealthPeerPin peerPin,uint process,Image expected){pipe=p;pin=peerPin;pid=process;image=expected;}
             public bool Current(Image expected,Updates.IOperationGuard guard){
                 try{
                     Updates.UpdateStorage.Admit(guard);

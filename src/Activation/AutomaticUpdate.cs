@@ -197,16 +197,16 @@ namespace Selnevan.Bridge.Activation {
             try {
                 if (closed) return;
                 closed = true;
-                bool close = false;
+                bool closeFailed = false;
                 // Each resource is closed on its own. Any failure ends in Hold and throws only
                 // after all have been tried.
-                try { if (stager != null) { stager.Dispose(); if (stager.CloseFailed) close = true; } } catch { close = true; }
-                try { if (worker != null) worker.Dispose(); } catch { close = true; }
-                try { if (journal != null) { journal.Dispose(); if (journal.CloseFailed) close = true; } } catch { close = true; }
-                if (!Selnevan.Bridge.Updates.CloseOnly.Try(authority as System.IDisposable)) close = true;
-                if (!Selnevan.Bridge.Updates.CloseOnly.Try(feed as System.IDisposable)) close = true;
-                state = close ? AutomaticUpdateState.Hold : AutomaticUpdateState.Closed;
-                if (close) throw new System.IO.IOException("AUTOUPDATE_CLOSE_HOLD");
+                try { if (stager != null) { stager.Dispose(); if (stager.CloseFailed) closeFailed = true; } } catch { closeFailed = true; }
+                try { if (worker != null) worker.Dispose(); } catch { closeFailed = true; }
+                try { if (journal != null) { journal.Dispose(); if (journal.CloseFailed) closeFailed = true; } } catch { closeFailed = true; }
+                if (!Selnevan.Bridge.Updates.CloseOnly.Try(authority as System.IDisposable)) closeFailed = true;
+                if (!Selnevan.Bridge.Updates.CloseOnly.Try(feed as System.IDisposable)) closeFailed = true;
+                state = closeFailed ? AutomaticUpdateState.Hold : AutomaticUpdateState.Closed;
+                if (closeFailed) throw new System.IO.IOException("AUTOUPDATE_CLOSE_HOLD");
             } finally { System.Threading.Interlocked.Exchange(ref busy, 0); }
         }
         /// <summary>

@@ -182,7 +182,7 @@ namespace Selnevan.Bridge.Activation {
         }
         private sealed class Connection : IHealthConnection {
             private NamedPipeClientStream pipe; private IHealthPeerPin pin; private readonly uint pid; private readonly Image image; private int used;
-            internal Connection(NamedPipeClientStream p, IHealthPeerPin authority, uint process, Image expected) { pipe = p; pin = authority; pid = process; image = expected; }
+            internal Connection(NamedPipeClientStream p, IHealthPeerPin peerPin, uint process, Image expected) { pipe = p; pin = peerPin; pid = process; image = expected; }
             public bool Current(Image expected, IOperationGuard guard) {
                 try {
                     UpdateStorage.Admit(guard);

@@ -193,14 +193,14 @@ namespace Selnevan.Bridge.Activation
                 }
                 ProbeDetail = string.Empty;
                 string leaf = StoreLeaf;
-                IntPtr name = Marshal.StringToHGlobalUni(leaf), objA = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(UnicodeName)));
+                IntPtr name = Marshal.StringToHGlobalUni(leaf), unicodeName = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(UnicodeName)));
                 try {
                 // Length is in bytes without the terminator, and maximum includes it. For a
                 // 28-character leaf that gives 56 and 58.
-                Marshal.StructureToPtr(new UnicodeName { length = (ushort)(leaf.Length * 2), maximum = (ushort)((leaf.Length+1) * 2), buffer = name }, objA, false);
+                Marshal.StructureToPtr(new UnicodeName { length = (ushort)(leaf.Length * 2), maximum = (ushort)((leaf.Length+1) * 2), buffer = name }, unicodeName, false);
                 // The root handle ties the relative name to the pinned directory. Flag 0x40 makes
                 // the lookup case-insensitive.
-                Attributes a = new Attributes { length = (uint)Marshal.SizeOf(typeof(Attributes)), root = pins[pins.Count-1].DangerousGetHandle(), name = objA, flags = 0x40 };
+                Attributes a = new Attributes { length = (uint)Marshal.SizeOf(typeof(Attributes)), root = pins[pins.Count-1].DangerousGetHandle(), name = unicodeName, flags = 0x40 };
                 ProbeStep = "leaf-probe"; IntPtr h; IoStatus status = new IoStatus();
                 // The leaf is opened relative to the last pinned ancestor handle, not by path, so
                 // a parent swapped after validation cannot redirect the open.
@@ -211,7 +211,7 @@ namespace Selnevan.Bridge.Activation
                 ProbeNt = nt; if (nt == -1073741772) { ProbeStep = "leaf-absent"; return false; } if (nt < 0) throw new IOException("journal residue probe refused NT=" + nt);
                 ProbeStep = "leaf-inspect"; using (var file = new SafeFileHandle(h, true)) Inspect(file, false);
                 ProbeStep = "leaf-present"; return true;
-                } finally { Marshal.FreeHGlobal(objA); Marshal.FreeHGlobal(name); }
+                } finally { Marshal.FreeHGlobal(unicodeName); Marshal.FreeHGlobal(name); }
             }
             finally { for (int i = pins.Count - 1; i >= 0; i--) pins[i].Dispose(); }
         }
@@ -269,11 +269,11 @@ namespace Selnevan.Bridge.Activation
             // New objects are created with the private descriptor already applied, so there is no
             // moment when the object has inherited permissions.
             IntPtr sd; uint sdSize; if (!ConvertStringSecurityDescriptorToSecurityDescriptorW(Sddl, 1, out sd, out sdSize)) throw Error("SDDL");
-            IntPtr name = Marshal.StringToHGlobalUni(leaf), objA = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(UnicodeName)));
+            IntPtr name = Marshal.StringToHGlobalUni(leaf), unicodeName = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(UnicodeName)));
             try
             {
-                Marshal.StructureToPtr(new UnicodeName { length = (ushort)(leaf.Length * 2), maximum = (ushort)((leaf.Length + 1) * 2), buffer = name }, objA, false);
-                Attributes a = new Attributes { length = (uint)Marshal.SizeOf(typeof(Attributes)), root = parent.DangerousGetHandle(), name = objA, flags = 0x40, security = sd };
+                Marshal.StructureToPtr(new UnicodeName { length = (ushort)(leaf.Length * 2), maximum = (ushort)((leaf.Length + 1) * 2), buffer = name }, unicodeName, false);
+                Attributes a = new Attributes { length = (uint)Marshal.SizeOf(typeof(Attributes)), root = parent.DangerousGetHandle(), name = unicodeName, flags = 0x40, security = sd };
                 // Admission is checked after all allocation and immediately before the create, so
                 // a refused guard leaves nothing on disk.
                 Selnevan.Bridge.Updates.UpdateStorage.Admit(guard);
@@ -290,7 +290,7 @@ namespace Selnevan.Bridge.Activation
                 try { if (status.information.ToUInt64() != (create ? 2u : 1u)) throw new IOException("unexpected open/create disposition"); Inspect(result, !directory); Acl(result, true); return result; }
                 catch { result.Dispose(); throw; }
             }
-            finally { Marshal.FreeHGlobal(objA); Marshal.FreeHGlobal(name); LocalFree(sd); }
+            finally { Marshal.FreeHGlobal(unicodeName); Marshal.FreeHGlobal(name); LocalFree(sd); }
         }
         public string Identity { get { Validate(); return identity; } }
         public void Validate()

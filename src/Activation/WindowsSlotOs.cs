@@ -303,7 +303,7 @@ internal sealed class WindowsSlotOs : ISlotOs, IDisposable {
   /// Every seek revalidates the whole lease, so each read or write runs only after the chain, root
   /// and file identity have been checked.
   /// </summary>
-  void Position(long at){Validate();long out_;if(at<0||!SetFilePointerEx(handle,at,out out_,0)||out_!=at)throw Error("seek");}
+  void Position(long at){Validate();long actual;if(at<0||!SetFilePointerEx(handle,at,out actual,0)||actual!=at)throw Error("seek");}
   /// <summary>
   /// Each call handles at most 64 KiB, and offset plus count must fit in the buffer.
   /// </summary>

@@ -125,31 +125,31 @@ namespace Selnevan.Bridge.Updates
                 if (clock.ElapsedMilliseconds >= 300000) throw new IOException("admission lifetime");
                 EvidenceAnchor a = CaptureAnchor();
                 UpdateDiag.Time(ref UpdateDiag.ReadAnchorMs, (Stopwatch.GetTimestamp() - t0) * 1000 / freq);
-                long q = Stopwatch.GetTimestamp();
+                long phaseStart = Stopwatch.GetTimestamp();
                 LocalReceipt r = lease.ReadReceipt();
                 if (r == null) throw new IOException("receipt unavailable");
-                LocalReceipt now = r.Copy();
-                UpdateDiag.Time(ref UpdateDiag.ReadReceiptMs, (Stopwatch.GetTimestamp() - q) * 1000 / freq);
+                LocalReceipt receipt = r.Copy();
+                UpdateDiag.Time(ref UpdateDiag.ReadReceiptMs, (Stopwatch.GetTimestamp() - phaseStart) * 1000 / freq);
                 // Signature and transcript are compared byte for byte against admission, so a
                 // re-signed or replayed receipt for the same anchor is refused.
-                if (!a.Same(admitted.Anchor) || !Equal(now.Signature, admitted.Signature) || !Equal(now.Transcript(), transcript)) throw new IOException("changed/replayed policy revision");
+                if (!a.Same(admitted.Anchor) || !Equal(receipt.Signature, admitted.Signature) || !Equal(receipt.Transcript(), transcript)) throw new IOException("changed/replayed policy revision");
                 // Reference identity, not content: a new handle with identical bytes still counts
                 // as replaced.
                 if (!object.ReferenceEquals(lease.Current, current) || !object.ReferenceEquals(lease.Good, good)) throw new IOException("evidence handle replaced");
-                q = Stopwatch.GetTimestamp(); Custody(current, admitted.Current); Custody(good, admitted.Good);
-                UpdateDiag.Time(ref UpdateDiag.ReadCustodyMs, (Stopwatch.GetTimestamp() - q) * 1000 / freq);
-                q = Stopwatch.GetTimestamp(); long u = lease.Now;
+                phaseStart = Stopwatch.GetTimestamp(); Custody(current, admitted.Current); Custody(good, admitted.Good);
+                UpdateDiag.Time(ref UpdateDiag.ReadCustodyMs, (Stopwatch.GetTimestamp() - phaseStart) * 1000 / freq);
+                phaseStart = Stopwatch.GetTimestamp(); long now = lease.Now;
                 // Time must not go backwards from the last accepted read, must not precede the
                 // issue time or the anchor floor, and must be before the exclusive expiry.
-                if (u < watermark || u < admitted.Issued || u < a.TimeFloor || u >= admitted.Expires) throw new IOException("stale/rewound time");
-                UpdateDiag.Time(ref UpdateDiag.ReadNowMs, (Stopwatch.GetTimestamp() - q) * 1000 / freq);
+                if (now < watermark || now < admitted.Issued || now < a.TimeFloor || now >= admitted.Expires) throw new IOException("stale/rewound time");
+                UpdateDiag.Time(ref UpdateDiag.ReadNowMs, (Stopwatch.GetTimestamp() - phaseStart) * 1000 / freq);
                 // The anchor is read again after all checks so a revision that landed mid-read is
                 // not accepted.
                 if (!CaptureAnchor().Same(a)) throw new IOException("concurrent anchor revision");
                 if (servicePermit != null && !servicePermit()) throw new IOException("service authority lost");
                 // The watermark advances only after every check passed.
-                watermark = u;
-                return new Authority { Now = u, ValidUntil = admitted.Expires, Epoch = a.Epoch,
+                watermark = now;
+                return new Authority { Now = now, ValidUntil = admitted.Expires, Epoch = a.Epoch,
                     Floor = a.Floor, Consent = a.Consent, Binding = a.Binding, OS = admitted.OS,
                     Arch = admitted.Arch, Channel = admitted.Channel, Release = admitted.Release, UpdateAllowed = true };
             }

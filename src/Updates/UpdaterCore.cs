@@ -108,8 +108,8 @@ namespace Selnevan.Bridge.Updates
             if (!initial && a.Epoch != epoch) return false;
             // The effective floor is the higher of journal and authority; the manifest, its
             // security and its rollback security must all reach it.
-            long fl = Math.Max(state.Floor, a.Floor);
-            if (manifest.Floor < fl || manifest.Security < fl || manifest.RollbackSecurity < fl) return false;
+            long floor = Math.Max(state.Floor, a.Floor);
+            if (manifest.Floor < floor || manifest.Security < floor || manifest.RollbackSecurity < floor) return false;
             if (initial) epoch = a.Epoch;
             state.LastTime = a.Now;
             return true;
