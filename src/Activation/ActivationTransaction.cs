@@ -338,7 +338,7 @@ namespace Selnevan.Bridge.Activation {
                     local.WriteAsync(request,0,request.Length,CancellationToken.None).GetAwaiter().GetResult();
                     Updates.UpdateStorage.Admit(guard);
                     // A reply is exactly 96 bytes.
-                    byte[] response=new byte[96];int received=0;
+                    byte[] response=new byte[DrainProtocol.ReplySize];int received=0;
                     while(received<response.Length){
                         int count=local.ReadAsync(response,received,response.Length-received,CancellationToken.None).GetAwaiter().GetResult();
                         Updates.UpdateStorage.Admit(guard);

@@ -72,7 +72,7 @@ namespace Selnevan.Bridge.Activation {
    string id=f.Identity;
    if(sealedId!=null&&id!=sealedId) throw new IOException("SEALED_IDENTITY_CHANGED");
    // The length must be between 1 and 8388608 bytes and must match the file's current length.
-   if(length<1||length>8388608||f.Length!=length) throw new IOException("STAGE_LENGTH");
+   if(length<1||length>Manifest.MaxPackage||f.Length!=length) throw new IOException("STAGE_LENGTH");
    var buffer=new byte[65536];
    long o=0;
    using(var h=SHA256.Create()){

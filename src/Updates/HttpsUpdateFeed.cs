@@ -77,7 +77,7 @@ namespace Selnevan.Bridge.Updates
 
         public byte[] Manifest(IOperationGuard g)
         {
-            return Bytes("latest.manifest", 2048, g);
+            return Bytes("latest.manifest", Selnevan.Bridge.Updates.Manifest.MaxBytes, g);
         }
 
         public byte[] Signature(string digest, IOperationGuard g)
@@ -88,7 +88,7 @@ namespace Selnevan.Bridge.Updates
 
         public Stream Package(string digest, long size, IOperationGuard g)
         {
-            if (!Selnevan.Bridge.Updates.Manifest.Hex(digest) || size < 1 || size > 8388608)
+            if (!Selnevan.Bridge.Updates.Manifest.Hex(digest) || size < 1 || size > Selnevan.Bridge.Updates.Manifest.MaxPackage)
                 throw new FormatException("package");
             return Open("packages/" + digest + ".bin", size, 180000, g);
         }

@@ -203,7 +203,7 @@ namespace Selnevan.Bridge.Updates
                 try
                 {
                     Admit(guard);
-                    if (stage != null || cap < 1 || cap > 8388608) throw new IOException("STAGE_SCOPE");
+                    if (stage != null || cap < 1 || cap > Manifest.MaxPackage) throw new IOException("STAGE_SCOPE");
                     Custody();
                     if (os.FreeBytes < cap + Reserve) throw new IOException("STAGE_RESERVE");
                     IStorageFile file = os.Create(false, guard);

@@ -118,7 +118,7 @@ namespace Selnevan.Bridge.Updates
         {
             using (Guard g = new Guard(this))
             {
-                IStage created = staging.Create(8388608L, g);
+                IStage created = staging.Create(Manifest.MaxPackage, g);
                 // A slot created while the guard was never checked, or after poisoning, is
                 // disposed rather than used.
                 if (!g.Checked || poison) { if (created != null) created.Dispose(); return null; }
