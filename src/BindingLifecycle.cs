@@ -411,8 +411,8 @@ namespace Selnevan.Bridge
                     held = binding.Read();
                     if (held == null) { Hold("REVOKED_OR_STALE"); return; }
                     // Renewal starts when 90 or fewer units remain in the authority's validity
-                    // window, or 180000 ms after install. Line 348 holds at 300000 ms, so a
-                    // renewal has the window from 180000 to 300000 ms to succeed.
+                    // window, or 180000 ms after install. The install check holds at 300000 ms, so
+                    // a renewal has the window from 180000 to 300000 ms to succeed.
                     if (held.ValidUntil - held.Now <= 90 || n - born >= 180000)
                     {
                         LocalReceipt oldReceipt = receipt;

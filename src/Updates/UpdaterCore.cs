@@ -198,8 +198,8 @@ namespace Selnevan.Bridge.Updates
                     while (total < manifest.Size)
                     {
                         if (!Gate(false)) return Fail(); int count = package.Read(buffer, 0, (int)Math.Min(buffer.Length, manifest.Size - total));
-                        // The package must deliver exactly manifest.Size bytes; line 370 then
-                        // requires end of stream so trailing bytes are refused.
+                        // The package must deliver exactly manifest.Size bytes; the check after the
+                        // loop then requires end of stream so trailing bytes are refused.
                         if (count <= 0 || count > Math.Min(buffer.Length, manifest.Size - total)) return Fail();
                         // The slot stream must still be the same object every chunk.
                         if (!object.ReferenceEquals(slot.Bytes, target) || !Gate(false)) return Fail();
