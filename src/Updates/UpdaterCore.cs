@@ -108,8 +108,8 @@ namespace Selnevan.Bridge.Updates
             if (!initial && a.Epoch != epoch) return false;
             // The effective floor is the higher of journal and authority; the manifest, its
             // security and its rollback security must all reach it.
-            long fl = Math.Max(state.Floor, a.Floor);
-            if (manifest.Floor < fl || manifest.Security < fl || manifest.RollbackSecurity < fl) return false;
+            long floor = Math.Max(state.Floor, a.Floor);
+            if (manifest.Floor < floor || manifest.Security < floor || manifest.RollbackSecurity < floor) return false;
             if (initial) epoch = a.Epoch;
             state.LastTime = a.Now;
             return true;
@@ -118,7 +118,7 @@ namespace Selnevan.Bridge.Updates
         {
             using (Guard g = new Guard(this))
             {
-                IStage created = staging.Create(8388608L, g);
+                IStage created = staging.Create(Manifest.MaxPackage, g);
                 // A slot created while the guard was never checked, or after poisoning, is
                 // disposed rather than used.
                 if (!g.Checked || poison) { if (created != null) created.Dispose(); return null; }
@@ -198,8 +198,8 @@ namespace Selnevan.Bridge.Updates
                     while (total < manifest.Size)
                     {
                         if (!Gate(false)) return Fail(); int count = package.Read(buffer, 0, (int)Math.Min(buffer.Length, manifest.Size - total));
-                        // The package must deliver exactly manifest.Size bytes; line 370 then
-                        // requires end of stream so trailing bytes are refused.
+                        // The package must deliver exactly manifest.Size bytes; the check after the
+                        // loop then requires end of stream so trailing bytes are refused.
                         if (count <= 0 || count > Math.Min(buffer.Length, manifest.Size - total)) return Fail();
                         // The slot stream must still be the same object every chunk.
                         if (!object.ReferenceEquals(slot.Bytes, target) || !Gate(false)) return Fail();
