@@ -673,7 +673,6 @@ namespace Selnevan.Bridge.ControlLifecycle
                     Save(EnrollmentPhase.Revoked, now); key.Stop(); return Phase;
                 }
                 var status = route == Route.D1 ? envelope.Authoritative : (AuthoritativeStatus)observation;
-                // Parsed from the journaled binding; current is the field holding the checkpoint.
                 var binding = (E3Response200)TypedCodec.Parse("E3_response_200", Encoding.UTF8.GetBytes(current.Binding));
                 // The status must match the binding generation, must not lower consent, and must
                 // agree with the attached observation's consent.
