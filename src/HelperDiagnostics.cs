@@ -115,7 +115,7 @@ namespace Selnevan.Bridge {
                     string.Empty));
         }
         /// <summary>
-        /// Exit code 536892160 counts as success and gets the Information type and ForgetDone.
+        /// Exit code HelperForget.Forgotten counts as success and gets the Information type and ForgetDone.
         /// Every other code is an Error under ForgetFailed.
         /// </summary>
         internal static void Forget(int code, string reason) {
