@@ -145,49 +145,49 @@ internal sealed class DualInstaller {
 		}
 	}
 	/// <summary>
-	/// wg and hg mean the worker or helper is already gone. The worker is removed first, and each
-	/// success is journaled at once so a crash resumes from the right state.
+	/// workerGone and helperGone mean the worker or helper is already gone. The worker is removed
+	/// first, and each success is journaled at once so a crash resumes from the right state.
 	/// </summary>
 	private static bool RemoveOwned(
 		IRootLease owned,
 		IServiceLease w,
 		IServiceLease h,
-		bool wg,
-		bool hg,
+		bool workerGone,
+		bool helperGone,
 		bool forgetFirst
 	) {
 		bool failed = false;
 		bool forgotten = false;
 		Exception first = null;
-		if(wg == false) {
+		if(workerGone == false) {
 			try {
 				if(w == null) throw new InvalidOperationException("WORKER_ACQUISITION_UNCERTAIN");
 				w.StopDelete();
-				wg = true;
+				workerGone = true;
 			} catch(Exception e) {
 				failed = true;
 				if(first == null) first = e;
 			}
-			if(wg) owned.State(Removed(wg, hg));
+			if(workerGone) owned.State(Removed(workerGone, helperGone));
 		}
 		// Forgetting needs the helper, so a failed worker removal stops here before the helper is
 		// touched.
 		if(forgetFirst && failed) { throw new InvalidOperationException("DUAL_SERVICE_REMOVAL_UNCERTAIN", first); }
-		if(hg == false && forgetFirst && h != null) forgotten = Forget(owned, h);
-		if(hg == false) {
+		if(helperGone == false && forgetFirst && h != null) forgotten = Forget(owned, h);
+		if(helperGone == false) {
 			try {
 				if(h == null) throw new InvalidOperationException("HELPER_ACQUISITION_UNCERTAIN");
 				h.StopDelete();
-				hg = true;
+				helperGone = true;
 			} catch(Exception e) {
 				failed = true;
 				if(first == null) first = e;
 			}
-			if(hg) owned.State(Removed(wg, hg));
+			if(helperGone) owned.State(Removed(workerGone, helperGone));
 		}
 		// Payloads are deleted only after both services are confirmed gone, so a service never
 		// runs without its files.
-		if(failed || !wg || !hg)
+		if(failed || !workerGone || !helperGone)
 			throw new InvalidOperationException("DUAL_SERVICE_REMOVAL_UNCERTAIN", first);
 		owned.Validate();
 		owned.State("DUAL_SERVICES_REMOVED");
@@ -507,31 +507,31 @@ internal sealed class DualInstaller {
 			owned.Validate();
 			// DUAL_FORGETTING is journaled only after the worker was removed, so the worker counts
 			// as gone.
-			bool worker = state == "DUAL_WORKER_REMOVED" || state == "DUAL_FORGETTING";
-			bool helper = state == "DUAL_HELPER_REMOVED";
+			bool workerGone = state == "DUAL_WORKER_REMOVED" || state == "DUAL_FORGETTING";
+			bool helperGone = state == "DUAL_HELPER_REMOVED";
 			IServiceLease acquiredWorker = null;
 			IServiceLease acquiredHelper = null;
 			bool shouldForget = forget && !recovery;
 			bool forgotten;
 			try {
-				if(worker == false) {
-					acquiredWorker = this.worker.OpenOwned(PathFor(false), owned.Transaction);
+				if(workerGone == false) {
+					acquiredWorker = worker.OpenOwned(PathFor(false), owned.Transaction);
 					// A null lease means the service is treated as already removed.
-					worker = acquiredWorker == null;
+					workerGone = acquiredWorker == null;
 				}
-				if(helper == false) {
-					acquiredHelper = this.helper.OpenOwned(PathFor(true), owned.Transaction);
-					helper = acquiredHelper == null;
+				if(helperGone == false) {
+					acquiredHelper = helper.OpenOwned(PathFor(true), owned.Transaction);
+					helperGone = acquiredHelper == null;
 				}
 				owned.Validate();
-				owned.State(Removed(worker, helper));
+				owned.State(Removed(workerGone, helperGone));
 				forgotten = RemoveOwned(
 					owned,
 					acquiredWorker,
 					acquiredHelper,
-					worker,
-					helper,
-					shouldForget && !helper
+					workerGone,
+					helperGone,
+					shouldForget && !helperGone
 				);
 			} finally {
 				try { Close(acquiredHelper); } finally { Close(acquiredWorker); }
