@@ -254,7 +254,7 @@ namespace Selnevan.Bridge.Updates
             private readonly string id;
             private readonly long cap;
             private readonly PackageStream stream;
-            private bool sealedBytes;
+            private bool isSealed;
             private bool closed;
 
             internal Stage(UpdateStorage o, IStorageFile f, long limit)
@@ -284,7 +284,7 @@ namespace Selnevan.Bridge.Updates
             internal void WriteAt(long at, byte[] b, int offset, int count, IOperationGuard guard)
             {
                 Custody();
-                if (sealedBytes) throw new IOException("STAGE_SEALED");
+                if (isSealed) throw new IOException("STAGE_SEALED");
                 if (at < 0 || count < 0 || at + count > cap || at != file.Length) throw new IOException("STAGE_CAP");
                 int done = 0;
                 while (done < count)
@@ -326,7 +326,7 @@ namespace Selnevan.Bridge.Updates
                     if (BitConverter.ToString(sha.Hash).Replace("-", string.Empty).ToLowerInvariant() != hash) throw new IOException("STAGE_SEAL_HASH");
                 }
                 if (Length != length) throw new IOException("STAGE_SEAL_CHANGED");
-                sealedBytes = true;
+                isSealed = true;
                 Admit(guard);
             }
 
