@@ -25,9 +25,7 @@ namespace Selnevan.Bridge.Tests
 
         static void Pump(System.Func<bool> done)
         {
-            var until = System.DateTime.UtcNow.AddSeconds(20);
-            while (!done() && System.DateTime.UtcNow < until) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
-            Assert.True(done());
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => { Application.DoEvents(); return done(); }, 20000));
         }
 
         [Fact]
