@@ -134,8 +134,17 @@ namespace Selnevan.Bridge.Tests
         }
 
         [Fact]
-        public void LostCredentialReplyThenExpiryIsExpiredAfterApproval()
+        public void ExpiryAfterApprovalIsRecordedByWhetherTheCredentialRequestLeft()
         {
+            // Approved, with no credential request sent yet: plain expiry.
+            var approved = new Rig();
+            approved.Step(); approved.Server.Approved = true;
+            Assert.Equal(EnrollmentPhase.Approved, approved.Step());
+            approved.Now = approved.Server.Now + 600;
+            Assert.Equal(EnrollmentPhase.Expired, approved.Coordinator.Step(approved.Now, CancellationToken.None));
+            Assert.Equal(EnrollmentPhase.Expired, approved.Journal.Read().Phase);
+
+            // The credential request left and its reply was lost: expired after approval.
             var rig = new Rig();
             rig.Step(); rig.Server.Approved = true; rig.Step();
             rig.Server.Answer = s => { if (s.Path.EndsWith("/credential")) throw new IOException("connection reset"); return null; };

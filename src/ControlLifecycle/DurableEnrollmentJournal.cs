@@ -215,7 +215,7 @@ namespace Selnevan.Bridge.ControlLifecycle
                 case EnrollmentPhase.Pending:
                     valid |= b.Phase == EnrollmentPhase.Approved || b.Phase == EnrollmentPhase.Expired; break;
                 case EnrollmentPhase.Approved:
-                    valid |= b.Phase == EnrollmentPhase.Retrieving; break;
+                    valid |= b.Phase == EnrollmentPhase.Retrieving || b.Phase == EnrollmentPhase.Expired; break;
                 case EnrollmentPhase.Retrieving:
                     valid |= b.Phase == EnrollmentPhase.Pending || b.Phase == EnrollmentPhase.BoundObserved || b.Phase == EnrollmentPhase.ExpiredAfterApproval; break;
                 case EnrollmentPhase.BoundObserved:

@@ -529,7 +529,8 @@ namespace Selnevan.Bridge.ControlLifecycle
                     if ((current.Phase == EnrollmentPhase.Pending || current.Phase == EnrollmentPhase.Approved ||
                         current.Phase == EnrollmentPhase.Retrieving) && now >= current.Expires)
                     {
-                        // Expiry reached after approval is recorded separately from plain expiry.
+                        // Expiry reached once the credential request may have left (Retrieving) is recorded
+                        // separately from plain expiry.
                         Save(current.Phase == EnrollmentPhase.Retrieving ? EnrollmentPhase.ExpiredAfterApproval : EnrollmentPhase.Expired, now);
                         presentationJson = null;
                         return Phase;
