@@ -42,7 +42,7 @@ internal sealed class SourceDataRuntime : IDataIngest, IReceiptVerifier {
    if(signature==null||signature.Length!=256)throw new FormatException("RS256_SIGNATURE_SHAPE");
    var headers=new Dictionary<string,string>();headers.Add("Bridge-Contract-Version","bridge-control/1");headers.Add("Bridge-Key-Generation",generation.ToString(CultureInfo.InvariantCulture));headers.Add("Bridge-Device-Id",device);headers.Add("Bridge-Date",purpose.Date);headers.Add("Bridge-Nonce",purpose.Nonce);headers.Add("Bridge-Signature","alg=RS256; kid="+kid+"; sig="+PopCodec.Encode(signature));
    var request=new Request(origin+purpose.Target,"POST",headers,purpose.Body);IngestReceipt receipt;
-   using(var bounded=new ControlTransport.Budget(CancellationToken.None,500,new OperationGuard(()=>Check(budget,permit)))){
+   using(var bounded=new ControlTransport.Budget(CancellationToken.None,Policy.TotalMs,new OperationGuard(()=>Check(budget,permit)))){
    Check(budget,permit);using(var response=http.Open(request,bounded)){
     // The permit is checked again after the body is read. A 401, a 403, or a 200 carrying a
     // revoked member marks the instance revoked for good.

@@ -96,7 +96,8 @@ namespace Selnevan.Bridge.Tests
             string state = Path.Combine(Path.GetTempPath(), "narpos-" + Guid.NewGuid().ToString("N"));
             var server = new ControlServer();
             string device = server.DeviceId;
-            server.Answer = seen => seen.Path.EndsWith("/source-data/orders") ? Ack(seen, device) : null;
+            // The orders POST is answered after 1 s, well within the request's total time.
+            server.Answer = seen => { if (!seen.Path.EndsWith("/source-data/orders")) return null; System.Threading.Thread.Sleep(1000); return Ack(seen, device); };
             KeyGrant key = DeviceGrant(device);
             var grant = new SourceGrant(Origin, device, 1, Binding, NarPosSummaryReader.MappingId, 1, 1);
             var authority = new SourceSigningAuthority(key, grant);
