@@ -34,8 +34,8 @@ namespace Selnevan.Bridge
         /// <summary>
         /// compact selects the small status window instead of the four-step wizard. In that mode a
         /// 5-second timer polls the worker, and it is stopped and disposed when the form closes.
-        /// The first query is fired at once so the window does not wait 5 seconds for its first
-        /// status.
+        /// The first query is fired as soon as the window is shown, once it has the handle the answer
+        /// is handed back through, so the window does not wait 5 seconds for its first status.
         /// </summary>
         internal BridgeWindow(bool compact)
         {
@@ -55,7 +55,7 @@ namespace Selnevan.Bridge
             StyleButton(next, true); next.Click += Next; footer.Controls.Add(next);
             StyleButton(back, false); back.Text = "Geri"; back.Click += delegate { wizard.Back(); Render(); }; footer.Controls.Add(back);
             Render();
-            if (compact) { refresh.Interval = 5000; refresh.Tick += delegate { QueryWorker(); }; refresh.Start(); FormClosed += delegate { refresh.Stop(); refresh.Dispose(); }; QueryWorker(); }
+            if (compact) { refresh.Interval = 5000; refresh.Tick += delegate { QueryWorker(); }; refresh.Start(); FormClosed += delegate { refresh.Stop(); refresh.Dispose(); }; Shown += delegate { QueryWorker(); }; }
         }
 
         private void QueryWorker()

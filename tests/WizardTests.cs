@@ -23,18 +23,21 @@ namespace Selnevan.Bridge.Tests
             return All(window).OfType<Button>().Single(b => b.Visible && b.Text != "Geri");
         }
 
-        static void Pump(System.Func<bool> done)
+        static void Pump(System.Func<bool> done, int ms = 20000)
         {
-            Assert.True(System.Threading.SpinWait.SpinUntil(() => { Application.DoEvents(); return done(); }, 20000));
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => { Application.DoEvents(); return done(); }, ms));
         }
 
         [Fact]
-        public void StatusWindowReleasesTheControlsEachRefreshReplaces()
+        public void StatusWindowShowsItsFirstStatusAtOnceAndReleasesTheControlsEachRefreshReplaces()
         {
             using (var window = new BridgeWindow(true))
             {
+                // Off Windows the worker answers at once; a slow start lets that answer come before the window is shown.
+                System.Threading.Thread.Sleep(1000);
                 window.Show();
-                Pump(() => All(window).Any(c => c.Text.EndsWith("WINDOWS_ONLY")));
+                // The first status is shown before the 5 s timer's first tick.
+                Pump(() => All(window).Any(c => c.Text == "Arka plan durumu alınamadı · WINDOWS_ONLY"), 3000);
                 var shown = All(window).Where(c => c.Parent != window).ToList();
                 // The 5 s refresh builds the status view again; what it replaced must not hold its window handles.
                 Pump(() => !All(window).Contains(shown[0]));
