@@ -133,6 +133,7 @@ namespace Selnevan.Bridge {
         byte[] Read(DataRootHandle handle, int count, Budget budget, IControlPermit permit);
         void WriteFlush(DataRootHandle handle, byte[] bytes, Budget budget, IControlPermit permit);
         void Replace(DataRootHandle temporary, DataRootHandle root, string leaf, Budget budget, IControlPermit permit);
+        void Discard(DataRootHandle temporary);
     }
 
     internal interface IDataRootSource {

@@ -61,11 +61,13 @@ namespace Selnevan.Bridge { internal sealed class WindowsDataRootLease : Validat
  internal override byte[] Read(Budget budget,IControlPermit permit){lock(gate){permit=new JoinedPermit(this,permit);try{Live();DataRootPolicy.Check(budget,permit);Named(budget,permit);long size=Facts(data,DataRootKind.Data).Length;if(size<1||size>MaxBytes)throw new IOException("ROOT_DATA_CAP");byte[] item=os.Read(data,(int)size,budget,permit);Live();Named(budget,permit);DataRootPolicy.Check(budget,permit);if(item==null||item.Length!=size||Facts(data,DataRootKind.Data).Length!=size)throw new IOException("ROOT_SHORT_READ");return item;}catch{poison=true;throw;}}}
  /// <summary>
  /// Only replaces an existing checkpoint; initialize, empty or oversized input is refused. The
- /// steps run in order: create the temp file, write it, flush, re-read and compare, then rename it
- /// over the target by handle, swap the pinned handle and read back once more. Any failure poisons
- /// the lease, and the finally block closes an unrenamed temp handle.
+ /// steps run in order: create the temp file, write it, flush, re-read and compare, close the
+ /// pinned checkpoint handle (a rename that replaces a file is refused while a handle to it is open),
+ /// rename the temp over the target by handle, pin it and read back once more. Any failure poisons
+ /// the lease, and the finally block deletes an unrenamed temp file and closes its handle, so the
+ /// next lease does not find it left over.
  /// </summary>
- internal override void Replace(byte[] bytes,bool initialize,Budget budget,IControlPermit permit){lock(gate){permit=new JoinedPermit(this,permit);DataRootHandle temp=null;try{Live();DataRootPolicy.Check(budget,permit);if(initialize||bytes==null||bytes.Length<1||bytes.Length>MaxBytes)throw new IOException("ROOT_EXISTING_REPLACE_ONLY");Named(budget,permit);temp=os.Open(root,TempName,false,true,TempAccess,5,DataRootPolicy.Descriptor(DataRootKind.Data),budget,permit);string id=Facts(temp,DataRootKind.Data).Identity;Live();DataRootPolicy.Check(budget,permit);os.WriteFlush(temp,(byte[])bytes.Clone(),budget,permit);Live();Same(temp,DataRootKind.Data,id);DataRootFacts after=Facts(temp,DataRootKind.Data);if(after.Length!=bytes.Length||!DataRootPolicy.Equal(bytes,os.Read(temp,bytes.Length,budget,permit)))throw new IOException("ROOT_TEMP_READBACK");Live();DataRootPolicy.Check(budget,permit);Named(budget,permit);os.Replace(temp,root,TargetName,budget,permit);DataRootHandle old=data;data=temp;temp=null;dataId=id;old.Dispose();Live();Named(budget,permit);DataRootPolicy.Check(budget,permit);if(!DataRootPolicy.Equal(bytes,os.Read(data,bytes.Length,budget,permit)))throw new IOException("ROOT_REPLACE_READBACK");}catch{poison=true;throw;}finally{if(temp!=null)temp.Dispose();}}}
+ internal override void Replace(byte[] bytes,bool initialize,Budget budget,IControlPermit permit){lock(gate){permit=new JoinedPermit(this,permit);DataRootHandle temp=null;try{Live();DataRootPolicy.Check(budget,permit);if(initialize||bytes==null||bytes.Length<1||bytes.Length>MaxBytes)throw new IOException("ROOT_EXISTING_REPLACE_ONLY");Named(budget,permit);temp=os.Open(root,TempName,false,true,TempAccess,5,DataRootPolicy.Descriptor(DataRootKind.Data),budget,permit);string id=Facts(temp,DataRootKind.Data).Identity;Live();DataRootPolicy.Check(budget,permit);os.WriteFlush(temp,(byte[])bytes.Clone(),budget,permit);Live();Same(temp,DataRootKind.Data,id);DataRootFacts after=Facts(temp,DataRootKind.Data);if(after.Length!=bytes.Length||!DataRootPolicy.Equal(bytes,os.Read(temp,bytes.Length,budget,permit)))throw new IOException("ROOT_TEMP_READBACK");Live();DataRootPolicy.Check(budget,permit);Named(budget,permit);data.Dispose();os.Replace(temp,root,TargetName,budget,permit);data=temp;temp=null;dataId=id;Live();Named(budget,permit);DataRootPolicy.Check(budget,permit);if(!DataRootPolicy.Equal(bytes,os.Read(data,bytes.Length,budget,permit)))throw new IOException("ROOT_REPLACE_READBACK");}catch{poison=true;throw;}finally{if(temp!=null)try{os.Discard(temp);}catch{}finally{temp.Dispose();}}}}
  /// <summary>
  /// Closes file handles first, then ancestors from the deepest up to the drive. Every close is
  /// attempted even if an earlier one throws, and one combined error is raised at the end. A second
@@ -94,6 +96,7 @@ internal sealed class NativeDataRootOs:IDataRootOs { const uint FixedDrive=3, Pe
  [DllImport("kernel32.dll",SetLastError=true)] static extern bool ReadFile(SafeFileHandle h,byte[] b,uint count,out uint read,IntPtr overlapped);
  [DllImport("kernel32.dll",SetLastError=true)] static extern bool WriteFile(SafeFileHandle h,byte[] b,uint count,out uint written,IntPtr overlapped);
  [DllImport("kernel32.dll",SetLastError=true)] static extern bool FlushFileBuffers(SafeFileHandle h);
+ [DllImport("kernel32.dll",CharSet=CharSet.Unicode,SetLastError=true)] static extern uint GetFinalPathNameByHandleW(SafeFileHandle h,StringBuilder path,uint size,uint flags);
  [StructLayout(LayoutKind.Sequential,CharSet=CharSet.Unicode)] struct Attributes{internal uint length;internal IntPtr root,name;internal uint flags;internal IntPtr security,qos;}
  [StructLayout(LayoutKind.Sequential)] struct Info{internal uint attributes;internal System.Runtime.InteropServices.ComTypes.FILETIME created,accessed,written;internal uint volume,sizeHi,sizeLo,links,indexHi,indexLo;}
  [StructLayout(LayoutKind.Sequential)] struct IoStatus{internal IntPtr status;internal UIntPtr information;}
@@ -153,5 +156,10 @@ internal sealed class NativeDataRootOs:IDataRootOs { const uint FixedDrive=3, Pe
  /// afterwards is meant to make the rename durable before returning.
  /// </summary>
  public void Replace(DataRootHandle temporary,DataRootHandle root,string leaf,Budget budget,IControlPermit permit){SafeFileHandle parent=File(root),source=File(temporary);bool added=false;IntPtr buffer=IntPtr.Zero;try{parent.DangerousAddRef(ref added);byte[] bytes=RenameBuffer(IntPtr.Size,leaf);buffer=Marshal.AllocHGlobal(bytes.Length);Marshal.Copy(bytes,0,buffer,bytes.Length);Marshal.WriteIntPtr(buffer,IntPtr.Size,parent.DangerousGetHandle());DataRootPolicy.Check(budget,permit);IoStatus status;int result=NtSetInformationFile(source,out status,buffer,(uint)bytes.Length,10);if(result<0)throw new IOException("ROOT_RENAME_"+result.ToString("X8",CultureInfo.InvariantCulture));DataRootPolicy.Check(budget,permit);if(!FlushFileBuffers(source))throw Error("root renamed flush");DataRootPolicy.Check(budget,permit);}finally{if(buffer!=IntPtr.Zero)Marshal.FreeHGlobal(buffer);if(added)parent.DangerousRelease();}}
+ /// <summary>
+ /// Marks the temp file for deletion when its last handle closes, but only while it still stands
+ /// under the temp name: once renamed it is the checkpoint and stays.
+ /// </summary>
+ public void Discard(DataRootHandle temporary){SafeFileHandle h=File(temporary);var path=new StringBuilder(1024);uint n=GetFinalPathNameByHandleW(h,path,1024,4);if(n==0||n>=1024)throw Error("root temp name");if(!path.ToString().EndsWith("\\"+TempName,StringComparison.OrdinalIgnoreCase))return;IntPtr flag=Marshal.AllocHGlobal(1);try{Marshal.WriteByte(flag,1);IoStatus status;int result=NtSetInformationFile(h,out status,flag,1,13);if(result<0)throw new IOException("ROOT_TEMP_DELETE_"+result.ToString("X8",CultureInfo.InvariantCulture));}finally{Marshal.FreeHGlobal(flag);}}
 }
 }

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Selnevan.Bridge.Tests
 {
-    // The source-data send has a 500 ms budget of its own: it runs alone, not beside other tests' CPU load.
+    // The source-data cycle's budget (Budget.DataCycle) caps the process's CPU time: it runs alone, not beside other tests' CPU load.
     [CollectionDefinition("Alone", DisableParallelization = true)]
     public class AloneCollection { }
 
@@ -139,6 +139,29 @@ namespace Selnevan.Bridge.Tests
                 Assert.Null(kept.ReadPrevious());
             }
             finally { File.Delete(state); }
+        }
+
+        /// <summary>
+        /// The configured pipeline's checkpoint root (WindowsDataRootLease): a replace renames the new
+        /// checkpoint over the one the lease holds open, and one that fails part way leaves no temp
+        /// file behind, so the next lease still opens.
+        /// </summary>
+        [Fact]
+        public void CheckpointRootReplacesItsPinnedCheckpointAndLeavesNoTempWhenAReplaceFails()
+        {
+            var permit = new Permit();
+            var os = new MemoryDataRootOs(DataRootPolicy.Context(Grant()), new byte[] { 1 });
+            using (var lease = new WindowsDataRootLease(os, Grant(), permit))
+            {
+                lease.Replace(new byte[] { 2 }, false, Budget.DataCycle(), permit);
+                Assert.Equal(new byte[] { 2 }, lease.Read(Budget.DataCycle(), permit));
+            }
+            os.FailWrite = true;
+            using (var lease = new WindowsDataRootLease(os, Grant(), permit))
+                Assert.Throws<IOException>(() => lease.Replace(new byte[] { 3 }, false, Budget.DataCycle(), permit));
+            os.FailWrite = false;
+            using (var lease = new WindowsDataRootLease(os, Grant(), permit))
+                Assert.Equal(new byte[] { 2 }, lease.Read(Budget.DataCycle(), permit));
         }
 
         [Fact]
